@@ -1,0 +1,11 @@
+namespace Belvefen.Zombies
+{
+    public struct AchievementData
+    {
+        public string Key;
+        public string Name;
+        public string Description;
+        public int GamerPoints;
+        public bool IsSecret;
+    }
+}

@@ -1,0 +1,4 @@
+namespace Belvefen.Zombies.Game
+{
+	internal delegate void BuildingSelectedEvent(MapTile tile);
+}

@@ -1,0 +1,8 @@
+namespace Belvefen.Zombies.Game
+{
+	internal enum MovementRules
+	{
+		Human,
+		Zombie
+	}
+}

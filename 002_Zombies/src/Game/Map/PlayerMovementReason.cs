@@ -1,0 +1,9 @@
+namespace Belvefen.Zombies.Game
+{
+	internal enum PlayerMovementReason
+	{
+		Self,
+		Death,
+		EventCard
+	}
+}

@@ -1,0 +1,21 @@
+namespace Belvefen.Zombies
+{
+	internal enum ZoomLevel
+	{
+		None,
+		TopDown,
+		Medium,
+		CloseUp,
+		PopulateTile,
+		CellSelectionClose,
+		CellSelectionMedium,
+		CellSelectionFar,
+		TileSideView
+	}
+
+	internal enum ZoomMode
+	{
+		Default,
+		CellSelection
+	}
+}

@@ -1,0 +1,11 @@
+namespace Belvefen.Zombies.Game
+{
+	internal enum GameOverCondition
+	{
+		Helipad,
+		ZombieKills,
+		ZombieGenocide,
+		Defeat,
+		TrialEnded
+	}
+}

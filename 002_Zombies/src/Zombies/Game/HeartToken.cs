@@ -1,0 +1,7 @@
+namespace Belvefen.Zombies.Game
+{
+    class HeartToken : Token
+    {
+        public HeartToken(Map map) : base(map) { }
+    }
+}

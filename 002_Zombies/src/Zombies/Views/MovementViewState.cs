@@ -1,0 +1,10 @@
+namespace Belvefen.Zombies.Views
+{
+	internal enum MovementViewState
+	{
+		RollingForMovement,
+		SelectingDestination,
+		Moving,
+		WaitingForMovement
+	}
+}

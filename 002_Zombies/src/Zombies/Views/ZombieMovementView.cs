@@ -1,0 +1,11 @@
+namespace Belvefen.Zombies.Views
+{
+	internal enum ZombieMovementState
+	{
+		None,
+		RollingForZombieMovement,
+		SelectingZombie,
+		MovingZombie,
+		Automating
+	}
+}
