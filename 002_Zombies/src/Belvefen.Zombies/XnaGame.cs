@@ -10,14 +10,12 @@ using Microsoft.Xna.Framework.Input.Touch;
 using Microsoft.Xna.Framework.Media;
 using Microsoft.Phone.Tasks;
 using Belvefen.Zombies.Game;
-using Belvefen.Zombies.Maps;
 using Belvefen.Zombies.Rendering;
 using Belvefen.Zombies.Framework;
 using Belvefen.Zombies.MenuSystem;
 using System.Threading;
 using System.Collections.Generic;
 using Microsoft.Phone.Shell;
-using Belvefen.Zombies.Utility;
 using System.IO;
 using System.IO.IsolatedStorage;
 #endregion
@@ -257,7 +255,7 @@ namespace Belvefen.Zombies
 		{
 			if (loadingThread != null)
 			{
-				loadingThread.Abort();
+				loadingThread.IsBackground = true;
 				loadingThread = null;
 			}
 			spriteBatch.Dispose();
@@ -430,7 +428,7 @@ namespace Belvefen.Zombies
             }
         }
 
-        protected override void OnExiting(object sender, EventArgs args)
+        protected override void OnExiting(object sender, ExitingEventArgs args)
         {
             base.OnExiting(sender, args);
         }

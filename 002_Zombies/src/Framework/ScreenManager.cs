@@ -51,7 +51,7 @@ namespace Belvefen.Zombies.Framework
         /// <summary>
         /// Initializes a new instance of the <see cref="ScreenManager"/> class.
         /// </summary>
-        public ScreenManager(Game game)
+        public ScreenManager(Microsoft.Xna.Framework.Game game)
             : base(game)
         {
             input = new Input();

@@ -191,7 +191,7 @@ namespace Belvefen.Zombies.MenuSystem
 			base.finished();
 			
 			// Dispose resources
-			if( loadingThread != null ) loadingThread.Abort();
+			if( loadingThread != null ) loadingThread.IsBackground = true;
 			foreach( string filename in this.Thumbnails.Keys )
 				this.Thumbnails[filename].Dispose();
 			this.Thumbnails.Clear();

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Belvefen.Zombies.Game.Events;
-using Belvefen.Zombies.GUI.Events;
 
 namespace Belvefen.Zombies.Game
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Belvefen.Zombies.Rendering;
-using Belvefen.Zombies.States;
 using Microsoft.Xna.Framework;
 
 using Belvefen.Zombies.Framework;

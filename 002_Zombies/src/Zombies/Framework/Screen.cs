@@ -41,7 +41,7 @@ namespace Belvefen.Zombies.Framework
 
         public void StopLoading()
         {
-            this.loadingThread.Abort();
+            this.loadingThread.IsBackground = true;
         }
 
         public bool Load()

@@ -1,7 +1,5 @@
 using System;
 using System.Linq;
-using Belvefen.ContentLibrary;
-using Belvefen.Zombies.Game.Tokens;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 

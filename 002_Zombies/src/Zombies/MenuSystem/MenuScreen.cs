@@ -11,10 +11,8 @@ using Microsoft.Xna.Framework.Media;
 using Microsoft.Xna.Framework.Input.Touch;
 
 using Belvefen.Zombies.Framework;
-using Belvefen.Zombies.Game.Screens;
 
 using FengShui;
-using Belvefen.Zombies.Common;
 
 namespace Belvefen.Zombies.MenuSystem
 {

@@ -2,7 +2,6 @@ using Microsoft.Xna.Framework;
 using Belvefen.Zombies.Framework;
 using Belvefen.Zombies.Game;
 using Microsoft.Xna.Framework.Content;
-using Belvefen.ContentLibrary;
 using Belvefen.Zombies.Rendering;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input.Touch;

@@ -7,7 +7,6 @@ using Belvefen.Zombies.Rendering;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input.Touch;
-using Belvefen.ContentLibrary;
 namespace Belvefen.Zombies.Cutscenes
 {
 	/// <summary>

@@ -5,7 +5,7 @@ using Belvefen.Zombies.Views;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Belvefen.Zombies.Game.Events;
-using Belvefen.Tutorial;
+using Belvefen.Zombies.Tutorial;
 using Belvefen.Zombies.Tutorial;
 
 namespace Belvefen.Zombies.Game
