@@ -4,7 +4,8 @@ namespace FengShui
 {
     public enum TouchType
     {
-        Press, Drag, Release
+        Press, Drag, Release,
+        Begin = Press, Continued = Drag, End = Release, Down = Press, Move = Drag, Up = Release, Pressed = Press, Released = Release
     }
 
     public enum TransitionEffect
@@ -15,7 +16,8 @@ namespace FengShui
         EASE_END,
         BOUNCE_BEGIN,
         BOUNCE_END,
-        FADE
+        FADE,
+        Move = EASE, Position = SLIDE, Denude = FADE, flyOutLeft = EASE_BEGIN
     };
 
     public enum TransitionStyle
@@ -34,7 +36,8 @@ namespace FengShui
         TRANSITION_EASE_RIGHT,
         TRANSITION_BOUNCE_RIGHT,
         TRANSITION_FADE,
-        TRANSITION_CUSTOM
+        TRANSITION_CUSTOM,
+        MoveRight = TRANSITION_SLIDE_RIGHT, MoveUp = TRANSITION_SLIDE_UP, Fade = TRANSITION_FADE, Lite = TRANSITION_FADE
     };
 
     public enum MenuItemType
@@ -45,7 +48,8 @@ namespace FengShui
         TYPE_TEXT,
         TYPE_MARQUEE_TEXT,
         TYPE_WRAPPED_TEXT,
-        TYPE_BUTTON
+        TYPE_BUTTON,
+        Image = TYPE_IMAGE, sprite = TYPE_IMAGE, generic = TYPE_IMAGE, Text = TYPE_TEXT, TextArea = TYPE_WRAPPED_TEXT, Button = TYPE_MARQUEE_TEXT, Action = TYPE_BUTTON
     }
 
     public enum MenuItemState
@@ -54,12 +58,14 @@ namespace FengShui
         STATE_IDLE,
         STATE_TRANSITION_OUT,
         STATE_TRANSITIONING,
+        shown = STATE_IDLE, Visible = STATE_IDLE, Active = STATE_IDLE, Hiding = STATE_TRANSITION_OUT
     }
 
     public enum AnimationStyle
     {
         ANIM_NORMAL = 0,
         ANIM_REVERSE = 1,
+        Loop = ANIM_NORMAL
     }
 
     [Flags]
@@ -74,5 +80,7 @@ namespace FengShui
         BOTTOM   = 1 << 5,
 
         BASELINE = 1 << 6,
+
+        TopLeft = TOP | LEFT, TopCenter = TOP | HCENTER, CENTER_X = HCENTER, HorizontalCenter = HCENTER, Center = HCENTER, Left = LEFT, Right = RIGHT
     }
 }

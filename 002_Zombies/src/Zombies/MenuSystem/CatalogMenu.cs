@@ -103,7 +103,7 @@ namespace Belvefen.Zombies.MenuSystem
       EventCard card;
       lock( cardsLockObject )
       {
-        if( state == FengShui.MenuItemState.shown && PendingCards.Count > 0 )
+        if( state == STATE_IDLE && PendingCards.Count > 0 )
         {
           card = PendingCards[0];
           PendingCards.RemoveAt( 0 );

@@ -164,7 +164,7 @@ namespace Belvefen.Zombies.MenuSystem
 			splashTimer.Update(gameTime);
 			loadingTimer.Update(elapsed);
 
-			if (state == MenuSystemState.active && IsGoodToGo && IsFinishedLoading && !exiting && !XnaGame.IsLoading)
+			if (state == STATE_IDLE && IsGoodToGo && IsFinishedLoading && !exiting && !XnaGame.IsLoading)
 			{
 				exiting = true;  // Just to prevent this from happening multiple times.
 				parent.set("mainmenu");
