@@ -9,7 +9,9 @@ namespace FengShui {
 		// data read by FengShuiReader, in reading order
 		public string name;
 		public bool initialVisibility;
-		public bool visible;
+		private bool _visible;
+		// set directly by the menus as often as through show/hide: keeps isHidden its opposite
+		public bool visible { get { return _visible; } set { _visible = value; isHidden = !value; } }
 		public bool enabled;
 		public bool mask;
 		public bool allowFocus;
@@ -121,11 +123,9 @@ namespace FengShui {
 
 		#region show / hide and transitions
 
+		// (re)starts the transition in, also on an item made visible already (GamesListMenu staggers its entries so)
 		public void show(int delay = 0) {
-			if (this.visible && !this.isHidden && this.state != MenuItemState.STATE_TRANSITION_OUT)
-				return;
 			this.visible = true;
-			this.isHidden = false;
 			startTransitionIn(delay);
 		}
 
@@ -133,7 +133,8 @@ namespace FengShui {
 			if (!this.visible || this.isHidden)
 				return;
 			this.isHidden = true;
-			startTransitionOut(delay);
+			// the children go with their parent's alpha and offset
+			beginTransition(false, trans_out, trans_out_delay + delay, trans_out_duration);
 		}
 
 		public bool IsShown() {
@@ -173,7 +174,7 @@ namespace FengShui {
 
 		private void beginTransition(bool transIn, TransitionStyle style, long delay, long duration) {
 			this.transIn = transIn;
-			this.transMove = false;
+			this.transMove = this.isMoving = false;
 			this.transStyle = style;
 			this.transDelay = Math.Max(0, delay);
 			this.transDuration = Math.Max(0, duration);
@@ -240,8 +241,13 @@ namespace FengShui {
 				this.state = MenuItemState.STATE_IDLE;
 				if (!transIn) {
 					this.alpha = 0;
-					if (this.isHidden)
+					if (this.isHidden) {
+						// hidden: ready to be shown again as it was
 						this.visible = false;
+						this.alpha = 255;
+						if (transStyle >= TransitionStyle.TRANSITION_SLIDE_UP && transStyle <= TransitionStyle.TRANSITION_BOUNCE_RIGHT)
+							this.dx = this.dy = 0;
+					}
 				}
 			}
 		}
@@ -319,6 +325,7 @@ namespace FengShui {
 			}
 		}
 
+		// loops: how many times to play the frames, -1 (or 0) for ever
 		public void start(AnimationStyle style, int loops) {
 			this.animStyle = style;
 			this.animLoops = loops;
@@ -335,7 +342,7 @@ namespace FengShui {
 			case MenuItemType.TYPE_WRAPPED_TEXT:
 				// marquee: scroll left by anim_speed pixels a second
 				this.dx -= (int)(this.anim_speed * ms / 1000);
-				if (this.x + this.dx + this.contentSizeWidth < 0) {
+				if (this.x + this.dx + getWidth() < 0) {
 					if (this.marqueeLoop) {
 						this.dx = (parent != null ? parent.getWidth() : MenuSystem.SCREEN_W) - this.x;
 					} else if (parent != null) {
@@ -358,7 +365,7 @@ namespace FengShui {
 					break;
 				long t = this.animTime - start;
 				long loop = t / loopLength;
-				if (this.animLoops >= 0 && loop >= Math.Max(this.animLoops, 1)) {
+				if (this.animLoops > 0 && loop >= this.animLoops) {
 					this.isAnimating = false;
 					this.frame = this.animStyle == AnimationStyle.ANIM_REVERSE ? 0 : numFrames - 1;
 					break;
