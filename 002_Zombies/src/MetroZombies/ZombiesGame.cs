@@ -416,7 +416,7 @@ namespace Belvefen.Zombies.Game
                     if (succeeded)
                     {
                         alt.Bias = 0;
-                        processSoundEvent(alt, emitter, TimeSpan.FromSeconds(soundEvent.Seconds + delay.Seconds));
+                        processSoundEvent(alt, emitter, TimeSpan.FromSeconds(soundEvent.Seconds + delay.TotalSeconds));
                     }
                     else if (alt.BaseProbability > 0)
                     {
@@ -449,9 +449,9 @@ namespace Belvefen.Zombies.Game
         private void PlaySound(object obj)
         {
             if (obj is AudioManager.SoundCue3D)
-                AudioManager.PlayCue(obj as AudioManager.SoundCue3D);
+                AudioManager.PlayCue((AudioManager.SoundCue3D)obj);
             else
-                AudioManager.PlayCue(obj as AudioManager.SoundCue);
+                AudioManager.PlayCue((AudioManager.SoundCue)obj);
         }
 
         /// <summary>
@@ -583,6 +583,7 @@ namespace Belvefen.Zombies.Game
                     foreach (var zs in SaveData.Zombies)
                     {
                         var zombie = new Zombie(this, zs);
+                        zombie.Remove = zs.IsDead;
                         Zombies.Add(zombie);
                         Map.PlaceToken(zombie.Token, zs.Location);
                     }
@@ -1190,7 +1191,7 @@ namespace Belvefen.Zombies.Game
             }
 
             while (!IsGameOver && !IsPaused
-                && ((player.CurrentPhase == Phase.Pending && player.HasPhasePending) || (player.CurrentPhase == Phase.Pending)))
+                && ((player.CurrentPhase == Phase.None && player.HasPhasePending) || (player.CurrentPhase == Phase.Pending)))
             {
                 HandlePlayerPhase(player.GetNextPhase());
             }
@@ -1820,6 +1821,7 @@ namespace Belvefen.Zombies.Game
                 {
                     Map.RemoveToken(heart);
                     player.PickUpHeart();
+                    if (player.IsSignedinGamer) XnaGame.Prefs.IncrementStat("collect_hearts");
                     collecting = true;
                     PlaySoundEvent("collect_heart", XnaGame.MapRenderer.GetProp(player).AudioEmitter, TimeSpan.Zero);
                 }
@@ -1830,6 +1832,7 @@ namespace Belvefen.Zombies.Game
             {
                 Map.RemoveToken(bullet);
                 player.PickUpBullet();
+                if (player.IsSignedinGamer) XnaGame.Prefs.IncrementStat("collect_bullets");
                 collecting = true;
                 PlaySoundEvent("collect_bullet", XnaGame.MapRenderer.GetProp(player).AudioEmitter, TimeSpan.Zero);
             }

@@ -1097,7 +1097,7 @@ namespace Belvefen.Zombies.Game
 					EventCard card = Hand[i];
 					if (card.HasRequiredLocation)
 					{
-						if (card.IsPlayable(this, null) == TileCardStatus.Playable)
+						if (card.IsPlayable(this, null) == EventCardResult.Played)
 						{
 							Game.Log.Add(this, new PlayedCardEvent(this, null, card, null));
 							return card;
@@ -1173,7 +1173,7 @@ namespace Belvefen.Zombies.Game
 						EventCard card = Hand[i];
 						int delta = Math.Abs(card.Score - first);
 						if (delta > 40) return null;
-						if (card.Score > 0 && card.IsPlayable(this, card.TargetPlayer) == TileCardStatus.Playable)
+						if (card.Score > 0 && card.IsPlayable(this, card.TargetPlayer) == EventCardResult.Played)
 						{
 							Player target = card.TargetPlayer;
 							if (!card.RequiresTarget)

@@ -216,7 +216,7 @@ namespace Belvefen.Zombies.Game
         public string Text { get; protected set; }
         public int Importance { get; protected set; }
 
-        public MessageEvent( string text, int importance )
+        public MessageEvent( string text, int importance = MEDIUM )
         {
             this.Text = text;
             this.Importance = importance;

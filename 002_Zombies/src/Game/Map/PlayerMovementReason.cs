@@ -4,6 +4,7 @@ namespace Belvefen.Zombies.Game
 	{
 		Self,
 		Death,
-		EventCard
+		EventCard,
+		Normal = Self
 	}
 }

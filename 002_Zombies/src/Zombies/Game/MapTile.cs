@@ -305,7 +305,7 @@ namespace Belvefen.Zombies.Game
 					// from the tile data.
 					//
 					Cells[ c ][ r ] = new Cell(this, c, r);
-					Cells[ c ][ r ].CellData = TileData.Cells[ c, r ];
+					Cells[ c ][ r ].CellData = TileData.Cells[ r, c ];
 
 					//
 					// Find the cell with the collectable item.

@@ -18,6 +18,7 @@ namespace Belvefen.Zombies.Game
 		ZombieMovement,
 		EndTurn,
 		Dying,
-		UsingEventCard
+		UsingEventCard,
+		Waiting = BeginTurn
 	}
 }

@@ -10,8 +10,11 @@ namespace Belvefen.Zombies.Game
 		AlreadyInPlay,
 		WrongLocation,
 		RequiresTargetPlayer,
-		OutOfPhase
+		OutOfPhase,
+		Success = Played
 	}
+
+	static class EventCardValidationResult { public const EventCardResult Valid = EventCardResult.Played; }
 
 	public struct EventCardSaveData
 	{

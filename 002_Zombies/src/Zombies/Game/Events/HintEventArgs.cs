@@ -9,4 +9,15 @@ using Microsoft.Xna.Framework.Input.Touch;
 namespace Belvefen.Zombies
 {
 	internal delegate void HintEventHandler(object sender, HintEventArgs e);
+
+	struct HintEventArgs
+	{
+		public Vector2 ScreenPosition { get; private set; }
+
+		public HintEventArgs(Vector2 screenPosition)
+			: this()
+		{
+			ScreenPosition = screenPosition;
+		}
+	}
 }

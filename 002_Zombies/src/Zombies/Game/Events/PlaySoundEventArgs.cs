@@ -4,4 +4,8 @@ using Belvefen.Zombies.Game;
 namespace Belvefen.Zombies.Game
 {
 	internal delegate void PlaySoundEventHandler(object sender, PlaySoundEventArgs e);
+
+	internal class PlaySoundEventArgs : System.EventArgs
+	{
+	}
 }

@@ -67,7 +67,7 @@ namespace Belvefen.Zombies.Game
         public static Player CreatePlayer(PlayerData playerData, ZombiesGame game, int turnOrder)
         {
             Player player;
-            if (playerData.Brain == PlayerBrain.Human)
+            if (playerData.Brain == Brain.Human)
             {
                 player = new HumanPlayer(game, playerData);
             }
