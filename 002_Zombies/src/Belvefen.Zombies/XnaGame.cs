@@ -130,7 +130,7 @@ namespace Belvefen.Zombies
 
             graphics.PreferredBackBufferWidth = 800;
             graphics.PreferredBackBufferHeight = 480;
-            graphics.IsFullScreen = true;
+            graphics.IsFullScreen = false;
 
             showUpdatePrompt = false;
 
@@ -430,6 +430,7 @@ namespace Belvefen.Zombies
 
         protected override void OnExiting(object sender, ExitingEventArgs args)
         {
+            OnDeactivated(sender, args); // the desktop quits without deactivating: save as a phone would
             base.OnExiting(sender, args);
         }
         #endregion
@@ -781,12 +782,12 @@ namespace Belvefen.Zombies
                     LeaderboardWriter writer = gamer.LeaderboardWriter;
                     LeaderboardEntry leaderboard = writer.GetLeaderboard(leaderboards[key]);
                     leaderboard.Rating = entry.Rating;
-                    leaderboard.Columns.SetValue("Score", entry.Score);
+                    leaderboard.Columns.SetValue("BestScore", entry.Score);
                     leaderboard.Columns.SetValue("Outcome", entry.Outcome);
 
                     leaderboard.Columns.SetValue("TimeStamp", DateTime.Now);
 
-                    BinaryWriter blobStream = new BinaryWriter(leaderboard.Columns.GetValueStream("ScoreBlob"));
+                    BinaryWriter blobStream = new BinaryWriter(leaderboard.Columns.GetValueStream("BestScoreBlob"));
                     blobStream.Write(entry.GetBlob());
                     blobStream.Flush();
                 }

@@ -22,6 +22,8 @@ namespace Belvefen.Zombies.Framework{
         public override void Update( GameTime gameTime ){
             UpdateMouse( gameTime );
             base.Update( gameTime );
+            if ( CurrentKeyboardState.IsKeyDown( Keys.Escape ) ) // the phone's Back button
+                CurrentGamePadState = new GamePadState( Vector2.Zero, Vector2.Zero, 0, 0, Buttons.Back );
         }
         protected override void UpdateTouchPanel( GameTime gameTime ){
             Vector2 previous = new Vector2( PreviousMouseState.X, PreviousMouseState.Y );
