@@ -8,7 +8,6 @@ using Belvefen.Zombies.Views;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
-using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Input.Touch;
 using MapTile = Belvefen.Zombies.Game.MapTile;
@@ -817,6 +816,13 @@ namespace Belvefen.Zombies
             view.Begin();
         }
 
+        public void BeginCombat(Player player, Zombie zombie)
+        {
+            this.CombatView.Player = player;
+            this.CombatView.Zombie = zombie;
+            this.CombatView.Begin();
+        }
+
         #endregion
 
         #region Internal Helpers
@@ -1156,6 +1162,7 @@ namespace Belvefen.Zombies
                 while (iconBounds.Intersects(bounds))
                 {
                     isOffscreen = true;
+                    Point start = iconBounds.Location;
 
                     Rectangle.Intersect(iconBounds, bounds);
 
@@ -1176,6 +1183,12 @@ namespace Belvefen.Zombies
                     if (bounds.Y + bounds.Height >= viewport.Bounds.Height - iconPadding)
                     {
                         iconBounds.Y--;
+                    }
+
+                    // a zone touching no screen edge gives no way out
+                    if (iconBounds.Location == start)
+                    {
+                        break;
                     }
                 }
             }

@@ -111,7 +111,7 @@ namespace Belvefen.Zombies.Framework
 			this.cpuSkinningData = dictionaryObject["CpuSkinningData"] as CpuSkinningData;
 
 			this.dynamicVertices = new DynamicVertexBuffer(GraphicsDevice, VertexPositionNormal.VertexDeclaration, modelVertexCount, BufferUsage.WriteOnly);
-			this.vertexBuffers = new VertexBufferBinding[] { this.cpuSkinningData.StaticVertexBuffer, this.dynamicVertices };
+			this.vertexBuffers = new VertexBufferBinding[] { new VertexBufferBinding(this.cpuSkinningData.StaticVertexBuffer), new VertexBufferBinding(this.dynamicVertices) };
 		}
 
 		// We will replace the Target version of this method because we will wait till draw to apply the texture

@@ -781,7 +781,7 @@ namespace Belvefen.Zombies.Rendering
                 VertexBuffers = new Dictionary<ModelMeshPart, VertexBufferBinding[]>();
 
             VertexBuffers.Add(part, new VertexBufferBinding[] { 
-                tag["StaticVertexBuffer"] as VertexBuffer, dynamicVertexBuffer });
+                new VertexBufferBinding(tag["StaticVertexBuffer"] as VertexBuffer), new VertexBufferBinding(dynamicVertexBuffer) });
 
             Timer timer = new Timer(TimeSpan.FromSeconds(AnimatedTextureTimings[Tile.Name][0])) { Repeats = true };
             timer.Callback = () =>

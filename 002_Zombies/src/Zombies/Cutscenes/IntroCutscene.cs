@@ -239,7 +239,7 @@ namespace Belvefen.Zombies.Cutscenes
 
             this.currentCameraPath = this.cameraPath2;
 
-            survivor.SetAnimation("wave_end", queueMode: SkinnedModel.AnimationStyle.Queue, queuedCallback: survivor.IdleDelegate);
+            survivor.SetAnimation("wave_end", style: SkinnedModel.AnimationStyle.Queue, callback: survivor.IdleDelegate);
         }
         
         private void cameraPath2_PathCompleted(object sender, EventArgs e)

@@ -3,6 +3,7 @@ namespace Belvefen.Zombies.Views
 	internal enum MovementViewState
 	{
 		RollingForMovement,
+		RollingMovement = RollingForMovement,
 		SelectingDestination,
 		Moving,
 		WaitingForMovement

@@ -605,7 +605,7 @@ namespace Belvefen.Zombies.Views
             }
 
             gameScreen.SpriteBatch.Begin();
-            gameScreen.SpriteBatch.DrawStrokedString(gameScreen.FontLarge, title, titlePosition, Color.White, Color.Black);
+            gameScreen.SpriteBatch.DrawStrokedString(gameScreen.FontLarge, title, titlePosition, Color.White, Color.Black, 1);
             gameScreen.SpriteBatch.End();
         }
 

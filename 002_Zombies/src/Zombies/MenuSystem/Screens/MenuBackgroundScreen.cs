@@ -157,6 +157,7 @@ namespace Belvefen.Zombies.MenuSystem
             ZombieKillsCutscene.Player = player;
             ZombieKillsCutscene.IsZombieGenocide = genocide;
             ZombieKillsCutscene.Initialize();
+            ZombieKillsCutscene.Begin();
             CurrentCutscene = ZombieKillsCutscene;
         }
 
@@ -167,6 +168,7 @@ namespace Belvefen.Zombies.MenuSystem
 
             SurvivalDeathCutscene.Player = player;
             SurvivalDeathCutscene.Initialize();
+            SurvivalDeathCutscene.Begin();
             CurrentCutscene = SurvivalDeathCutscene;
         }
 
@@ -177,6 +179,7 @@ namespace Belvefen.Zombies.MenuSystem
 
             HelipadWinCutscene.Player = player;
             HelipadWinCutscene.Initialize();
+            HelipadWinCutscene.Begin();
             CurrentCutscene = HelipadWinCutscene;
         }
 

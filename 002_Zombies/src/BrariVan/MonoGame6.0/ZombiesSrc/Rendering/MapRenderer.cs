@@ -65,6 +65,9 @@ namespace Belvefen.Zombies.Rendering
         private Stack<BlendState> blendState = new Stack<BlendState>();
         private Stack<DepthStencilState> depthStencilState = new Stack<DepthStencilState>();
 
+        // Drawing queued by loads on other threads (see LoadTextureStream).
+        private List<Action> pendingTextureDraws = new List<Action>();
+
         // Useful properties and objects to have around.
         private Dictionary<PlayerTokenColor, Texture2D> playerTextures;
         private Dictionary<string, Texture2D> pickupTextures;
@@ -621,6 +624,15 @@ namespace Belvefen.Zombies.Rendering
 
         public void DrawOpaque3D()
         {
+            lock (pendingTextureDraws)
+            {
+                foreach (Action draw in pendingTextureDraws)
+                {
+                    draw();
+                }
+                pendingTextureDraws.Clear();
+            }
+
             // Reset state as needed.
             graphicsDevice.BlendState = BlendState.Opaque;
             graphicsDevice.DepthStencilState = DepthStencilState.Default;
@@ -1537,15 +1549,9 @@ namespace Belvefen.Zombies.Rendering
 
         private void LoadMenuTextures(object loadingLock)
         {
-            lock (loadingLock)
-            {
-                Texture1 = LoadTextureStream("textures/texture_01");
-            }
-
-            lock (loadingLock)
-            {
-                Texture2 = LoadTextureStream("textures/texture_02");
-            }
+            // No lock here: MonoGame creates textures through the main thread, which waits on this lock.
+            Texture1 = LoadTextureStream("textures/texture_01");
+            Texture2 = LoadTextureStream("textures/texture_02");
 
             skyboxTexture = content.Load<Texture2D>("textures/city_bg");
             SparkTexture = content.Load<Texture2D>("particles/spark");
@@ -1629,42 +1635,51 @@ namespace Belvefen.Zombies.Rendering
             var whiteKeyed = new RenderTarget2D(graphicsDevice, originalTexture.Width,
                                             originalTexture.Height);
 
-            // Render the image onto a render target.
-            graphicsDevice.SetRenderTarget(whiteKeyed);
-
-            // Clear the render target to an opaque black colour.
-            graphicsDevice.Clear(Color.Black);
-
-            var blackPixelFix = new BlendState
-                                    {
-                                        ColorWriteChannels = ColorWriteChannels.All,
-                                        AlphaDestinationBlend = Blend.InverseSourceAlpha,
-                                        ColorDestinationBlend = Blend.InverseSourceAlpha,
-                                        AlphaSourceBlend = Blend.SourceAlpha,
-                                        ColorSourceBlend = Blend.SourceAlpha
-                                    } ;
-
-            var nonBlackPixels = new BlendState
-                                         {
-                                             ColorWriteChannels = ColorWriteChannels.Alpha,
-                                             AlphaDestinationBlend = Blend.InverseSourceAlpha,
-                                             ColorDestinationBlend = Blend.InverseSourceAlpha,
-                                             AlphaSourceBlend = Blend.Zero,
-                                             ColorSourceBlend = Blend.Zero
-                                         };
-
-            using (var renderSpriteBatch = new SpriteBatch(graphicsDevice))
+            // MonoGame draws on the main thread only: the keying is done there, before the next 3D draw.
+            Action keyTexture = () =>
             {
-                renderSpriteBatch.Begin(SpriteSortMode.Immediate, blackPixelFix);
-                renderSpriteBatch.Draw(originalTexture, originalTexture.Bounds, Color.White);
-                renderSpriteBatch.End();
+                // Render the image onto a render target.
+                graphicsDevice.SetRenderTarget(whiteKeyed);
 
-                renderSpriteBatch.Begin(SpriteSortMode.Immediate, nonBlackPixels);
-                renderSpriteBatch.Draw(originalTexture, originalTexture.Bounds, Color.White);
-                renderSpriteBatch.End();
+                // Clear the render target to an opaque black colour.
+                graphicsDevice.Clear(Color.Black);
+
+                var blackPixelFix = new BlendState
+                                        {
+                                            ColorWriteChannels = ColorWriteChannels.All,
+                                            AlphaDestinationBlend = Blend.InverseSourceAlpha,
+                                            ColorDestinationBlend = Blend.InverseSourceAlpha,
+                                            AlphaSourceBlend = Blend.SourceAlpha,
+                                            ColorSourceBlend = Blend.SourceAlpha
+                                        } ;
+
+                var nonBlackPixels = new BlendState
+                                             {
+                                                 ColorWriteChannels = ColorWriteChannels.Alpha,
+                                                 AlphaDestinationBlend = Blend.InverseSourceAlpha,
+                                                 ColorDestinationBlend = Blend.InverseSourceAlpha,
+                                                 AlphaSourceBlend = Blend.Zero,
+                                                 ColorSourceBlend = Blend.Zero
+                                             };
+
+                using (var renderSpriteBatch = new SpriteBatch(graphicsDevice))
+                {
+                    renderSpriteBatch.Begin(SpriteSortMode.Immediate, blackPixelFix);
+                    renderSpriteBatch.Draw(originalTexture, originalTexture.Bounds, Color.White);
+                    renderSpriteBatch.End();
+
+                    renderSpriteBatch.Begin(SpriteSortMode.Immediate, nonBlackPixels);
+                    renderSpriteBatch.Draw(originalTexture, originalTexture.Bounds, Color.White);
+                    renderSpriteBatch.End();
+                }
+
+                graphicsDevice.SetRenderTarget(null);
+            };
+
+            lock (pendingTextureDraws)
+            {
+                pendingTextureDraws.Add(keyTexture);
             }
-
-            graphicsDevice.SetRenderTarget(null);
 
             return whiteKeyed;
         }
