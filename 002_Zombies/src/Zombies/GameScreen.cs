@@ -816,13 +816,6 @@ namespace Belvefen.Zombies
             view.Begin();
         }
 
-        public void BeginCombat(Player player, Zombie zombie)
-        {
-            this.CombatView.Player = player;
-            this.CombatView.Zombie = zombie;
-            this.CombatView.Begin();
-        }
-
         #endregion
 
         #region Internal Helpers

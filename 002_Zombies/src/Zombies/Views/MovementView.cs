@@ -11,8 +11,8 @@ namespace Belvefen.Zombies.Views
 	/// <summary>
 	/// A human player's movement: the roll (the HUD's die), then picking a reachable cell
 	/// (the path is shown with arrows), then walking the path one logged step at a time.
-	/// The player begins it when its movement roll starts and calls Move whenever the game
-	/// lets it move on; it ends itself when the game ends the movement.
+	/// The player drives the state: SelectingDestination when it may move, Moving to take the
+	/// next step (after each step the view waits in WaitingForMovement).
 	/// </summary>
 	internal class MovementView : View
 	{
@@ -21,17 +21,35 @@ namespace Belvefen.Zombies.Views
 		int pathIndex;
 		Timer selectPulseTimer;
 
-		EventHandler ZombiesGame_MovementEndedDelegate;
 		Action LogMovementDelegate;
 
-		public MovementViewState State { get; protected set; }
+		MovementViewState _state;
+		public MovementViewState State
+		{
+			get
+			{
+				return _state;
+			}
+
+			set
+			{
+				if (_state == value)
+				{
+					return;
+				}
+
+				_state = value;
+
+				BeginState(_state);
+			}
+		}
 
 		/// <summary>
-		/// True once a cell other than the player's own is picked and the player can set off.
+		/// True while the picked path still has steps to walk.
 		/// </summary>
 		public bool HasDestination
 		{
-			get { return State == MovementViewState.SelectingDestination && path.Count > 1; }
+			get { return pathIndex < path.Count - 1; }
 		}
 
 		public override Vector2 PointOfInterest
@@ -82,7 +100,6 @@ namespace Belvefen.Zombies.Views
 			selectPulseTimer = new Timer(TimeSpan.FromSeconds(1.0));
 			selectPulseTimer.Repeats = true;
 
-			ZombiesGame_MovementEndedDelegate = ZombiesGame_MovementEnded;
 			LogMovementDelegate = LogMovement;
 		}
 
@@ -91,48 +108,25 @@ namespace Belvefen.Zombies.Views
 			// The HUD reads the state when Began is raised.
 			State = MovementViewState.RollingForMovement;
 			path.Clear();
-
-			ZombiesGame.MovementEnded += ZombiesGame_MovementEndedDelegate;
+			pathIndex = 0;
 
 			base.Begin();
 		}
 
 		public override void End()
 		{
-			ZombiesGame.MovementEnded -= ZombiesGame_MovementEndedDelegate;
 			path.Clear();
+			pathIndex = 0;
 
 			base.End();
 		}
 
-		/// <summary>
-		/// Called by the player after its movement roll and after each step while movement remains:
-		/// a path being walked goes on (from Update), otherwise the next destination is picked.
-		/// </summary>
-		public void Move()
-		{
-			if (State == MovementViewState.Moving)
-			{
-				return;
-			}
-
-			path.Clear();
-			pathIndex = 0;
-			Player.CalculateReachableLocations();
-			State = MovementViewState.SelectingDestination;
-
-			gameScreen.FocusOnToken(Player.Token, ZoomMode.CellSelection);
-		}
-
 		public void StartMovingToDestination()
 		{
-			if (!HasDestination)
+			if (State == MovementViewState.SelectingDestination && HasDestination)
 			{
-				return;
+				State = MovementViewState.Moving;
 			}
-
-			pathIndex = 0;
-			State = MovementViewState.Moving;
 		}
 
 		public override bool HandleInput(Input input, GameTime gameTime)
@@ -152,7 +146,6 @@ namespace Belvefen.Zombies.Views
 					{
 						ZombiesGame.PlayCue(AudioManager.SoundCue.SelectCell, TimeSpan.Zero);
 
-						path.Clear();
 						ZombiesGame.Map.GetCellPath(Player.Token.Location, selection.Value, Player.ReachableLocations, path);
 						return true;
 					}
@@ -168,9 +161,8 @@ namespace Belvefen.Zombies.Views
 
 			selectPulseTimer.Update(gameTime);
 
-			// Walk on once the game has moved the token to the last logged step, while the
-			// movement phase runs (combat on the way suspends it).
-			if (State == MovementViewState.Moving && IsMovementPhase && Player.Token.Location == path[pathIndex])
+			// Take the next step; combat on the way suspends the movement phase.
+			if (State == MovementViewState.Moving && IsMovementPhase && HasDestination)
 			{
 				State = MovementViewState.WaitingForMovement;
 				pathIndex++;
@@ -194,7 +186,7 @@ namespace Belvefen.Zombies.Views
 					gameScreen.MapRenderer.HighlightCellLocation(location, Color.White, alpha, false);
 				}
 
-				if (path.Count > 1)
+				if (HasDestination)
 				{
 					gameScreen.MapRenderer.HighlightCellLocation(path[path.Count - 1], Color.Yellow, 0.5f, false);
 				}
@@ -203,6 +195,21 @@ namespace Belvefen.Zombies.Views
 			gameScreen.MapRenderer.HighlightPath(path, pathIndex);
 		}
 
+		void BeginState(MovementViewState state)
+		{
+			switch (state)
+			{
+			case MovementViewState.SelectingDestination:
+				path.Clear();
+				pathIndex = 0;
+				gameScreen.FocusOnToken(Player.Token, ZoomMode.CellSelection);
+				break;
+			}
+		}
+
+		/// <summary>
+		/// A step's animation has finished: log it; the game moves the token and lets the player move on.
+		/// </summary>
 		void LogMovement()
 		{
 			ZombiesGame.Log.Add(Player, new PlayerMovementEvent(Player, path[pathIndex], PlayerMovementReason.Self));
@@ -213,12 +220,8 @@ namespace Belvefen.Zombies.Views
 				prop.Position = MapRenderer.GetCellPosition(path[pathIndex]);
 				prop.Idle();
 
-				// The game calls Move again if movement remains.
 				path.Clear();
-			}
-			else
-			{
-				State = MovementViewState.Moving;
+				pathIndex = 0;
 			}
 		}
 
@@ -235,11 +238,6 @@ namespace Belvefen.Zombies.Views
 			}
 
 			return null;
-		}
-
-		void ZombiesGame_MovementEnded(object sender, EventArgs e)
-		{
-			End();
 		}
 	}
 }
