@@ -61,6 +61,7 @@ using Belvefen.Zombies.Framework;
 			foreach (MapTile tile in ZombiesGame.Map.PlacedTiles)
 			{
 				gameScreen.MapRenderer.ClearTint(tile);
+				gameScreen.MapRenderer.EnableStructures(tile, DisableStructureReasons.PlacingTokens);
 			}
 			
 			base.End();
