@@ -56,6 +56,14 @@ namespace Belvefen.Zombies.MenuSystem
             imgPixel = new Texture2D(game.GraphicsDevice, 1, 1);
             imgPixel.SetData(new Color[] { Color.White });
 
+            // The shared font and pack go first: the toaster and the splash use them
+            assets.Add("font", Content.Load<SpriteFont>(AssetPath + "font"));
+            var pack = Content.Load<ImagePack>(AssetPath + "common_pack");
+            foreach (var key in pack.Keys)
+            {
+                assets.Add(key, pack[key]);
+            }
+
             toaster = load("achievement_toaster") as AchievementToaster;
             toaster.initialize();
 
@@ -78,13 +86,6 @@ namespace Belvefen.Zombies.MenuSystem
 
         public void LoadContent()
         {
-            assets.Add("font", Content.Load<SpriteFont>(AssetPath + "font"));
-            var pack = Content.Load<ImagePack>(AssetPath + "common_pack");
-            foreach (var key in pack.Keys)
-            {
-                assets.Add(key, pack[key]);
-            }
-
             #region Load RuleSets
                 var rulesets = Content.Load<List<RuleSetData>>("data/rulesets");
                 RuleSets = new Dictionary<string, RuleSet>();
@@ -228,7 +229,7 @@ namespace Belvefen.Zombies.MenuSystem
                 }
 
                 scratchDelay -= gameTime.ElapsedGameTime;
-                if (scratchDelay.TotalMilliseconds <= 0)
+                if (scratchDelay.TotalMilliseconds <= 0 && Zombies.Count > 0)
                 {
                     scratchDelay = TimeSpan.FromMilliseconds(250 + random.Next(5) * 250);
 

@@ -75,7 +75,7 @@ namespace Belvefen.Zombies.MenuSystem
 							string thumbnailFileName = Path.ChangeExtension( game, ".png" );
 							using( Stream imageFileStream = XnaGame.GetFileStream( thumbnailFileName, FileMode.Open ) )
 							{
-								Texture2D image = Texture2D.FromStream( parent.Game.GraphicsDevice, imageFileStream, thumbnailElement.getWidth(), thumbnailElement.getHeight(), false );
+								Texture2D image = FromStream( parent.Game.GraphicsDevice, imageFileStream, thumbnailElement.getWidth(), thumbnailElement.getHeight(), false );
 								Thumbnails.Add( game, image );
 							}
 						}
@@ -84,6 +84,30 @@ namespace Belvefen.Zombies.MenuSystem
 				}
 
 				SavedGames.Sort( CompareSavedGames );
+			}
+		}
+
+		// XNA's Texture2D.FromStream( device, stream, width, height, zoom ), which MonoGame lacks: the image scaled
+		// to width x height, keeping its aspect ratio (fitting inside) unless zoom. Decoded here: GetData needs the UI thread.
+		private static Texture2D FromStream( GraphicsDevice device, Stream stream, int width, int height, bool zoom )
+		{
+			byte[] rgba = null;
+			using( Texture2D source = Texture2D.FromStream( device, stream, data => rgba = data ) )
+			{
+				float sx = (float)width / source.Width, sy = (float)height / source.Height;
+				if( !zoom )
+					sx = sy = Math.Min( sx, sy );
+				int w = Math.Max( 1, (int)(source.Width * sx) ), h = Math.Max( 1, (int)(source.Height * sy) );
+				Color[] pixels = new Color[w * h];
+				for( int y = 0; y < h; y++ )
+					for( int x = 0; x < w; x++ )
+					{
+						int i = (Math.Min( (int)(y / sy), source.Height - 1 ) * source.Width + Math.Min( (int)(x / sx), source.Width - 1 )) * 4;
+						pixels[y * w + x] = new Color( rgba[i], rgba[i + 1], rgba[i + 2], rgba[i + 3] );
+					}
+				Texture2D image = new Texture2D( device, w, h );
+				image.SetData( pixels );
+				return image;
 			}
 		}
 
@@ -275,9 +299,7 @@ namespace Belvefen.Zombies.MenuSystem
 					{
 						return true;
 					}
-					selection_number = int.Parse( item.parent.name );
-					selection = SavedGames[selection_number];
-					InitializeGame( selection );
+					InitializeGame( SavedGames[ int.Parse( item.parent.name ) ] );
 					break;
 			}
 			

@@ -33,13 +33,15 @@ namespace Belvefen.Zombies.MenuSystem
             imgPixel = menuSystem.imgPixel;
             FilmGrain = true;
             FadeScreen = true;
+            Camera = CutsceneCamera.MenuCamera1;
+        }
 
+        // The menu's name is only set after it is constructed
+        public override void preload()
+        {
             switch (name) {
                 case "stats":
                     Camera = CutsceneCamera.MenuCamera2;
-                    break;
-                default:
-                    Camera = CutsceneCamera.MenuCamera1;
                     break;
             }
         }

@@ -154,7 +154,7 @@ namespace Belvefen.Zombies.MenuSystem
         private int numBulletsUsed = 0;
         private float diceMultiplier;
 
-        private List<EventCard> cardsOfInterest;
+        private List<EventCard> cardsOfInterest = new List<EventCard>();
 
         // Fade support
         private float _toAlpha;
@@ -1585,7 +1585,7 @@ namespace Belvefen.Zombies.MenuSystem
         private void CompleteTip(TutorialTip tip)
         {
             TutorialTipData tipData;
-            if (TutorialTips.TryGetValue(CurrentTip, out tipData) && tipData.PoiRequired)
+            if (TutorialTips.TryGetValue(tip, out tipData) && tipData.PoiRequired)
             {
                 if (itemsKeyed["finger"].alpha == 0 && !itemsKeyed["finger"].IsShown())
                 {
@@ -1633,6 +1633,8 @@ namespace Belvefen.Zombies.MenuSystem
             // None available, so make a new copy
             eventLog_text = (ZombiesMenuItem)eventLog.children["tier" + tier];
             ZombiesMenuItem new_item = (ZombiesMenuItem)eventLog_text.clone(this);
+            new_item.parent = null;
+            new_item.intValue = tier;
             availableMessageItems.Add(new_item);
 
             return new_item;
@@ -3311,7 +3313,7 @@ namespace Belvefen.Zombies.MenuSystem
 
                             if (needsUpdate)
                             {
-                                combatHud.children["modifier"].hide(0);
+                                movementRoll.children["modifier"].hide(0);
                             }
                         }
                         HideTutorial();

@@ -53,7 +53,6 @@ namespace Belvefen.Zombies.MenuSystem
                 if (player.IsSignedinGamer)
                 {
                     SignedInPlayer = player;
-                    break;
                 }
             }
 
