@@ -17,7 +17,8 @@ namespace Belvefen.Zombies.ContentPipeline
     ///   &lt;mesh name [size="x y z"] [position="x y z"] [color] [bone]/&gt;   a box standing on position, BasicMaterialContent
     ///   &lt;clip name [duration="seconds"] [randomStart="true"]/&gt;     animation clips, first one the default
     /// &lt;/model&gt;
-    /// Meshes get normals and texture coordinates (VertexPositionNormalTexture). A model with clips is skinned:
+    /// Meshes get normals and texture coordinates (VertexPositionNormalTexture); a static mesh with a color also gets it
+    /// as vertex colour, shaded per face (the game sets every effect's DiffuseColor itself). A model with clips is skinned:
     /// its meshes also carry BlendIndices0 (Byte4, the mesh's bone) and BlendWeight0 (Vector4) ahead of the normal,
     /// which gives SkinnedMeshVertexFormat's 52-byte layout; its clips hold each bone's bind transform.
     /// </summary>
@@ -96,6 +97,7 @@ namespace Belvefen.Zombies.ContentPipeline
             }
             int normals = builder.CreateVertexChannel<Vector3>(VertexChannelNames.Normal(0));
             int uvs = builder.CreateVertexChannel<Vector2>(VertexChannelNames.TextureCoordinate(0));
+            int colors = !skinned && e.Attribute("color") != null ? builder.CreateVertexChannel<Color>(VertexChannelNames.Color(0)) : -1;
 
             var centre = bottom + new Vector3(0, size.Y / 2, 0);
             Vector3[] faces = { Vector3.Up, Vector3.Down, Vector3.Left, Vector3.Right, Vector3.Forward, Vector3.Backward };
@@ -121,6 +123,8 @@ namespace Belvefen.Zombies.ContentPipeline
                     }
                     builder.SetVertexChannelData(normals, faces[f]);
                     builder.SetVertexChannelData(uvs, corners[c]);
+                    if (colors >= 0)
+                        builder.SetVertexChannelData(colors, new Color(material.DiffuseColor.Value * (0.7f + 0.3f * faces[f].Y - 0.1f * Math.Abs(faces[f].X))));
                     builder.AddTriangleVertex(quads[f, c]);
                 }
             return builder.FinishMesh();
