@@ -6,7 +6,6 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Belvefen.Zombies.Game.Events;
 using Belvefen.Zombies.Tutorial;
-using Belvefen.Zombies.Tutorial;
 
 namespace Belvefen.Zombies.Game
 {
