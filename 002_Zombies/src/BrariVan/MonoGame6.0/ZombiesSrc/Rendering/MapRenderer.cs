@@ -1182,7 +1182,7 @@ namespace Belvefen.Zombies.Rendering
 
         private void AddPickupEffect(Texture2D texture, Location location)
         {
-            AnimatedProp prop = new AnimatedProp(pickupModel, texture)
+            AnimatedProp prop = new AnimatedProp(pickupModel, texture, null, SkinnedModel.AnimationStyle.Once)
             {
                 Position = GetCellPosition(location)
             };
@@ -1206,14 +1206,14 @@ namespace Belvefen.Zombies.Rendering
 
             for (int i = 0; i < hearts; i++)
             {
-                AnimatedProp heart = new AnimatedProp(props["Heart"].Model, props["Heart"].Texture, "lose");
+                AnimatedProp heart = new AnimatedProp(props["Heart"].Model, props["Heart"].Texture, "lose", SkinnedModel.AnimationStyle.Once);
                 heart.Delay = TimeSpan.FromMilliseconds(ZombiesGame.Random.Next(0, 60));
                 heart.Heading = facing;
                 heart.Position = GetCellPosition(location);
                 heart.AnimationCompleted += PickupEffect_AnimationCompleted;
                 loseEffects.Add(heart);
 
-                AnimatedProp shadow = new AnimatedProp(props["lose_effect/shadow"].Model, props["lose_effect/shadow"].Texture);
+                AnimatedProp shadow = new AnimatedProp(props["lose_effect/shadow"].Model, props["lose_effect/shadow"].Texture, null, SkinnedModel.AnimationStyle.Once);
                 shadow.Delay = heart.Delay;
                 shadow.Heading = heart.Heading;
                 shadow.Position = heart.Position;
@@ -1226,14 +1226,14 @@ namespace Belvefen.Zombies.Rendering
 
             for (int i = 0; i < bullets; i++)
             {
-                AnimatedProp bullet = new AnimatedProp(props["Bullet"].Model, props["Bullet"].Texture, "lose");
+                AnimatedProp bullet = new AnimatedProp(props["Bullet"].Model, props["Bullet"].Texture, "lose", SkinnedModel.AnimationStyle.Once);
                 bullet.Delay = TimeSpan.FromMilliseconds(ZombiesGame.Random.Next(0, 60));
                 bullet.Heading = facing;
                 bullet.Position = GetCellPosition(location);
                 bullet.AnimationCompleted += PickupEffect_AnimationCompleted;
                 loseEffects.Add(bullet);
 
-                AnimatedProp shadow = new AnimatedProp(props["lose_effect/shadow"].Model, props["lose_effect/shadow"].Texture);
+                AnimatedProp shadow = new AnimatedProp(props["lose_effect/shadow"].Model, props["lose_effect/shadow"].Texture, null, SkinnedModel.AnimationStyle.Once);
                 shadow.Delay = bullet.Delay;
                 shadow.Heading = bullet.Heading;
                 shadow.Position = bullet.Position;
