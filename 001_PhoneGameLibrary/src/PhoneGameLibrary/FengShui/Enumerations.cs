@@ -5,7 +5,9 @@ namespace FengShui
     public enum TouchType
     {
         Press, Drag, Release,
-        Begin = Press, Continued = Drag, End = Release, Down = Press, Move = Drag, Up = Release, Pressed = Press, Released = Release
+        // Move is a touch that moved off its item: no input sends it (a touch held on its item is Continued, every frame).
+        Move,
+        Begin = Press, Continued = Drag, End = Release, Down = Press, Up = Release, Pressed = Press, Released = Release
     }
 
     public enum TransitionEffect

@@ -46,7 +46,8 @@ namespace Belvefen.Zombies.Framework
 
         public bool Load()
         {
-            if (this.loadingThread != null && this.loadingThread.Join((int)this.LoadTime.TotalMilliseconds))
+            // MonoGame runs the loader's graphics calls on this thread between frames: a long wait here stalls them.
+            if (this.loadingThread != null && this.loadingThread.Join(Math.Min((int)this.LoadTime.TotalMilliseconds, 5)))
             {
                 this.loadingThread = null;
                 this.ScreenState = ScreenState.Active;
