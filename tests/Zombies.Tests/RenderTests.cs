@@ -9,6 +9,7 @@ using Xunit;
 namespace Zombies.Tests
 {
     // Render: the view stack of the game screen, and the particle engine's emitter lifetime.
+    [Collection("Game")]
     public class RenderTests
     {
         class TestView : View
@@ -54,10 +55,7 @@ namespace Zombies.Tests
 
         static GraphicsDevice CreateDevice()
         {
-            var game = new Game();
-            var graphics = new GraphicsDeviceManager(game);
-            ((IGraphicsDeviceManager)graphics).CreateDevice();
-            return game.GraphicsDevice;
+            return RunningGame.Instance.Do(() => RunningGame.Instance.Game.GraphicsDevice);
         }
 
         static EmitterParameters Burst(TimeSpan duration)

@@ -1,12 +1,19 @@
 using System;
 using System.Collections.Concurrent;
+using System.Reflection;
 using System.Threading;
 using Belvefen.Zombies;
+using Belvefen.Zombies.MenuSystem;
+using FengShui;
 using Microsoft.Xna.Framework;
 using Xunit;
 
 namespace Zombies.Tests
 {
+    // Tests that use the running game (or the statics and the store it uses) run one at a time.
+    [CollectionDefinition("Game")]
+    public class GameCollection { }
+
     // The program as the README starts it: XnaGame.Run on a thread of its own (one game a test process).
     // A test runs its code on the game's thread between two frames, as the game's own components do.
     public sealed class RunningGame
@@ -66,6 +73,38 @@ namespace Zombies.Tests
         public void Do(Action action)
         {
             Do(() => { action(); return 0; });
+        }
+
+        // The game's menu system, as XnaGame built it (null until the loading thread has made it).
+        internal ZombiesMenuSystem Menus
+        {
+            get { return (ZombiesMenuSystem)typeof(XnaGame).GetField("menu", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Game); }
+        }
+
+        internal string CurrentMenu
+        {
+            get { return Do(() => Menus == null || Menus.currentMenu == null || Menus.nextMenu != null ? null : Menus.currentMenu.name); }
+        }
+
+        // A press and release at one spot, as MenuScreen hands the touch panel's to the menus.
+        public void Tap(int x, int y)
+        {
+            Do(() => Menus.handleTouch(new TouchEvent(x, y, TouchType.Begin, 0)));
+            Do(() => Menus.handleTouch(new TouchEvent(x, y, TouchType.End, 0)));
+        }
+
+        // From the start to the main menu, skipping the logos as a player does.
+        public static RunningGame AtMainMenu()
+        {
+            RunningGame game = Instance;
+            game.WaitFor(() => game.Menus != null && game.Menus.currentMenu != null);
+            while (game.CurrentMenu == "splash")
+            {
+                game.Tap(400, 240);
+                Thread.Sleep(500);
+            }
+            game.WaitFor(() => game.Menus.currentMenu.name != "splash" && game.Menus.nextMenu == null);
+            return game;
         }
 
         // Lets frames run until the condition, checked between frames, holds.

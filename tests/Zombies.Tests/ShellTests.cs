@@ -16,23 +16,17 @@ using Xunit;
 namespace Zombies.Tests
 {
     // The shell: settings, stats and save slots kept across a restart, Escape as Back, trial achievements, sound.
-    // Tests of the isolated store and of XnaGame's statics share one collection, so they do not run at the same time.
-    [Collection("IsolatedStorage")]
+    // They share the running game's collection: it uses the same store and statics.
+    [Collection("Game")]
     public class ShellTests
     {
-        // One game window for the class: the input reads the touch panel of its window.
-        static readonly XnaGame game = new XnaGame();
         static readonly IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication();
 
         public ShellTests()
         {
+            RunningGame.AtMainMenu();
             foreach (string file in store.GetFileNames())
                 store.DeleteFile(file);
-        }
-
-        static void UsePrefs(Prefs prefs)
-        {
-            typeof(XnaGame).GetProperty("Prefs", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, prefs);
         }
 
         static void HoldKeys(params Keys[] keys)
@@ -96,25 +90,32 @@ namespace Zombies.Tests
         [Fact]
         public void EscapeReachesTheScreensAsTheBackButton()
         {
-            var input = new Input();
-            input.Initialize();
+            // Between two frames, so the running game's own input never sees the key.
+            RunningGame.Instance.Do(() =>
+            {
+                var input = new Input();
+                input.Initialize();
 
-            HoldKeys(Keys.Escape);
-            input.Update(new GameTime());
-            Assert.Equal(ButtonState.Pressed, input[PlayerIndex.One].CurrentGamePadState.Buttons.Back);
-            Assert.Equal(ButtonState.Released, input[PlayerIndex.One].PreviousGamePadState.Buttons.Back);
+                HoldKeys(Keys.Escape);
+                input.Update(new GameTime());
+                Assert.Equal(ButtonState.Pressed, input[PlayerIndex.One].CurrentGamePadState.Buttons.Back);
+                Assert.Equal(ButtonState.Released, input[PlayerIndex.One].PreviousGamePadState.Buttons.Back);
 
-            HoldKeys();
-            input.Update(new GameTime());
-            Assert.Equal(ButtonState.Released, input[PlayerIndex.One].CurrentGamePadState.Buttons.Back);
+                HoldKeys();
+                input.Update(new GameTime());
+                Assert.Equal(ButtonState.Released, input[PlayerIndex.One].CurrentGamePadState.Buttons.Back);
+            });
         }
 
         [Fact]
         public void AchievementEarnedInTheTrialIsKeptForLater()
         {
-            UsePrefs(new Prefs());
-            XnaGame.AwardAchievement(ZombiesAchievement.OmegaMan);
-            XnaGame.AwardAchievement(ZombiesAchievement.OmegaMan);
+            RunningGame.Instance.Do(() =>
+            {
+                XnaGame.Prefs.EarnedAchievements.Clear();
+                XnaGame.AwardAchievement(ZombiesAchievement.OmegaMan);
+                XnaGame.AwardAchievement(ZombiesAchievement.OmegaMan);
+            });
 
             var restarted = new Prefs();
             restarted.Load();
@@ -124,21 +125,16 @@ namespace Zombies.Tests
         [Fact]
         public void AudioManagerPlaysACueAndTheMenuMusicFromTheBuiltContent()
         {
-            UsePrefs(new Prefs());
-            AudioManager.Initialize(game, game.Content);
-            AudioManager.LoadSounds(game.Content);
-
-            AudioManager.PlayCue(AudioManager.SoundCue.Select);
+            RunningGame.Instance.Do(() => AudioManager.PlayCue(AudioManager.SoundCue.Select));
             object manager = typeof(AudioManager).GetField("audioManager", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
             var slots = (Array)typeof(AudioManager).GetField("soundEffects", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(manager);
             object select = slots.GetValue((int)AudioManager.SoundCue.Select);
             var instances = (List<SoundEffectInstance>)select.GetType().GetField("Instances").GetValue(select);
             Assert.Equal(SoundState.Playing, Assert.Single(instances).State);
 
-            AudioManager.PlayMusic(AudioManager.MusicLoop.Menu);
+            RunningGame.Instance.Do(() => AudioManager.PlayMusic(AudioManager.MusicLoop.Menu));
             Assert.Equal(MediaState.Playing, MediaPlayer.State);
             Assert.True(MediaPlayer.IsRepeating);
-            MediaPlayer.Stop();
         }
     }
 }
