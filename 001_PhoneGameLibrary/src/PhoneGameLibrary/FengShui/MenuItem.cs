@@ -594,6 +594,7 @@ namespace FengShui {
 		public void insertChild(int index, MenuItem item) {
 			children.Insert(index, item);
 			item.parent = this;
+			measure();	// callers place the next child after the content so far (GamesListMenu, TurnStartMenu refill a cleared list)
 		}
 
 		public void removeChild(string name) {

@@ -1,0 +1,392 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.IsolatedStorage;
+using System.Linq;
+using System.Reflection;
+using Belvefen.Zombies;
+using Belvefen.Zombies.Framework;
+using Belvefen.Zombies.Game;
+using Belvefen.Zombies.MenuSystem;
+using FengShui;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.GamerServices;
+using Xunit;
+
+namespace Zombies.Tests
+{
+    // The menus as the program runs them: taps at the items' places on the screen, Back as MenuScreen hands it on.
+    [Collection("Game")]
+    public class MenuTests : IDisposable
+    {
+        static readonly IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication();
+        readonly RunningGame run;
+        ZombiesMenuSystem Menus { get { return run.Menus; } }
+
+        public MenuTests()
+        {
+            run = RunningGame.AtMainMenu();
+            ToMainMenu();
+            foreach (string file in store.GetFileNames())
+                store.DeleteFile(file);
+            run.Do(() => { XnaGame.Prefs.Reset(); XnaGame.Prefs.ResetStats(); XnaGame.Prefs.UpdateGameList(); });
+        }
+
+        public void Dispose()
+        {
+            ToMainMenu();
+            SetTrial(true);
+        }
+
+        // No game, the main menu, its background running (as the pause menu leaves it after a quit). A game is ended once
+        // loaded: its screen's loader needs it.
+        void ToMainMenu()
+        {
+            run.WaitFor(() => Menus.nextMenu == null && (ZombiesGame.ActiveGame == null || ZombiesGame.ActiveGame.GameScreen.ScreenState == ScreenState.Active));
+            run.Do(() =>
+            {
+                XnaGame.GetInstance().DestroyGame();
+                if (Menus.currentMenu.name != "mainmenu")
+                    Menus.back("mainmenu");
+                if (!XnaGame.MenuBackgroundScreen.IsEnabled)
+                    XnaGame.MenuBackgroundScreen.Reactivate(0.1f);
+            });
+            At("mainmenu");
+        }
+
+        // The licence as the game reads it again on its activation (back from the store).
+        void SetTrial(bool trial)
+        {
+            run.Do(() =>
+            {
+                Guide.IsTrialMode = trial;
+                typeof(XnaGame).GetMethod("OnActivated", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(run.Game, new object[] { run.Game, EventArgs.Empty });
+            });
+        }
+
+        void At(string menu)
+        {
+            run.WaitFor(() => Menus.nextMenu == null && Menus.currentMenu.name == menu && Menus.currentMenu.state == Menu.STATE_IDLE);
+        }
+
+        T Get<T>(Func<Menu, T> read)
+        {
+            return run.Do(() => read(Menus.currentMenu));
+        }
+
+        // Taps the middle of the item once the menu and the item are still and shown.
+        void Tap(Func<Menu, MenuItem> find)
+        {
+            run.WaitFor(() => Menus.nextMenu == null && Menus.currentMenu.IsIdle && find(Menus.currentMenu).IsShown());
+            Point p = Get(m => { MenuItem i = find(m); return new Point(i.getX() + i.getWidth() / 2, i.getY() + i.getHeight() / 2); });
+            run.Tap(p.X, p.Y);
+        }
+
+        void Tap(string item)
+        {
+            Tap(m => m.itemsKeyed[item]);
+        }
+
+        bool Back()
+        {
+            run.WaitFor(() => Menus.nextMenu == null && Menus.currentMenu.IsIdle);
+            return run.Do(() => Menus.HandleBackKey());
+        }
+
+
+        // A classic game of you and a computer player, made as the loading screen makes it, once it has loaded.
+        ZombiesGame NewGame(string cpu)
+        {
+            ZombiesGame made = null;
+            bool loaded = false;
+            run.Do(() =>
+            {
+                var you = new PlayerData { Brain = Brain.Human, Name = "Player 1", IsSignedInGamer = true, Color = Color.Red, PlayerTokenColor = PlayerTokenColor.Red, Icon = Menus.HumanIcons[PlayerTokenColor.Red] };
+                PlayerData ai = Menus.AiPlayers[cpu].Clone();
+                ai.Color = Color.Blue;
+                ai.PlayerTokenColor = PlayerTokenColor.Blue;
+                ai.Icon = Menus.HumanIcons[PlayerTokenColor.Blue];
+                made = XnaGame.GetInstance().CreateGame(new GameParams { GameType = GameType.PassAndPlay, RuleSet = Menus.RuleSets["classic"], Players = new List<PlayerData> { you, ai } });
+                made.LoadCompleted += (sender, e) => loaded = true;
+            });
+            run.WaitFor(() => loaded);
+            return made;
+        }
+
+        // Saved as the pause menu saves it, then left.
+        string MakeSavedGame(string cpu)
+        {
+            ZombiesGame game = NewGame(cpu);
+            return run.Do(() => { game.SaveGame(); XnaGame.GetInstance().DestroyGame(); return game.SaveFileName; });
+        }
+
+        // The game the loading screen makes and the loading screen's texts. Seen in the frame after it is made (asked every
+        // frame), before it has loaded, the loading screen is no longer told of its end (as when it starts the game): the
+        // turn summary it would load next needs the HUD.
+        ZombiesGame TakeTheLoadingGame(out string[] shown)
+        {
+            ZombiesGame made = null;
+            string[] texts = null;
+            DateTime end = DateTime.Now.AddSeconds(120);
+            while (!run.Do(() =>
+            {
+                made = ZombiesGame.ActiveGame;
+                if (made == null || !(Menus.currentMenu is LoadingScreen))
+                    return false;
+                Assert.NotEqual(ScreenState.Active, made.GameScreen.ScreenState);
+                made.LoadCompleted -= (EventHandler)Delegate.CreateDelegate(typeof(EventHandler), Menus.currentMenu,
+                    typeof(LoadingScreen).GetMethod("ZombiesGame_LoadCompleted", BindingFlags.Instance | BindingFlags.NonPublic));
+                texts = new[] { "game_mode", "player_0", "player_1" }.Select(i => Menus.currentMenu.itemsKeyed[i].visible ? Menus.currentMenu.itemsKeyed[i].text : null).ToArray();
+                return true;
+            }))
+                Assert.True(DateTime.Now < end, "no game was made");
+            ToMainMenu();
+            shown = texts;
+            return made;
+        }
+
+        static List<MenuItem> Entries(Menu m)
+        {
+            return m.itemsKeyed["scrollbox"].children.Where(c => c.visible && c.name != "New Game").ToList();
+        }
+
+        // The setup's player slots: each shown player's name and colour.
+        List<Tuple<string, Color>> SetupPlayers()
+        {
+            return Get(m => Enumerable.Range(0, 5).Select(i => m.itemsKeyed["player_" + i].children["player_info"])
+                .Where(p => p.visible).Select(p => Tuple.Create(p.children["name"].text, p.children["ui-usericonbox"].color)).ToList());
+        }
+
+        [Fact]
+        public void MainMenuButtonsLeadWhereTheirActionsSayAndBackReturns()
+        {
+            foreach (var button in new[] { new[] { "play_game", "gamesetup" }, new[] { "stats", "stats" }, new[] { "catalog", "catalog" },
+                new[] { "achievements", "achievements" }, new[] { "leaderboards", "leaderboards" } })
+            {
+                Tap(button[0]);
+                At(button[1]);
+                Assert.True(Back());
+                At("mainmenu");
+            }
+
+            Tap("options_btn");
+            Tap("close");
+            run.WaitFor(() => !Menus.currentMenu.itemsKeyed["options"].visible);
+        }
+
+        [Fact]
+        public void TrialSetupIsHeldToTheTrialRuleSetAndStartsLoadingWithIt()
+        {
+            Tap("play_game");
+            At("gamesetup");
+            Assert.False(Get(m => m.itemsKeyed["change_ruleset"].visible));
+            Assert.Equal(2, SetupPlayers().Count);
+            Assert.False(Get(m => m.itemsKeyed["add_human"].enabled));
+
+            Tap("start");
+            string[] shown;
+            ZombiesGame game = TakeTheLoadingGame(out shown);
+            Assert.Equal("trial", game.RuleSet.Key);
+            Assert.Equal(GameType.PassAndPlay, game.GameType);
+            Assert.Equal(new[] { game.RuleSet.Name, game.Players[0].Name, game.Players[1].Name }, shown);
+        }
+
+        [Fact]
+        public void SetupAddsRecoloursAndRemovesPlayers()
+        {
+            SetTrial(false);
+            Tap("play_game");
+            At("gamesetup");
+            Assert.Equal(3, SetupPlayers().Count);      // you and two computer players
+
+            Tap("add_human");
+            Assert.Equal(4, SetupPlayers().Count);
+            Assert.False(Get(m => m.itemsKeyed["add_human"].enabled));   // the classic rules' most
+
+            Color yours = SetupPlayers()[0].Item2, added = SetupPlayers()[3].Item2;
+            Tap(m => m.itemsKeyed["player_3"].children["player_info"]);
+            Tap("btn_color");
+            Tap(m => m.itemsKeyed["colors"].children.First(c => c.children["color"].color == yours));
+            Assert.Equal(new[] { added, yours }, new[] { SetupPlayers()[0].Item2, SetupPlayers()[3].Item2 });   // traded
+
+            Tap("hide_color");
+            Tap("btn_delete");
+            Assert.Equal(3, SetupPlayers().Count);
+            Assert.True(Get(m => m.itemsKeyed["add_human"].enabled));
+        }
+
+        [Fact]
+        public void SetupPicksARuleSetStartsLoadingWithItAndKeepsIt()
+        {
+            SetTrial(false);
+            Tap("play_game");
+            At("gamesetup");
+            Tap("change_ruleset");
+            Tap(m => m.itemsKeyed["edit_rules"].children["popup"].children["scrollbox"].children["1"].children["select"]);
+            string survival = Get(m => m.itemsKeyed["current_ruleset"].children["name"].text);
+
+            Tap("start");
+            string[] shown;
+            ZombiesGame game = TakeTheLoadingGame(out shown);
+            Assert.Equal("survival", game.RuleSet.Key);
+            Assert.Equal(GameType.SurvivalHorror, game.GameType);
+            Assert.Equal(new[] { survival, game.Players.Single().Name, null }, shown);
+
+            At("mainmenu");
+            Tap("play_game");
+            At("gamesetup");
+            Assert.Equal(survival, Get(m => m.itemsKeyed["current_ruleset"].children["name"].text));
+        }
+
+        [Fact]
+        public void GamesListShowsDeletesAndResumesSavedGames()
+        {
+            SetTrial(false);
+            string hunter = MakeSavedGame("hunter"), runner = MakeSavedGame("runner");
+            Tap("play_game");
+            At("choose_game");
+            run.WaitFor(() => Entries(Menus.currentMenu).Count == 2);
+            Assert.Equal(new[] { Menus.AiPlayers["runner"].Name, Menus.AiPlayers["hunter"].Name },     // the last played first
+                Get(m => Entries(m).Select(e => e.children["player_1"].children["name"].text).ToArray()));
+            Assert.NotNull(Get(m => Entries(m)[0].children["image"].image));
+
+            Tap(m => Entries(m)[1].children["delete"]);
+            Tap(m => m.itemsKeyed["deleteprompt"].children["no"]);
+            Tap(m => Entries(m)[1].children["delete"]);
+            Tap(m => m.itemsKeyed["deleteprompt"].children["yes"]);
+            run.WaitFor(() => Entries(Menus.currentMenu).Count == 1);
+            Assert.Empty(store.GetFileNames(Path.ChangeExtension(hunter, ".*")));
+            Tap(m => Entries(m)[0].children["resume"]);
+            string[] shown;
+            ZombiesGame game = TakeTheLoadingGame(out shown);
+            Assert.False(game.IsNewGame);
+            Assert.Equal(runner, game.SaveFileName);
+        }
+
+        [Fact]
+        public void MainMenuContinuesTheGameLeftWhenTheAppWasClosed()
+        {
+            SetTrial(false);
+            ZombiesGame left = NewGame("hunter");
+            run.Do(() =>
+            {
+                typeof(XnaGame).GetMethod("OnDeactivated", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(run.Game, new object[] { run.Game, EventArgs.Empty });
+                XnaGame.GetInstance().DestroyGame();
+                XnaGame.Prefs.Load();           // as the next start reads the settings
+            });
+            Tap("stats");                       // the main menu looks again when it comes back
+            Assert.True(Back());
+            At("mainmenu");
+            Assert.False(Get(m => m.itemsKeyed["play_game"].visible));
+
+            Tap("continue_game");
+            string[] shown;
+            ZombiesGame game = TakeTheLoadingGame(out shown);
+            Assert.False(game.IsNewGame);
+            Assert.Equal(left.SaveFileName, game.SaveFileName);
+        }
+
+        [Fact]
+        public void GameOverRanksThePlayersTalliesYourScoreAndReturnsToTheMainMenu()
+        {
+            SetTrial(false);
+            ZombiesGame game = NewGame("hunter");
+            Player you = game.Players[0];
+            int score = run.Do(() =>
+            {
+                typeof(ZombiesGame).GetMethod("OnGameOver", BindingFlags.Instance | BindingFlags.NonPublic)
+                    .Invoke(game, new object[] { new Belvefen.Zombies.Game.Events.GameOverEventArgs(you, GameOverCondition.ZombieKills) });
+                // as the HUD meets the game's end
+                var gameover = (GameOverMenu)Menus.load("gameover");
+                gameover.Initialize(game.GameType, game.Players);
+                XnaGame.GetInstance().DestroyGame();
+                Menus.set(gameover);
+                return you.ScoreModifiers.Sum(s => s.Value);
+            });
+            At("gameover");
+            Assert.Equal(new[] { you.Name, game.Players[1].Name, null },
+                Get(m => Enumerable.Range(0, 3).Select(i => m.itemsKeyed["ranking"].children["player_" + i]).Select(p => p.visible ? p.children["name"].text : null).ToArray()));
+
+            Tap("next");
+            run.WaitFor(() => you.ScoreModifiers.Count == 0 && !Menus.currentMenu.itemsKeyed["modifier"].IsShown());
+            Assert.Equal(score, you.Score);
+            Assert.Equal(string.Format(XnaGame.Text["lb_score"], score), Get(m => m.itemsKeyed["classic"].children["leaderboard"].children["player_0"].children["stats"].text));
+
+            Tap("next");
+            At("mainmenu");
+        }
+
+        [Fact]
+        public void CatalogListsTheEventCardsAndShowsTheOneTapped()
+        {
+            List<EventCardData> cards = run.Do(() => Menus.Content.Load<List<EventCardData>>("data/eventcards"));
+            Tap("catalog");
+            At("catalog");
+            run.WaitFor(() => Menus.currentMenu.itemsKeyed["scrollbox"].children.Count(c => c.visible) == cards.Count);
+            Func<Menu, string> detail = m => m.itemsKeyed["detail_card"].children["name"].children["large"].text;
+            Assert.Equal(XnaGame.Text[cards[0].Title], Get(detail));
+
+            Tap(m => m.itemsKeyed["scrollbox"].children["1"]);
+            Assert.Equal(XnaGame.Text[cards[1].Title], Get(detail));
+        }
+
+        [Fact]
+        public void StatisticsShowEachStatAndEachEventCardsCount()
+        {
+            List<EventCardData> cards = run.Do(() => Menus.Content.Load<List<EventCardData>>("data/eventcards"));
+            run.Do(() => { XnaGame.Prefs.IncrementStat("games_played"); XnaGame.Prefs.IncrementStat(cards[0].Key); XnaGame.Prefs.IncrementStat(cards[0].Key); });
+            Tap("stats");
+            At("stats");
+            string[] rows = Get(m => m.itemsKeyed["scroll"].children.Where(c => c.visible).Select(c => c.children["name"].text + "=" + c.children["value"].text).ToArray());
+            Assert.Equal(Prefs.DisplayedStats.Length + cards.Count, rows.Length);
+            Assert.Equal(XnaGame.Text["games_played"] + "=1", rows[0]);
+            Assert.Equal(XnaGame.Text[cards[0].Title] + "=2", rows[Prefs.DisplayedStats.Length]);
+            Assert.Equal(CutsceneCamera.MenuCamera2, XnaGame.MenuBackgroundScreen.MenuCutscene.CutsceneCamera);   // the stats' own view
+        }
+
+        // Settings, Back and the trial: what the menus rest on.
+
+        [Fact]
+        public void SettingsShowTheirNewValueAndAreKeptAndReset()
+        {
+            Tap("options_btn");
+            Tap("sound");
+            Tap("music");
+            Tap("vibration");
+            Assert.Equal(string.Format(XnaGame.Text["setting_sound"], XnaGame.Text["value_off"]), Get(m => m.itemsKeyed["sound"].children["value"].text));
+            var saved = new Prefs();
+            saved.Load();
+            Assert.Equal(new object[] { 0, 0, false }, new object[] { saved.SoundLevel, saved.MusicLevel, saved.VibrationEnabled });
+
+            Tap("reset");
+            saved.Load();
+            Assert.Equal(new object[] { 3, 1, true }, new object[] { saved.SoundLevel, saved.MusicLevel, saved.VibrationEnabled });
+            Assert.Equal(string.Format(XnaGame.Text["setting_music"], XnaGame.Text["value_on"]), Get(m => m.itemsKeyed["music"].children["value"].text));
+        }
+
+        [Fact]
+        public void BackClosesAMenusPopupBeforeLeavingIt()
+        {
+            Tap("play_game");
+            At("gamesetup");
+            Tap(m => m.itemsKeyed["player_0"].children["player_info"]);
+            Assert.True(Back());
+            run.WaitFor(() => !Menus.currentMenu.itemsKeyed["edit_player"].visible);
+            Assert.Equal("gamesetup", run.CurrentMenu);
+            Assert.True(Back());
+            At("mainmenu");
+        }
+
+        [Fact]
+        public void BackOnTheTrialsMainMenuOffersTheFullGameWhichOnceBoughtReturns()
+        {
+            Assert.True(Back());
+            At("upsell");
+            Assert.True(Get(m => ((DefaultMenu)m).ExitAppOnBackKey));
+
+            SetTrial(false);        // bought in the store
+            At("mainmenu");
+            Assert.False(Get(m => m.itemsKeyed["full_game"].IsShown()));
+        }
+    }
+}
