@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.IsolatedStorage;
+using System.Linq.Expressions;
 using System.Reflection;
+using System.Threading;
 using Belvefen.Zombies;
 using Belvefen.Zombies.Framework;
 using Belvefen.Zombies.Game;
@@ -10,12 +12,13 @@ using Belvefen.Zombies.Tutorial;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Input;
+using Microsoft.Xna.Framework.Input.Touch;
 using Microsoft.Xna.Framework.Media;
 using Xunit;
 
 namespace Zombies.Tests
 {
-    // The shell: settings, stats and save slots kept across a restart, Escape as Back, trial achievements, sound.
+    // The shell: settings, stats and save slots kept across a restart, the mouse as touch, Escape as Back, trial achievements, sound.
     // They share the running game's collection: it uses the same store and statics.
     [Collection("Game")]
     public class ShellTests
@@ -85,6 +88,136 @@ namespace Zombies.Tests
             restarted.DeleteSaveSlot(slot);
             Assert.False(restarted.HasSavedGame());
             Assert.Empty(store.GetFileNames("trialmode.*"));
+        }
+
+        // MonoGame's Mouse asks SDL where the pointer is and which buttons are down: a test answers in its place.
+        static readonly FieldInfo sdlMouseState = typeof(Mouse).Assembly.GetType("Sdl+Mouse").GetField("GetGlobalState");
+        static readonly object realMouseState = sdlMouseState.GetValue(null);
+
+        static void HoldMouse(int x, int y, bool leftButton)
+        {
+            Rectangle window = RunningGame.Instance.Game.Window.ClientBounds;
+            Type answer = sdlMouseState.FieldType;
+            ParameterExpression outX = Expression.Parameter(typeof(int).MakeByRefType()), outY = Expression.Parameter(typeof(int).MakeByRefType());
+            sdlMouseState.SetValue(null, Expression.Lambda(answer, Expression.Block(
+                Expression.Assign(outX, Expression.Constant(window.X + x)),
+                Expression.Assign(outY, Expression.Constant(window.Y + y)),
+                Expression.Convert(Expression.Constant(leftButton ? 1 : 0), answer.GetMethod("Invoke").ReturnType)), outX, outY).Compile());
+        }
+
+        [Fact]
+        public void MousePressAndReleaseInPlaceBecomeATouchAndATapWhileADragIsNoTap()
+        {
+            // Between two frames, so the running game's own input never sees this mouse.
+            RunningGame.Instance.Do(() =>
+            {
+                GestureType enabled = TouchPanel.EnabledGestures;
+                TouchPanel.EnabledGestures = GestureType.Tap | GestureType.Pinch | GestureType.PinchComplete;   // as GameScreen sets them
+                try
+                {
+                    var input = new Input();
+                    input.Initialize();
+                    InputState mouse = input[PlayerIndex.One];
+                    var frame = new GameTime(TimeSpan.FromSeconds(5), TimeSpan.FromSeconds(1 / 60.0));
+
+                    HoldMouse(200, 100, true);
+                    input.Update(frame);
+                    TouchLocation press = Assert.Single(mouse.CurrentTouchState);
+                    Assert.Equal(TouchLocationState.Pressed, press.State);
+                    Assert.Equal(new Vector2(200, 100), press.Position);
+                    Assert.Empty(mouse.Gestures);
+
+                    HoldMouse(203, 102, false);
+                    input.Update(frame);
+                    TouchLocation release = Assert.Single(mouse.CurrentTouchState);
+                    Assert.Equal(TouchLocationState.Released, release.State);
+                    Assert.Equal(press.Id, release.Id);
+                    GestureSample tap = Assert.Single(mouse.Gestures);
+                    Assert.Equal(GestureType.Tap, tap.GestureType);
+                    Assert.Equal(new Vector2(203, 102), tap.Position);
+
+                    input.Update(frame);
+                    Assert.Empty(mouse.CurrentTouchState);
+                    Assert.Empty(mouse.Gestures);
+
+                    // A drag (the map's camera pan) moves the touch; let go where it began, it is still no tap.
+                    HoldMouse(200, 100, true);
+                    input.Update(frame);
+                    HoldMouse(260, 100, true);
+                    input.Update(frame);
+                    Assert.Equal(TouchLocationState.Moved, Assert.Single(mouse.CurrentTouchState).State);
+                    HoldMouse(200, 100, false);
+                    input.Update(frame);
+                    Assert.Equal(TouchLocationState.Released, Assert.Single(mouse.CurrentTouchState).State);
+                    Assert.Empty(mouse.Gestures);
+                }
+                finally
+                {
+                    sdlMouseState.SetValue(null, realMouseState);
+                    TouchPanel.EnabledGestures = enabled;
+                }
+            });
+        }
+
+        // A click on an item of the current menu as a player makes it, read by the running game's own input.
+        static void Click(string item)
+        {
+            RunningGame game = RunningGame.Instance;
+            Point at = game.Do(() => game.Menus.currentMenu.itemsKeyed[item].Bounds.Center);
+            try
+            {
+                foreach (bool leftButton in new[] { true, false })
+                {
+                    game.Do(() => HoldMouse(at.X, at.Y, leftButton));
+                    Thread.Sleep(100);
+                }
+            }
+            finally
+            {
+                game.Do(() => sdlMouseState.SetValue(null, realMouseState));
+            }
+        }
+
+        // An item of the current menu shown or hidden, its transition over.
+        static bool Settled(string item, bool shown)
+        {
+            FengShui.MenuItem menuItem = RunningGame.Instance.Menus.currentMenu.itemsKeyed[item];
+            return menuItem.IsShown() == shown && !menuItem.isBusy();
+        }
+
+        [Fact]
+        public void SettingsToggledWithTheMouseInTheOptionsPanelSurviveARestart()
+        {
+            RunningGame game = RunningGame.Instance;
+            Prefs prefs = game.Do(() => XnaGame.Prefs);
+            int sound = prefs.SoundLevel, music = prefs.MusicLevel;
+            bool vibration = prefs.VibrationEnabled;
+            try
+            {
+                Click("options_btn");
+                game.WaitFor(() => Settled("options", true));
+                Click("sound");
+                Click("music");
+                Click("vibration");
+
+                var restarted = new Prefs();
+                restarted.Load();
+                Assert.Equal(new object[] { (sound + 1) % 4, 1 - music, !vibration },
+                             new object[] { restarted.SoundLevel, restarted.MusicLevel, restarted.VibrationEnabled });
+            }
+            finally
+            {
+                Click("close");
+                game.WaitFor(() => Settled("options", false));
+                game.Do(() =>
+                {
+                    prefs.SoundLevel = sound;
+                    prefs.MusicLevel = music;
+                    prefs.VibrationEnabled = vibration;
+                    AudioManager.SetMusicEnabled(music == 1);
+                    prefs.Save();
+                });
+            }
         }
 
         [Fact]

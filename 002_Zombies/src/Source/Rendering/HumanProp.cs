@@ -226,8 +226,8 @@ namespace Belvefen.Zombies.Rendering
 
         public void SetAnimation(string name, SkinnedModel.AnimationStyle style, Action callback)
         {
-            CurrentAnimation = name;
             AnimationPlayer.StartClip(name, style, callback);
+            CurrentAnimation = name;
 
             pedestal.AnimationPlayer.StartClip(name, style);
             pedestal.AnimationPlayer.Update(AnimationPlayer.CurrentTime, false);
