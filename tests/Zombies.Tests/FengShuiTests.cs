@@ -17,9 +17,11 @@ namespace Zombies.Tests
             return new MenuItem(name) { x = x, y = y, placement_width = w, placement_height = h, nav_select = action };
         }
 
+        // hidden as FengShuiReader leaves an item the data makes invisible
         static MenuItem Hidden(MenuItem item)
         {
             item.visible = false;
+            item.isHidden = true;
             return item;
         }
 
@@ -139,6 +141,14 @@ namespace Zombies.Tests
             Assert.Equal(Menu.STATE_IDLE, menu.state);
             Assert.Equal(0, item.alpha);
             Assert.True(item.IsShown());
+
+            // made invisible directly it is not hiding (the HUD checks so before it hides a button); made visible
+            // again after its menu came back without it, it shows whole
+            item.visible = false;
+            Assert.False(item.isHidden);
+            menu.startTransitionIn();
+            item.visible = true;
+            Assert.Equal(255, item.alpha);
         }
 
         class OwnItem : MenuItem

@@ -10,8 +10,9 @@ namespace FengShui {
 		public string name;
 		public bool initialVisibility;
 		private bool _visible;
-		// set directly by the menus as often as through show/hide: keeps isHidden its opposite
-		public bool visible { get { return _visible; } set { _visible = value; isHidden = !value; } }
+		// set directly by the menus as often as through show/hide: made visible, an item is no longer hiding and shows whole
+		// (a menu's transition out leaves its items at alpha 0); made invisible, it keeps isHidden, which hide() alone sets
+		public bool visible { get { return _visible; } set { if (value) { isHidden = false; if (!_visible) alpha = 255; } _visible = value; } }
 		public bool enabled;
 		public bool mask;
 		public bool allowFocus;
@@ -58,7 +59,9 @@ namespace FengShui {
 		public Rectangle imageSrcRect;
 		public PackedImage pack;
 		public SpriteFont font;
-		public string text;
+		private string _text;
+		// a wrapped text item wraps whatever it is given (the HUD sets card texts and shows them without prepare)
+		public string text { get { return _text; } set { _text = value != null && type == MenuItemType.TYPE_WRAPPED_TEXT && font != null && placement_width > 0 ? wrap(value) : value; } }
 		public int frame;
 		public int animation;
 		public int numFrames = 1;
