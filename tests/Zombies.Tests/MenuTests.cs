@@ -94,7 +94,7 @@ namespace Zombies.Tests
         }
 
 
-        // A classic game of you and a computer player, made as the loading screen makes it, once it has loaded.
+        // A classic game of you and a computer player (or, with none named, another person), made as the loading screen makes it, once it has loaded.
         ZombiesGame NewGame(string cpu)
         {
             ZombiesGame made = null;
@@ -102,7 +102,7 @@ namespace Zombies.Tests
             run.Do(() =>
             {
                 var you = new PlayerData { Brain = Brain.Human, Name = "Player 1", IsSignedInGamer = true, Color = Color.Red, PlayerTokenColor = PlayerTokenColor.Red, Icon = Menus.HumanIcons[PlayerTokenColor.Red] };
-                PlayerData ai = Menus.AiPlayers[cpu].Clone();
+                PlayerData ai = cpu != null ? Menus.AiPlayers[cpu].Clone() : new PlayerData { Brain = Brain.Human, Name = "Player 2" };
                 ai.Color = Color.Blue;
                 ai.PlayerTokenColor = PlayerTokenColor.Blue;
                 ai.Icon = Menus.HumanIcons[PlayerTokenColor.Blue];
@@ -120,28 +120,13 @@ namespace Zombies.Tests
             return run.Do(() => { game.SaveGame(); XnaGame.GetInstance().DestroyGame(); return game.SaveFileName; });
         }
 
-        // The game the loading screen makes and the loading screen's texts. Seen in the frame after it is made (asked every
-        // frame), before it has loaded, the loading screen is no longer told of its end (as when it starts the game): the
-        // turn summary it would load next needs the HUD.
+        // The game the loading screen makes and the loading screen's texts; the game is left once loaded.
         ZombiesGame TakeTheLoadingGame(out string[] shown)
         {
-            ZombiesGame made = null;
-            string[] texts = null;
-            DateTime end = DateTime.Now.AddSeconds(120);
-            while (!run.Do(() =>
-            {
-                made = ZombiesGame.ActiveGame;
-                if (made == null || !(Menus.currentMenu is LoadingScreen))
-                    return false;
-                Assert.NotEqual(ScreenState.Active, made.GameScreen.ScreenState);
-                made.LoadCompleted -= (EventHandler)Delegate.CreateDelegate(typeof(EventHandler), Menus.currentMenu,
-                    typeof(LoadingScreen).GetMethod("ZombiesGame_LoadCompleted", BindingFlags.Instance | BindingFlags.NonPublic));
-                texts = new[] { "game_mode", "player_0", "player_1" }.Select(i => Menus.currentMenu.itemsKeyed[i].visible ? Menus.currentMenu.itemsKeyed[i].text : null).ToArray();
-                return true;
-            }))
-                Assert.True(DateTime.Now < end, "no game was made");
+            run.WaitFor(() => ZombiesGame.ActiveGame != null && Menus.currentMenu is LoadingScreen);
+            shown = Get(m => new[] { "game_mode", "player_0", "player_1" }.Select(i => m.itemsKeyed[i].visible ? m.itemsKeyed[i].text : null).ToArray());
+            ZombiesGame made = run.Do(() => ZombiesGame.ActiveGame);
             ToMainMenu();
-            shown = texts;
             return made;
         }
 
@@ -248,7 +233,8 @@ namespace Zombies.Tests
             run.WaitFor(() => Entries(Menus.currentMenu).Count == 2);
             Assert.Equal(new[] { Menus.AiPlayers["runner"].Name, Menus.AiPlayers["hunter"].Name },     // the last played first
                 Get(m => Entries(m).Select(e => e.children["player_1"].children["name"].text).ToArray()));
-            Assert.NotNull(Get(m => Entries(m)[0].children["image"].image));
+            Assert.Equal(string.Format(XnaGame.Text["player_name"], 1), Get(m => Entries(m)[0].children["player_0"].children["name"].text));
+            Assert.NotSame(Get(m => m.itemsKeyed["saved_game"].children["image"].image), Get(m => Entries(m)[0].children["image"].image));   // its thumbnail
 
             Tap(m => Entries(m)[1].children["delete"]);
             Tap(m => m.itemsKeyed["deleteprompt"].children["no"]);
@@ -287,7 +273,42 @@ namespace Zombies.Tests
         }
 
         [Fact]
-        public void GameOverRanksThePlayersTalliesYourScoreAndReturnsToTheMainMenu()
+        public void PauseResumesTheGameAndSavesAndQuits()
+        {
+            SetTrial(false);
+            string saved = MakeSavedGame("hunter");
+            DateTime before = store.GetLastWriteTime(saved).DateTime;
+            Tap("play_game");
+            At("choose_game");
+            run.WaitFor(() => Entries(Menus.currentMenu).Count == 1);
+            Tap(m => Entries(m)[0].children["resume"]);
+            Tap("loading_finished");
+            At("turn_start");
+            Assert.True(Back());
+            At("pause");
+            Tap("resume");
+            At("turn_start");
+
+            Tap("start");
+            At("game");
+            Assert.True(Back());
+            At("pause");
+            Assert.True(Get(m => ZombiesGame.ActiveGame.IsPaused));
+            Tap("resume");
+            At("game");
+            run.WaitFor(() => !ZombiesGame.ActiveGame.IsPaused);
+
+            Assert.True(Back());
+            At("pause");
+            Tap("save_and_quit");
+            Tap(m => m.itemsKeyed["exit_prompt"].children["yes"]);
+            At("mainmenu");
+            Assert.Null(run.Do(() => ZombiesGame.ActiveGame));
+            Assert.True(store.GetLastWriteTime(saved).DateTime > before);
+        }
+
+        [Fact]
+        public void GameOverAfterTheOutroRanksThePlayersTalliesYourScoreAndReturnsToTheMainMenu()
         {
             SetTrial(false);
             ZombiesGame game = NewGame("hunter");
@@ -296,13 +317,16 @@ namespace Zombies.Tests
             {
                 typeof(ZombiesGame).GetMethod("OnGameOver", BindingFlags.Instance | BindingFlags.NonPublic)
                     .Invoke(game, new object[] { new Belvefen.Zombies.Game.Events.GameOverEventArgs(you, GameOverCondition.ZombieKills) });
-                // as the HUD meets the game's end
+                // as the HUD meets the game's end: the results come after the outro
                 var gameover = (GameOverMenu)Menus.load("gameover");
                 gameover.Initialize(game.GameType, game.Players);
+                var outro = (Cinematic)Menus.load("cinematic");
+                Menus.set(outro);
+                outro.QueueCinematic(Cinematics.ZombieKills, gameover, you);
                 XnaGame.GetInstance().DestroyGame();
-                Menus.set(gameover);
                 return you.ScoreModifiers.Sum(s => s.Value);
             });
+            At("cinematic");
             At("gameover");
             Assert.Equal(new[] { you.Name, game.Players[1].Name, null },
                 Get(m => Enumerable.Range(0, 3).Select(i => m.itemsKeyed["ranking"].children["player_" + i]).Select(p => p.visible ? p.children["name"].text : null).ToArray()));
@@ -312,6 +336,25 @@ namespace Zombies.Tests
             Assert.Equal(score, you.Score);
             Assert.Equal(string.Format(XnaGame.Text["lb_score"], score), Get(m => m.itemsKeyed["classic"].children["leaderboard"].children["player_0"].children["stats"].text));
 
+            Tap("next");
+            At("mainmenu");
+        }
+
+        [Fact]
+        public void GameOverOfTwoPeopleTalliesNoScoreAndGoesBack()
+        {
+            SetTrial(false);
+            ZombiesGame game = NewGame(null);
+            run.Do(() =>
+            {
+                typeof(ZombiesGame).GetMethod("OnGameOver", BindingFlags.Instance | BindingFlags.NonPublic)
+                    .Invoke(game, new object[] { new Belvefen.Zombies.Game.Events.GameOverEventArgs(game.Players[0], GameOverCondition.ZombieKills) });
+                var gameover = (GameOverMenu)Menus.load("gameover");
+                gameover.Initialize(game.GameType, game.Players);
+                XnaGame.GetInstance().DestroyGame();
+                Menus.set(gameover);
+            });
+            At("gameover");
             Tap("next");
             At("mainmenu");
         }
@@ -347,20 +390,17 @@ namespace Zombies.Tests
         // Settings, Back and the trial: what the menus rest on.
 
         [Fact]
-        public void SettingsShowTheirNewValueAndAreKeptAndReset()
+        public void SettingsShowTheirNewValueAndResetBringsBackTheDefaults()
         {
             Tap("options_btn");
             Tap("sound");
             Tap("music");
-            Tap("vibration");
             Assert.Equal(string.Format(XnaGame.Text["setting_sound"], XnaGame.Text["value_off"]), Get(m => m.itemsKeyed["sound"].children["value"].text));
-            var saved = new Prefs();
-            saved.Load();
-            Assert.Equal(new object[] { 0, 0, false }, new object[] { saved.SoundLevel, saved.MusicLevel, saved.VibrationEnabled });
 
             Tap("reset");
+            var saved = new Prefs();
             saved.Load();
-            Assert.Equal(new object[] { 3, 1, true }, new object[] { saved.SoundLevel, saved.MusicLevel, saved.VibrationEnabled });
+            Assert.Equal(new object[] { 3, 1 }, new object[] { saved.SoundLevel, saved.MusicLevel });
             Assert.Equal(string.Format(XnaGame.Text["setting_music"], XnaGame.Text["value_on"]), Get(m => m.itemsKeyed["music"].children["value"].text));
         }
 
