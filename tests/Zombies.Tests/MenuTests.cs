@@ -74,10 +74,10 @@ namespace Zombies.Tests
             return run.Do(() => read(Menus.currentMenu));
         }
 
-        // Taps the middle of the item once the menu and the item are still and shown.
+        // Taps the middle of the item once the menu and the item are still and shown (the menu's IsIdle is last frame's).
         void Tap(Func<Menu, MenuItem> find)
         {
-            run.WaitFor(() => Menus.nextMenu == null && Menus.currentMenu.IsIdle && find(Menus.currentMenu).IsShown());
+            run.WaitFor(() => Menus.nextMenu == null && Menus.currentMenu.IsIdle && find(Menus.currentMenu).IsShown() && !find(Menus.currentMenu).isBusy());
             Point p = Get(m => { MenuItem i = find(m); return new Point(i.getX() + i.getWidth() / 2, i.getY() + i.getHeight() / 2); });
             run.Tap(p.X, p.Y);
         }
@@ -93,8 +93,8 @@ namespace Zombies.Tests
             return run.Do(() => Menus.HandleBackKey());
         }
 
-
-        // A classic game of you and a computer player (or, with none named, another person), made as the loading screen makes it, once it has loaded.
+        // A classic game of you and a computer player (or, none named, another person), made as the loading screen makes it,
+        // once it has loaded.
         ZombiesGame NewGame(string cpu)
         {
             ZombiesGame made = null;
@@ -128,6 +128,13 @@ namespace Zombies.Tests
             ZombiesGame made = run.Do(() => ZombiesGame.ActiveGame);
             ToMainMenu();
             return made;
+        }
+
+        // The game ends as the game ends it (scores, statistics, its save slot freed) and the HUD is told.
+        static void EndTheGame(ZombiesGame game, Player winner)
+        {
+            typeof(ZombiesGame).GetMethod("OnGameOver", BindingFlags.Instance | BindingFlags.NonPublic)
+                .Invoke(game, new object[] { new Belvefen.Zombies.Game.Events.GameOverEventArgs(winner, GameOverCondition.ZombieKills) });
         }
 
         static List<MenuItem> Entries(Menu m)
@@ -217,7 +224,6 @@ namespace Zombies.Tests
             Assert.Equal(GameType.SurvivalHorror, game.GameType);
             Assert.Equal(new[] { survival, game.Players.Single().Name, null }, shown);
 
-            At("mainmenu");
             Tap("play_game");
             At("gamesetup");
             Assert.Equal(survival, Get(m => m.itemsKeyed["current_ruleset"].children["name"].text));
@@ -315,8 +321,7 @@ namespace Zombies.Tests
             Player you = game.Players[0];
             int score = run.Do(() =>
             {
-                typeof(ZombiesGame).GetMethod("OnGameOver", BindingFlags.Instance | BindingFlags.NonPublic)
-                    .Invoke(game, new object[] { new Belvefen.Zombies.Game.Events.GameOverEventArgs(you, GameOverCondition.ZombieKills) });
+                EndTheGame(game, you);
                 // as the HUD meets the game's end: the results come after the outro
                 var gameover = (GameOverMenu)Menus.load("gameover");
                 gameover.Initialize(game.GameType, game.Players);
@@ -347,8 +352,7 @@ namespace Zombies.Tests
             ZombiesGame game = NewGame(null);
             run.Do(() =>
             {
-                typeof(ZombiesGame).GetMethod("OnGameOver", BindingFlags.Instance | BindingFlags.NonPublic)
-                    .Invoke(game, new object[] { new Belvefen.Zombies.Game.Events.GameOverEventArgs(game.Players[0], GameOverCondition.ZombieKills) });
+                EndTheGame(game, game.Players[0]);
                 var gameover = (GameOverMenu)Menus.load("gameover");
                 gameover.Initialize(game.GameType, game.Players);
                 XnaGame.GetInstance().DestroyGame();
