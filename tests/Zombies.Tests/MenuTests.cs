@@ -203,8 +203,14 @@ namespace Zombies.Tests
 
             Tap("hide_color");
             Tap("btn_delete");
+            Tap("btn_done");
             Assert.Equal(3, SetupPlayers().Count);
-            Assert.True(Get(m => m.itemsKeyed["add_human"].enabled));
+
+            Tap("add_cpu");             // only the computer players not yet in the game can be picked
+            Func<Menu, List<MenuItem>> free = m => m.itemsKeyed["cpu_list"].children["popup"].children["scrollbox"].children.Where(c => c.visible && c.children["btn-select"].visible).ToList();
+            Assert.Equal(2, Get(free).Count);
+            Tap(m => free(m)[0].children["btn-select"]);
+            Assert.Equal(4, SetupPlayers().Count);
         }
 
         [Fact]
