@@ -121,9 +121,10 @@ namespace Zombies.Tests
             Running.WaitFor(() => game.CurrentPlayer.CurrentPhase != Phase.PlaceTile);
         }
 
-        // From the turn's start to the movement roll: the top tile south of the town square, the drawn cards put away.
+        // From the turn's start to the movement roll: a straight south of the town square, the drawn cards put away.
         static void PlayToMovementRoll(ZombiesGame game)
         {
+            TopTile(game, "straight");
             Do(() => game.BeginTurn());
             PlaceTile(game, new Location(1, 0));
             WaitPhase(game, Phase.DrawEventCards);
@@ -280,24 +281,27 @@ namespace Zombies.Tests
             var game = NewGame("classic", Brain.Human, Brain.Human);
             try
             {
-                TopTile(game, "straight");
+                // A crossroads north of the square and a straight east of it: a corner between them must join the crossroads' road
+                // and turn its other end away from the straight's side; beside the square alone it has two turns.
+                PutTile(game, "crossroads", new Location(-1, 0));
+                PutTile(game, "straight", new Location(0, 1));
+                TopTile(game, "corner");
                 Do(() => game.BeginTurn());
                 Running.WaitFor(() => Player.PlaceTileView.IsActive);
                 Do(() =>
                 {
-                    // the four sides of the square, each with the road running on: two of the four turns
                     var locations = Player.PlaceTileView.ValidLocations;
-                    Assert.Equal(new[] { new Location(-1, 0), new Location(0, -1), new Location(0, 1), new Location(1, 0) },
-                        locations.Select(l => l.TileLocation).OrderBy(l => l));
-                    Assert.All(locations, l => Assert.Equal(2, l.Rotations.Count));
+                    Assert.Single(locations.Single(l => l.TileLocation == new Location(-1, 1)).Rotations);
+                    Assert.Equal(2, locations.Single(l => l.TileLocation == new Location(1, 0)).Rotations.Count);
+                    Assert.DoesNotContain(locations, l => l.TileLocation == new Location(1, 1));
                 });
-                PlaceTile(game, new Location(0, 1));
+                PlaceTile(game, new Location(-1, 1));
                 Do(() =>
                 {
-                    var tile = game.Map.GetTile(new Location(0, 1));
-                    Assert.Equal("straight", tile.Name);
+                    var tile = game.Map.GetTile(new Location(-1, 1));
+                    Assert.Equal("corner", tile.Name);
                     Assert.Same(game.CurrentPlayer, tile.PlacedBy);
-                    Assert.True(game.Map.GetCell(new Location(0, 2)).IsRoad && game.Map.GetCell(new Location(0, 4)).IsRoad);
+                    Assert.True(game.Map.GetCell(new Location(-3, 2)).IsRoad && !game.Map.GetCell(new Location(-2, 3)).IsRoad);
                     Assert.Equal(2, game.Zombies.Count);
                     Assert.All(game.Zombies, z => Assert.Same(tile, z.Token.Cell.Tile));
                 });
@@ -446,10 +450,11 @@ namespace Zombies.Tests
             try
             {
                 PlayToMovementRoll(game);
+                Log(game, new SpawnZombieEvent(new Location(-1, -1)));
+                Log(game, new SpawnZombieEvent(new Location(-1, 1)));
                 Do(() => game.EndMovementRoll(true));
                 Running.WaitFor(() => ((HumanPlayer)game.CurrentPlayer).ZombieMovementView.IsActive && !game.Log.HasEventPending);
                 var before = Do(() => game.Zombies.Select(z => z.Token.Location).ToList());
-                Assert.True(before.Count >= 3);
 
                 Log(game, new ZombieMovementRollEvent(2));      // the HUD's red die
                 Do(() => ((HumanPlayer)game.CurrentPlayer).ZombieMovementView.Automate());     // "end_zombies"
@@ -466,6 +471,27 @@ namespace Zombies.Tests
             finally
             {
                 EndGame();
+            }
+
+            // Survival (the full game's): after the player's turn the horde moves ten zombies by itself, then the next turn begins.
+            SetTrial(false);
+            try
+            {
+                game = NewGame("survival", Brain.Human);
+                Do(() => game.BeginTurn());
+                WaitPhase(game, Phase.DrawEventCards);
+                Log(game, new EndDrawCardEvent());
+                WaitPhase(game, Phase.RollForMovement);
+                PlayToEndTurn(game);
+                var before = Do(() => game.Zombies.Select(z => z.Token.Location).ToList());
+                Log(game, new EndTurnEvent());
+                WaitPhase(game, Phase.BeginTurn);
+                Do(() => Assert.Equal(10, game.Zombies.Where((z, i) => z.Token.Location != before[i]).Count()));
+            }
+            finally
+            {
+                EndGame();
+                SetTrial(true);
             }
         }
 
@@ -552,7 +578,7 @@ namespace Zombies.Tests
                 var other = Do(() => game.Players[1]);
                 Do(() => other.Trophies = 5);
                 Log(game, new PlayerMovementEvent(other, new Location(0, 1), PlayerMovementReason.EventCard));
-                foreach (var key in new[] { "butterfingers", "i_dont_think_theyre_dead", "bad_sense_of_direction", "fear", "hysterical_paralysis" })
+                foreach (var key in new[] { "butterfingers", "i_dont_think_theyre_dead", "bad_sense_of_direction", "claustrophobia", "fear", "hysterical_paralysis" })
                     Play(game, Give(game, player, key), other);
                 Do(() =>
                 {
@@ -566,6 +592,7 @@ namespace Zombies.Tests
                 {
                     game.BeginTurn();
                     Assert.True(other.SkipMovementPhase);               // fear
+                    Assert.True(other.IsClaustrophobic);                // claustrophobia: no building this turn
                     Assert.True(other.SkipTurn);                        // hysterical paralysis
                 });
                 WaitPhase(game, Phase.BeginTurn);
@@ -850,8 +877,10 @@ namespace Zombies.Tests
                 Do(() =>
                 {
                     game.GameOver += (sender, e) => over = e;
+                    var last = Enumerable.Range(0, game.MapDeck.Count).Select(n => game.MapDeck[n]).First(t => t.Name == "straight");
                     while (game.MapDeck.Count > 1)
                         game.MapDeck.Draw();
+                    game.MapDeck[0] = last;
                 });
                 PlayToMovementRoll(game);
                 PlayToEndTurn(game);
@@ -919,7 +948,7 @@ namespace Zombies.Tests
                 Play(game, Give(game, player, "lots_of_ammo"));
                 Do(() => player.Trophies = 3);
                 Log(game, new MovementRollEvent(1));
-                Step(game, -1, 0);          // left the building: the movement ends, the turn's state is written (RollForZombieMovement)
+                Step(game, -2, 0);          // out of the building: the movement ends, the turn's state is written (RollForZombieMovement)
                 Running.WaitFor(() => game.CurrentPlayer.CurrentPhase > Phase.Movement && !game.Log.HasEventPending);
                 Do(() => game.SaveGame());                              // as when the app leaves the screen
                 saved = Do(() => game.SaveFileName);
