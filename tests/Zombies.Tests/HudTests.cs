@@ -22,9 +22,9 @@ namespace Zombies.Tests
     {
         static RunningGame Run { get { return RunningGame.Instance; } }
 
-        // A new trial game as the game setup makes it (the signed-in "Player 1" and one computer player), created and
-        // opened at its turn summary as the loading screen does; setUp runs there, then the human starts the turn.
-        static ZombiesGame StartTurn(Action<ZombiesGame, HumanPlayer> setUp = null)
+        // A trial game as the game setup makes it (the signed-in "Player 1" and one computer player), new or from its save,
+        // created and opened at its turn summary as the loading screen does; setUp runs there, then the human starts the turn.
+        static ZombiesGame StartTurn(Action<ZombiesGame, HumanPlayer> setUp = null, string saveFile = null)
         {
             RunningGame.AtMainMenu();
             ZombiesGame game = null;
@@ -41,7 +41,7 @@ namespace Zombies.Tests
                 cpu.Icon = menus.HumanIcons[PlayerTokenColor.Blue];
 
                 XnaGame.MenuBackgroundScreen.Deactivate();
-                game = XnaGame.GetInstance().CreateGame(new GameParams { GameType = GameType.PassAndPlay, RuleSet = menus.RuleSets["trial"],
+                game = XnaGame.GetInstance().CreateGame(new GameParams { SaveFile = saveFile, GameType = GameType.PassAndPlay, RuleSet = menus.RuleSets["trial"],
                     Players = new List<PlayerData> { human, cpu } });
                 game.LoadCompleted += (sender, e) => turnStart = menus.load("turn_start");
             });
@@ -199,6 +199,44 @@ namespace Zombies.Tests
             finally
             {
                 EndGame();
+            }
+        }
+
+        [Fact]
+        public void SavedTurnResumesWhereItWasLeft()
+        {
+            string save = null;
+            try
+            {
+                ZombiesGame game = StartTurn();
+                Tap("place_tile", "btn_auto");
+                Tap("populate_tile", "automate");
+                Tap("populate_tile", "btn_done");
+                WaitShown("card_hud");
+                string[] hand = Get(() =>
+                {
+                    game.SaveGame();    // as the program does when it is sent away
+                    save = game.SaveFileName;
+                    return game.Players[0].Hand.Select(c => c.Key).ToArray();
+                });
+                EndGame();
+
+                game = StartTurn(saveFile: save);
+                WaitShown("card_hud");
+                Run.Do(() =>
+                {
+                    Assert.Equal(Phase.DrawEventCards, game.CurrentPlayer.CurrentPhase);
+                    Assert.Equal(hand, game.CurrentPlayer.Hand.Select(c => c.Key));
+                    Assert.Equal(2, game.Map.PlacedTiles.Count);
+                });
+                Tap("card_hud", "close");
+                WaitShown("movement_roll");
+            }
+            finally
+            {
+                EndGame();
+                if (save != null)
+                    Run.Do(() => XnaGame.Prefs.DeleteSaveSlot(save));
             }
         }
 
@@ -461,20 +499,24 @@ namespace Zombies.Tests
         {
             try
             {
-                // A player who has seen the tile tip and has a card in play is told to use it once the turn is under way.
+                // A player with a card in play who has seen the card review tip is told to use the card while reviewing.
                 ZombiesGame game = StartTurn((g, human) =>
                 {
-                    human.CompletedTips.Add(TutorialTip.TILE_PLACEMENT_TUTORIAL_HELP);
+                    human.CompletedTips.Add(TutorialTip.CARD_DRAW_TUTORIAL_REVIEW);
                     EventCard card = g.EventDeck.CreateCard(g.EventCards["hey_look_a_shotgun"]);
                     card.Owner = human;
                     human.CardsInPlay.Add(card);
                 });
-                WaitShown("tutorial", "zombie_box");
-                Assert.Equal(XnaGame.Text["tut_use_card_in_play"], Get(() => Item("tutorial", "zombie_box", "textbox", "text").text.Replace('\n', ' ')));
+                Tap("place_tile", "btn_auto");
+                Tap("populate_tile", "automate");
+                Tap("populate_tile", "btn_done");
+                string text = XnaGame.Text["tut_use_card_in_play"];
+                Run.WaitFor(() => Item("tutorial", "zombie_box").IsShown() && Item("tutorial", "zombie_box", "textbox", "text").text.Replace('\n', ' ') == text, 30);
 
                 Run.Tap(600, 240);
                 Run.WaitFor(() => !Item("tutorial", "zombie_box").IsShown());
                 Assert.Contains(TutorialTip.USE_CARD_IN_PLAY, Get(() => game.Players[0].CompletedTips));
+                Assert.True(Shown("card_hud"));
             }
             finally
             {

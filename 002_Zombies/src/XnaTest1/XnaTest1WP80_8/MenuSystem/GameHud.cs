@@ -70,7 +70,7 @@ namespace Belvefen.Zombies.MenuSystem
         private static bool _isEnabled;
         public static bool IsEnabled { get { return _isEnabled; } set { _isEnabled = value; } }
 
-        private TutorialTip CurrentTip = TutorialTip.NONE;
+        private TutorialTip CurrentTip;
         private List<TutorialTip> CompletedTips = new List<TutorialTip>();
         private Dictionary<TutorialTip, TutorialTipData> TutorialTips;
         private List<PointOfInterest> pointsOfInterest = new List<PointOfInterest>();
