@@ -77,7 +77,7 @@ namespace Zombies.Tests
         // Taps the middle of the item once the menu and the item are still and shown.
         void Tap(Func<Menu, MenuItem> find)
         {
-            run.WaitFor(() => Menus.nextMenu == null && Menus.currentMenu.IsIdle && find(Menus.currentMenu).IsShown());
+            run.WaitFor(() => Menus.nextMenu == null && Menus.currentMenu.IsIdle && find(Menus.currentMenu).IsShown() && !find(Menus.currentMenu).isBusy());
             Point p = Get(m => { MenuItem i = find(m); return new Point(i.getX() + i.getWidth() / 2, i.getY() + i.getHeight() / 2); });
             run.Tap(p.X, p.Y);
         }
