@@ -27,11 +27,12 @@ namespace Zombies.Tests
         static ZombiesGame StartTurn(Action<ZombiesGame, HumanPlayer> setUp = null, string saveFile = null)
         {
             RunningGame.AtMainMenu();
+            if (Get(() => ZombiesGame.ActiveGame != null))
+                EndGame();
             ZombiesGame game = null;
             Menu turnStart = null;
             Run.Do(() =>
             {
-                XnaGame.GetInstance().DestroyGame();
                 ZombiesMenuSystem menus = Run.Menus;
                 var human = new PlayerData { Brain = Brain.Human, IsSignedInGamer = true, IsLocalPlayer = true, Name = "Player 1",
                     Color = new Color(0x20, 0xB0, 0x30), PlayerTokenColor = PlayerTokenColor.Green, Icon = menus.HumanIcons[PlayerTokenColor.Green] };
@@ -160,24 +161,19 @@ namespace Zombies.Tests
             }
         }
 
-        // The turn's start as a player in a hurry plays it: Auto tile, Auto tokens, Done, Close the drawn cards.
-        static void PlaceTileAndDrawCards()
+        // The turn's start as a player in a hurry plays it: Auto tile, Auto tokens, Done (then the drawn cards show).
+        static void PlaceTileAutomatically()
         {
             Tap("place_tile", "btn_auto");
             Tap("populate_tile", "automate");
             Tap("populate_tile", "btn_done");
+        }
+
+        static void PlaceTileAndDrawCards()
+        {
+            PlaceTileAutomatically();
             Tap("card_hud", "close");
         }
-
-        // Skip the movement, roll the red die, let the zombies move on their own.
-        static void SkipMovementAndMoveZombies(int roll)
-        {
-            Tap("movement", "skip");
-            SeedDice(roll);
-            Tap("dice_red");
-            Tap("zombie_roll", "done");
-        }
-
 
         [Fact]
         public void TurnBeginsForTheCurrentPlayerAndShowsThem()
@@ -209,9 +205,7 @@ namespace Zombies.Tests
             try
             {
                 ZombiesGame game = StartTurn();
-                Tap("place_tile", "btn_auto");
-                Tap("populate_tile", "automate");
-                Tap("populate_tile", "btn_done");
+                PlaceTileAutomatically();
                 WaitShown("card_hud");
                 string[] hand = Get(() =>
                 {
@@ -329,18 +323,16 @@ namespace Zombies.Tests
                     fear = g.EventDeck.CreateCard(g.EventCards["fear"]);    // held from an earlier turn: two cards are drawn
                     human.AddCardToHand(fear);
                 });
-                Player human1 = Get(() => game.Players[0]), cpu = Get(() => game.Players[1]);
-                Tap("place_tile", "btn_auto");
-                Tap("populate_tile", "automate");
-                Tap("populate_tile", "btn_done");
+                Player player = Get(() => game.Players[0]), cpu = Get(() => game.Players[1]);
+                PlaceTileAutomatically();
                 WaitShown("card_hud");
                 Run.Do(() =>
                 {
-                    Assert.Equal(3, human1.Hand.Count);
+                    Assert.Equal(3, player.Hand.Count);
                     Assert.Equal(XnaGame.Text["cards_drawn"], Item("card_hud", "title").text);
                     MenuItemCollection shown = Item("card_hud", "large_cards").children;
                     for (int i = 0; i < 3; i++)
-                        Assert.Same(human1.Hand[i].SmallImage, shown["large_card" + i].children["image"].image);
+                        Assert.Same(player.Hand[i].SmallImage, shown["large_card" + i].children["image"].image);
                 });
 
                 Tap("card_hud", "large_cards", "large_card0", "image");
@@ -352,7 +344,7 @@ namespace Zombies.Tests
                 Run.WaitFor(() => cpu.CardsInPlay.Contains(fear), 30);
                 Run.Do(() =>
                 {
-                    Assert.DoesNotContain(fear, human1.Hand);
+                    Assert.DoesNotContain(fear, player.Hand);
                     Assert.Same(cpu, fear.TargetPlayer);
                     Assert.False(Item("target_player").IsShown());
                     Assert.False(Item("card_hud").IsShown());
@@ -369,10 +361,9 @@ namespace Zombies.Tests
         {
             try
             {
-                StartTurn();
+                ZombiesGame game = StartTurn();
+                HumanPlayer human = Get(() => (HumanPlayer)game.Players[0]);
                 PlaceTileAndDrawCards();
-                WaitShown("movement_roll", "dice_blue");
-                HumanPlayer human = Get(() => (HumanPlayer)ZombiesGame.ActiveGame.Players[0]);
                 SeedDice(1);
                 Tap("movement_roll", "dice_blue");
                 Run.WaitFor(() => human.MovementView.State == MovementViewState.SelectingDestination, 30);
@@ -402,9 +393,9 @@ namespace Zombies.Tests
             try
             {
                 ZombiesGame game = StartTurn((g, human) => g.Log.Add(human, new SpawnZombieEvent(human.Token.Location)));
-                Player human1 = Get(() => game.Players[0]);
-                Run.WaitFor(() => human1.Token.Cell.HasAggressiveZombie);
-                Zombie zombie = Get(() => human1.Token.Cell.GetToken<ZombieToken>().Owner);
+                Player player = Get(() => game.Players[0]);
+                Run.WaitFor(() => player.Token.Cell.HasAggressiveZombie);
+                Zombie zombie = Get(() => player.Token.Cell.GetToken<ZombieToken>().Owner);
                 PlaceTileAndDrawCards();
                 Tap("fight", "start");
                 WaitShown("combat_hud");
@@ -415,13 +406,13 @@ namespace Zombies.Tests
                 WaitShown("combat_hud", "use_heart");
                 Assert.True(Shown("combat_hud", "use_bullet"));
                 Tap("combat_hud", "use_heart");
-                Assert.Equal(2, Get(() => human1.Hearts));
+                Assert.Equal(2, Get(() => player.Hearts));
                 Tap("combat_hud", "dice_green");
                 Tap("combat_hud", "use_bullet");
                 WaitShown("movement_roll");
                 Run.Do(() =>
                 {
-                    Assert.Equal(new[] { 2, 0, 1 }, new[] { human1.Hearts, human1.Bullets, human1.Trophies });
+                    Assert.Equal(new[] { 2, 0, 1 }, new[] { player.Hearts, player.Bullets, player.Trophies });
                     Assert.True(zombie.IsDead);
                     Assert.False(Item("combat_hud").IsShown());
                 });
@@ -468,14 +459,15 @@ namespace Zombies.Tests
             {
                 ZombiesGame game = StartTurn();
                 Player human = Get(() => game.Players[0]);
-                Tap("place_tile", "btn_auto");
-                Tap("populate_tile", "automate");
-                Tap("populate_tile", "btn_done");
+                PlaceTileAutomatically();
                 Tap("card_hud", "large_cards", "large_card0", "ui-discard");
                 EventCard marked = Get(() => human.Hand[0]);
                 Assert.True(Get(() => marked.Discard));
                 Tap("card_hud", "close");
-                SkipMovementAndMoveZombies(1);
+                Tap("movement", "skip");
+                SeedDice(1);
+                Tap("dice_red");
+                Tap("zombie_roll", "done");
                 int discarded = Get(() => game.EventDeck.DiscardCount);
 
                 Tap("finish_turn");
@@ -507,9 +499,7 @@ namespace Zombies.Tests
                     card.Owner = human;
                     human.CardsInPlay.Add(card);
                 });
-                Tap("place_tile", "btn_auto");
-                Tap("populate_tile", "automate");
-                Tap("populate_tile", "btn_done");
+                PlaceTileAutomatically();
                 string text = XnaGame.Text["tut_use_card_in_play"];
                 Run.WaitFor(() => Item("tutorial", "zombie_box").IsShown() && Item("tutorial", "zombie_box", "textbox", "text").text.Replace('\n', ' ') == text, 30);
 
