@@ -26,7 +26,7 @@ namespace Belvefen.Zombies.ContentPipeline
 
     /// <summary>
     /// Imports &lt;pack color="#AARRGGBB"&gt; with &lt;image name framesWide framesHigh width height [color]/&gt;
-    /// (width and height of one frame). The texture is a flat-colour placeholder of the needed size.
+    /// (width and height of one frame). The texture is a flat-colour placeholder of the needed size, each further frame lighter.
     /// </summary>
     [ContentImporter(".pack", DisplayName = "Image Pack Importer - Zombies", DefaultProcessor = "PassThroughProcessor")]
     public class ImagePackImporter : ContentImporter<ImagePackSource>
@@ -61,11 +61,19 @@ namespace Belvefen.Zombies.ContentPipeline
                 var image = pack.Images[i];
                 for (int y = image.Top; y < image.Top + image.FramesHigh * image.FrameHeight; y++)
                     for (int x = 0; x < image.FramesWide * image.FrameWidth; x++)
-                        bitmap.SetPixel(x, y, colors[i]);
+                        bitmap.SetPixel(x, y, FrameColor(colors[i], (y - image.Top) / image.FrameHeight * image.FramesWide + x / image.FrameWidth));
             }
             pack.Texture = new Texture2DContent();
             pack.Texture.Mipmaps.Add(bitmap);
             return pack;
+        }
+
+        // Each further frame a lighter shade of the image's colour, so that every state the menus show by frame can be seen.
+        static Color FrameColor(Color color, int frame)
+        {
+            var shade = Color.Lerp(color, Color.White, frame / (frame + 1f));
+            shade.A = color.A;
+            return shade;
         }
     }
 
