@@ -247,12 +247,12 @@ namespace Zombies.Tests
                 WaitShown("place_tile", "btn_done");
                 MapTile tile = Get(() => Player.PlaceTileView.Tile);
                 Location tapped = Get(() => tile.Location);
-                Tap("place_tile", "btn_done", "next");
+                Tap("place_tile", "btn_done", "locations", "next");
                 Assert.NotEqual(tapped, Get(() => tile.Location));
-                Tap("place_tile", "btn_done", "prev");
+                Tap("place_tile", "btn_done", "locations", "prev");
                 Assert.Equal(tapped, Get(() => tile.Location));
                 CardinalDirection facing = Get(() => tile.Facing);
-                Tap("place_tile", "btn_done", "rotate");
+                Tap("place_tile", "btn_done", "locations", "rotate");
                 Assert.NotEqual(facing, Get(() => tile.Facing));
                 facing = Get(() => tile.Facing);
 
@@ -264,6 +264,45 @@ namespace Zombies.Tests
                     Assert.Same(tile, Player.PlaceTokensView.Tile);
                     Assert.Equal(tapped, tile.Location);
                     Assert.Equal(facing, tile.Facing);
+                });
+            }
+            finally
+            {
+                EndGame();
+            }
+        }
+
+        [Fact]
+        public void TileThatFitsNowhereOffersDoneAloneAndDoneMovesTheTurnOn()
+        {
+            try
+            {
+                // Dead-end buildings on the square's four sides leave the drawn tile no road to join.
+                ZombiesGame game = StartTurn((g, human) =>
+                {
+                    var hospital = Enumerable.Range(0, g.MapDeck.Count).Select(n => g.MapDeck[n]).First(t => t.Name == "hospital").TileData;
+                    foreach (var side in new[] { new Location(-1, 0), new Location(0, 1), new Location(1, 0), new Location(0, -1) })
+                    {
+                        var tile = new MapTile(hospital);
+                        g.Map.PlaceTile(tile, side, g.Map.GetValidTileLocations(tile).First(l => l.TileLocation == side).Rotations[0]);
+                    }
+                });
+                WaitShown("place_tile", "btn_done");
+                Run.Do(() =>
+                {
+                    Assert.Empty(Player.PlaceTileView.ValidLocations);
+                    Assert.Equal(XnaGame.Text["no-valid-locations"], Item("place_tile", "title").text);
+                    Assert.False(Item("place_tile", "btn_auto").IsShown());
+                    Assert.False(Item("place_tile", "btn_done", "locations").IsShown());
+                });
+
+                Tap("place_tile", "btn_done");
+                WaitShown("card_hud");
+                Run.Do(() =>
+                {
+                    Assert.Equal(Phase.DrawEventCards, game.Players[0].CurrentPhase);
+                    Assert.Equal(5, game.Map.PlacedTiles.Count);
+                    Assert.False(Item("place_tile").IsShown());
                 });
             }
             finally

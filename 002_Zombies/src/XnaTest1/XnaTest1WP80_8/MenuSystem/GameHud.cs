@@ -820,6 +820,7 @@ namespace Belvefen.Zombies.MenuSystem
                 hudArrow.enabled = false;
                 hudArrow.hide(0);
                 mi.children["btn_done"].enabled = true;
+                mi.children["btn_done"].children["locations"].visible = Player.PlaceTileView.ValidLocations.Count > 0;
                 phaseChangeTimer.Reset();
 
                 if (Player.PlaceTileView.ValidLocations.Count > 0)
