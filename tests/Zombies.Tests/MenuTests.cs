@@ -193,6 +193,8 @@ namespace Zombies.Tests
 
             Tap("add_human");
             Assert.Equal(4, SetupPlayers().Count);
+            Tap("add_human");
+            Assert.Equal(5, SetupPlayers().Count);
             Assert.False(Get(m => m.itemsKeyed["add_human"].enabled));   // the classic rules' most
 
             Color yours = SetupPlayers()[0].Item2, added = SetupPlayers()[3].Item2;
@@ -204,13 +206,13 @@ namespace Zombies.Tests
             Tap("hide_color");
             Tap("btn_delete");
             Tap("btn_done");
-            Assert.Equal(3, SetupPlayers().Count);
+            Assert.Equal(4, SetupPlayers().Count);
 
             Tap("add_cpu");             // only the computer players not yet in the game can be picked
             Func<Menu, List<MenuItem>> free = m => m.itemsKeyed["cpu_list"].children["popup"].children["scrollbox"].children.Where(c => c.visible && c.children["btn-select"].visible).ToList();
             Assert.Equal(2, Get(free).Count);
             Tap(m => free(m)[0].children["btn-select"]);
-            Assert.Equal(4, SetupPlayers().Count);
+            Assert.Equal(5, SetupPlayers().Count);
         }
 
         [Fact]
