@@ -72,6 +72,20 @@ namespace Zombies.Tests
         }
 
         [Fact]
+        public void SelectActionFocusesItsItemOnAMenuWithNoneSelectedYet()
+        {
+            var target = Hidden(Item("target", 0, 0, 10, 10));
+            var menu = MenuWith(Item("button", 100, 50, 120, 40), target);
+            Assert.Null(menu.selectedItem);
+
+            menu.parent.actionHandler(menu, null, "select target");
+
+            Assert.Same(target, menu.selectedItem);
+            Assert.True(target.hasFocus);
+            Assert.True(target.IsShown());
+        }
+
+        [Fact]
         public void TouchesHitByScreenPositionAndMissOutsideAndHiddenItems()
         {
             var container = Item("container", 100, 50, 300, 200);
@@ -197,6 +211,64 @@ namespace Zombies.Tests
             log.update(Ms(200));
             Assert.Null(text.parent);
             Assert.Empty(log.children);
+
+            // slower than a pixel a frame, it still scrolls at its speed: 30 pixels a second over sixty 16 ms frames
+            var slow = Item("event", 10, 0, 50, 20);
+            slow.type = MenuItemType.Text;
+            slow.isAnimating = true;
+            slow.anim_speed = 30;
+            log.insertChild(0, slow);
+            for (int i = 0; i < 60; i++)
+                log.update(Ms(16));
+            Assert.Equal(-28, slow.dx);
+        }
+
+        [Fact]
+        public void TiledItemWithoutChildrenGivesBackTheViewportForWhatFollows()
+        {
+            RunningGame.Instance.Do(() =>
+            {
+                GraphicsDevice device = RunningGame.Instance.Game.GraphicsDevice;
+                Viewport whole = device.Viewport;
+                var tiled = Item("tiled", 100, 50, 64, 32);
+                var after = Item("after", 0, 0, 800, 480);
+                tiled.type = after.type = MenuItemType.TYPE_PLACEMENT;
+                tiled.tile = true;
+                tiled.contentSizeWidth = tiled.contentSizeHeight = 32;
+                var menu = MenuWith(after, tiled);      // drawn last to first: the tiles, then the item after
+                try
+                {
+                    using (var batch = new SpriteBatch(device))
+                    {
+                        batch.Begin();
+                        menu.render(batch, 0, 0, 255);
+                        Assert.Equal(whole.Bounds, device.Viewport.Bounds);
+                        batch.End();
+                    }
+                }
+                finally
+                {
+                    device.Viewport = whole;
+                }
+            });
+        }
+
+        [Fact]
+        public void MenusSwitchedToTheBackBufferDrawThroughIt()
+        {
+            RunningGame.Instance.Do(() =>
+            {
+                Game game = RunningGame.Instance.Game;
+                var menus = new MenuSystem(game, null, new Dictionary<string, string>(), 800, 480);
+                menus.BackBuffer = true;
+                using (var batch = new SpriteBatch(game.GraphicsDevice))
+                {
+                    menus.RenderBackBuffer(batch);
+                    menus.BeginDraw(batch);
+                    menus.Draw(batch);
+                    menus.EndDraw(batch);
+                }
+            });
         }
 
         class NoDevice : IGraphicsDeviceService, IServiceProvider
@@ -221,10 +293,11 @@ namespace Zombies.Tests
             w.Write((byte)1);                       // the pack, read by reader 1
             w.Write((byte)0);                       // no texture
             w.Write(2); w.Write(40); w.Write(30); w.Write(16); w.Write(16);
-            w.Write(2); w.Write("btn"); w.Write(2); w.Write(1); w.Write("icon"); w.Write(1); w.Write(1);
-            w.Write(3);
+            w.Write(3); w.Write("btn"); w.Write(2); w.Write(1); w.Write(""); w.Write(1); w.Write(1); w.Write("icon"); w.Write(1); w.Write(1);
+            w.Write(4);
             w.Write(0); w.Write(0); w.Write(0); w.Write(0); w.Write(40); w.Write(30); w.Write(0); w.Write(0);
             w.Write(0x80 | 1); w.Write(0); w.Write(0); w.Write(0);       // a frame that reuses frame 0
+            w.Write(0x80 | 1); w.Write(0); w.Write(0); w.Write(0);       // the unnamed image's, kept but not listed
             w.Write(0); w.Write(1); w.Write(40); w.Write(0); w.Write(16); w.Write(16); w.Write(2); w.Write(3);
             w.Flush();
 
@@ -243,6 +316,7 @@ namespace Zombies.Tests
             ImagePack pack = new XnbContent(xnb).Load<ImagePack>("menus/test_pack");
 
             Assert.Equal(new[] { "btn", "icon" }, new List<string>(pack.Keys).ToArray());
+            Assert.Equal(3, pack.PackCount);
             Assert.Equal(2, pack["btn"].FramesWide);
             Assert.Equal(40, pack["btn"].FrameWidth);
             Assert.Equal(30, pack["btn"].Frames[1].Height);

@@ -37,7 +37,7 @@ namespace Belvefen.Toolchain.ImagePacker
         }
         internal void Initialize()
         {
-            packedImages = new PackedImage[dictionary.Count];
+            packedImages = new PackedImage[StartFrame.Length];   // every image, named or not
             for (int i = 0; i < packedImages.Length; i++)
             {
                 PackedImage packedImage = new PackedImage();

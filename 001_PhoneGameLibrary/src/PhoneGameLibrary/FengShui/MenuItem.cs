@@ -97,6 +97,7 @@ namespace FengShui {
 		private AnimationStyle animStyle;
 		private int animLoops;
 		private long animTime;
+		private long marqueeRest;
 
 		private bool touched;
 		private int touchX, touchY;
@@ -343,8 +344,10 @@ namespace FengShui {
 			case MenuItemType.TYPE_TEXT:
 			case MenuItemType.TYPE_MARQUEE_TEXT:
 			case MenuItemType.TYPE_WRAPPED_TEXT:
-				// marquee: scroll left by anim_speed pixels a second
-				this.dx -= (int)(this.anim_speed * ms / 1000);
+				// marquee: scroll left by anim_speed pixels a second (the part of a pixel left over is kept for the next frame)
+				this.marqueeRest += this.anim_speed * ms;
+				this.dx -= (int)(this.marqueeRest / 1000);
+				this.marqueeRest %= 1000;
 				if (this.x + this.dx + getWidth() < 0) {
 					if (this.marqueeLoop) {
 						this.dx = (parent != null ? parent.getWidth() : MenuSystem.SCREEN_W) - this.x;

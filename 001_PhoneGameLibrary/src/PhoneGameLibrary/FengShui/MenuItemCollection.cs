@@ -43,6 +43,7 @@ namespace FengShui
             set
             {
                 items[index] = value;
+                UpdateKeys();
             }
         }
 
@@ -55,6 +56,7 @@ namespace FengShui
             set
             {
                 items[keys[key]] = value;
+                UpdateKeys();
             }
         }
 

@@ -41,7 +41,16 @@ namespace FengShui
         public static int SCREEN_H;
 
         private bool IsDirty = true;
-        public bool BackBuffer;
+        private bool backBuffer;
+        // switched on after construction (the game is known by then): the menus are then drawn through a render target
+        public bool BackBuffer {
+            get { return backBuffer; }
+            set {
+                backBuffer = value;
+                if (value && RenderTarget == null)
+                    RenderTarget = new RenderTarget2D(Game.GraphicsDevice, Game.GraphicsDevice.PresentationParameters.Bounds.Width, Game.GraphicsDevice.PresentationParameters.Bounds.Height, false, Game.GraphicsDevice.PresentationParameters.BackBufferFormat, Game.GraphicsDevice.PresentationParameters.DepthStencilFormat);
+            }
+        }
         private RenderTarget2D RenderTarget;
 
         public int Width {
@@ -85,9 +94,6 @@ namespace FengShui
             Game = game;
             Text = text;
             Content = content;
-
-            if (BackBuffer)
-                RenderTarget = new RenderTarget2D(game.GraphicsDevice, game.GraphicsDevice.PresentationParameters.Bounds.Width, game.GraphicsDevice.PresentationParameters.Bounds.Height, false, game.GraphicsDevice.PresentationParameters.BackBufferFormat, game.GraphicsDevice.PresentationParameters.DepthStencilFormat);
 
             MenuSystem.SCREEN_W = width;
             MenuSystem.SCREEN_H = height;
@@ -443,12 +449,14 @@ namespace FengShui
                 if (item != null)
                 {
                     item.prevFocus = menu.selectedItem;
-                    menu.selectedItem.lostFocus();
+                    if (menu.selectedItem != null)
+                        menu.selectedItem.lostFocus();
                     item.gotFocus();
                     menu.selectedItem = item;
                     if(!item.visible)
                     	menu.show(item);
                 }
+                return true;
             }
             else if (action == "activate")
             {

@@ -377,6 +377,11 @@ namespace FengShui {
 							drawMenuItem(spriteBatch, item, itemX + xx, itemY + yy, alphaF, scale, rotation);
 						}
 					}
+
+					// give back the viewport this item was drawn in, so what follows is not clipped to the tiles
+					spriteBatch.End();
+					spriteBatch.Begin();
+					device.Viewport = prevClip;
 				}
 			} else {
 				drawMenuItem (spriteBatch, item, x, y, alphaF, scale, rotation);
