@@ -28,6 +28,12 @@ namespace Belvefen.Zombies.Framework
 
         public static void AppendNumber(this StringBuilder stringBuilder, long value)
         {
+            if (value < 0)
+            {
+                stringBuilder.Append('-');
+                value = -value;
+            }
+
             // Calculate length of digits
             int digits = 0;
             long temp = value;

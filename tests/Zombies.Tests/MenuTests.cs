@@ -264,6 +264,25 @@ namespace Zombies.Tests
         }
 
         [Fact]
+        public void GamesListLeftWhileItsLoaderRunsLetsGoOfTheThumbnailsLoadedAfter()
+        {
+            SetTrial(false);
+            MakeSavedGame("hunter");
+            const BindingFlags own = BindingFlags.Instance | BindingFlags.NonPublic;
+            var list = run.Do(() => (GamesListMenu)Menus.load("choose_game"));
+            System.Threading.Thread loader = run.Do(() =>
+            {
+                // the loader starts (its timer's callback) and the list is left before the loader is done
+                ((Timer)typeof(GamesListMenu).GetField("startLoadingTimer", own).GetValue(list)).Callback();
+                var thread = (System.Threading.Thread)typeof(GamesListMenu).GetField("loadingThread", own).GetValue(list);
+                list.finished();
+                return thread;
+            });
+            Assert.True(loader.Join(TimeSpan.FromSeconds(60)));
+            Assert.Empty(run.Do(() => (System.Collections.IDictionary)typeof(GamesListMenu).GetField("Thumbnails", own).GetValue(list)));
+        }
+
+        [Fact]
         public void MainMenuContinuesTheGameLeftWhenTheAppWasClosed()
         {
             SetTrial(false);

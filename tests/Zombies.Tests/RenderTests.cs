@@ -1,4 +1,5 @@
 using System;
+using System.Reflection;
 using Belvefen.Zombies;
 using Belvefen.Zombies.Framework;
 using Belvefen.Zombies.Framework.Particles;
@@ -135,6 +136,28 @@ namespace Zombies.Tests
                 Assert.Equal(lost.AnimationPlayer.CurrentClip.Duration - TimeSpan.FromTicks(1), lost.AnimationPlayer.CurrentTime);
                 Assert.Equal(1, looped);
                 Assert.Equal(TimeSpan.FromSeconds(1), token.AnimationPlayer.CurrentTime);
+            });
+        }
+
+        [Fact]
+        public void TemporaryBuildingTileOnScreenLandsWithoutAParticleEngine()
+        {
+            RunningGame.AtMainMenu().Do(() =>
+            {
+                // As the map shows the tile being placed: MapRenderer makes its prop with no particle engine.
+                TileData hospital = RunningGame.Instance.Game.Content.Load<TileSet>("data/z1_tiles").Tiles["hospital"];
+                MapTileProp prop = XnaGame.MapRenderer.CreateTileProp(new MapTile(hospital), false, null);
+                try
+                {
+                    prop.IsOnScreen = true;
+                    var landing = (Timer)typeof(MapTileProp).GetField("buildingLandEffectTimer", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(prop);
+                    landing.Expire();
+                    Assert.True(landing.HasExpired);
+                }
+                finally
+                {
+                    prop.Dispose();
+                }
             });
         }
 

@@ -147,6 +147,16 @@ namespace Zombies.Tests
             WaitPhase(game, Phase.EndTurn);
         }
 
+        // A survival turn up to the finish button (the whole map is laid: no tile to place).
+        static void PlaySurvivalTurnToEnd(ZombiesGame game)
+        {
+            Do(() => game.BeginTurn());
+            WaitPhase(game, Phase.DrawEventCards);
+            Log(game, new EndDrawCardEvent());
+            WaitPhase(game, Phase.RollForMovement);
+            PlayToEndTurn(game);
+        }
+
         static void Step(ZombiesGame game, int row, int column, PlayerMovementReason reason = PlayerMovementReason.Self)
         {
             Log(game, new PlayerMovementEvent(game.CurrentPlayer, new Location(row, column), reason));
@@ -340,6 +350,11 @@ namespace Zombies.Tests
             {
                 EndGame();
             }
+
+            // A tile turned takes the cell of its collectable item along.
+            var flared = new TileData("flared");
+            flared.Cells[0, 0].Attributes.Add("flare", "");
+            Assert.True(new MapTile(flared) { Facing = CardinalDirection.East }.FlareCell.HasFlare);
         }
 
         [Fact]
@@ -365,6 +380,10 @@ namespace Zombies.Tests
                     Assert.Contains(new Location(-2, 0), player.ReachableLocations);
                     Assert.DoesNotContain(new Location(-3, 0), player.ReachableLocations);
                     Assert.All(player.ReachableLocations, l => Assert.InRange(game.Map.GetCellPathLength(Location.TownSquare, l) - 1, 0, 2));     // the path's cells less the start
+
+                    // a cell reached by a longer way round too keeps its nearest distance (the square's centre and the cells beside it)
+                    var around = game.Map.GetReachableCells(MovementRules.Human, Location.TownSquare, 4).Where(l => Location.Distance(Location.TownSquare, l) <= 1);
+                    Assert.All(around, l => Assert.Equal(Location.Distance(Location.TownSquare, l), l.Score));
                 });
 
                 Step(game, 0, 1);
@@ -478,15 +497,19 @@ namespace Zombies.Tests
             try
             {
                 game = NewGame("survival", Brain.Human);
-                Do(() => game.BeginTurn());
-                WaitPhase(game, Phase.DrawEventCards);
-                Log(game, new EndDrawCardEvent());
-                WaitPhase(game, Phase.RollForMovement);
-                PlayToEndTurn(game);
+                PlaySurvivalTurnToEnd(game);
                 var before = Do(() => game.Zombies.Select(z => z.Token.Location).ToList());
                 Log(game, new EndTurnEvent());
                 WaitPhase(game, Phase.BeginTurn);
                 Do(() => Assert.Equal(10, game.Zombies.Where((z, i) => z.Token.Location != before[i]).Count()));
+
+                // A horde of which no zombie can move (each has moved already): its movement ends all the same, the next turn begins.
+                EndGame();
+                game = NewGame("survival", Brain.Human);
+                PlaySurvivalTurnToEnd(game);
+                Do(() => game.Zombies.ForEach(z => z.WasMoved = true));
+                Log(game, new EndTurnEvent());
+                Running.WaitFor(() => game.CurrentPlayer.CurrentPhase == Phase.BeginTurn && !game.Log.HasEventPending, 30);
             }
             finally
             {
@@ -935,6 +958,15 @@ namespace Zombies.Tests
         }
 
         [Fact]
+        public void ListParameterKeepsItsChoiceForAValueItDoesNotOffer()
+        {
+            var parameter = new ListParameter { PossibleValues = new List<int> { 2, 3, 5 } };
+            parameter.Value = 3;
+            parameter.Value = 4;
+            Assert.Equal(3, parameter.Value);
+        }
+
+        [Fact]
         public void SaveThenLoadGivesTheSameGame()
         {
             SetTrial(false);
@@ -966,6 +998,13 @@ namespace Zombies.Tests
                 Do(() => loaded.ResumeTurn());                          // the HUD resumes a loaded game's turn
                 Running.WaitFor(() => !loaded.Log.HasEventPending && loaded.CurrentPlayer.CurrentPhase != Phase.ResumeTurn && loaded.CurrentPlayer.CurrentPhase != Phase.Pending);
                 Assert.Equal(Do(() => Snapshot(game)), Do(() => Snapshot(loaded)));
+
+                // A save cut short (the app closed while writing it) is not played half loaded: its loading fails.
+                EndGame();
+                Do(() => { using (var file = XnaGame.GetFileStream(saved, System.IO.FileMode.Open)) file.SetLength(file.Length / 2); });
+                var failed = Assert.Throws<Exception>(() => Do(() => XnaGame.GetInstance().CreateGame(menus.GameParams)));
+                Assert.IsType<System.IO.InvalidDataException>(failed.InnerException);
+                Running.WaitFor(() => ZombiesGame.ActiveGame.GameScreen.ScreenState == Belvefen.Zombies.Framework.ScreenState.Active);   // ended once its screen has loaded
             }
             finally
             {

@@ -127,6 +127,11 @@ namespace Zombies.Tests
                     Assert.Equal(new Vector2(200, 100), press.Position);
                     Assert.Empty(mouse.Gestures);
 
+                    input.Update(frame);            // held still a frame: the touch goes on where it is
+                    TouchLocation held = Assert.Single(mouse.CurrentTouchState);
+                    Assert.Equal(TouchLocationState.Moved, held.State);
+                    Assert.Equal(new[] { press.Id, 200, 100 }, new[] { held.Id, (int)held.Position.X, (int)held.Position.Y });
+
                     HoldMouse(203, 102, false);
                     input.Update(frame);
                     TouchLocation release = Assert.Single(mouse.CurrentTouchState);
@@ -155,6 +160,51 @@ namespace Zombies.Tests
                 {
                     sdlMouseState.SetValue(null, realMouseState);
                     TouchPanel.EnabledGestures = enabled;
+                }
+            });
+        }
+
+        // The menus as MenuScreen hands them the touches.
+        class TouchesSeen : Belvefen.Zombies.MenuSystem.ZombiesMenuSystem
+        {
+            public readonly List<FengShui.TouchEvent> Touches = new List<FengShui.TouchEvent>();
+            public TouchesSeen() : base(XnaGame.GetInstance(), 800, 480) { }
+            public override bool handleTouch(FengShui.TouchEvent touch) { Touches.Add(touch); return false; }
+        }
+
+        [Fact]
+        public void MenuScreenLetsGoOfATouchWhoseReleaseItMissedAndTakesTheNextOne()
+        {
+            RunningGame.Instance.Do(() =>
+            {
+                try
+                {
+                    var input = new Input();
+                    input.Initialize();
+                    var menus = new TouchesSeen();
+                    var screen = new Belvefen.Zombies.MenuSystem.MenuScreen(menus);
+                    var frame = new GameTime(TimeSpan.FromSeconds(5), TimeSpan.FromSeconds(1 / 30.0));
+
+                    HoldMouse(200, 100, true);
+                    input.Update(frame);
+                    screen.HandleInput(input, frame);
+                    HoldMouse(200, 100, false);
+                    input.Update(frame);            // the release, taken by a screen above: this one never sees it
+                    for (int i = 0; i < 3; i++)
+                    {
+                        input.Update(frame);
+                        screen.HandleInput(input, frame);
+                    }
+                    HoldMouse(300, 200, true);
+                    input.Update(frame);
+                    screen.HandleInput(input, frame);
+
+                    FengShui.TouchEvent last = menus.Touches[menus.Touches.Count - 1];
+                    Assert.Equal(new[] { (int)FengShui.TouchType.Begin, 300, 200 }, new[] { (int)last.type, last.x, last.y });
+                }
+                finally
+                {
+                    sdlMouseState.SetValue(null, realMouseState);
                 }
             });
         }
@@ -253,6 +303,32 @@ namespace Zombies.Tests
             var restarted = new Prefs();
             restarted.Load();
             Assert.Equal(new[] { ZombiesAchievement.OmegaMan }, restarted.EarnedAchievements);
+        }
+
+        [Fact]
+        public void AchievementListOpenedAgainShowsEachAchievementOnce()
+        {
+            RunningGame game = RunningGame.Instance;
+            var earned = game.Do(() => new ZombiesAchievement(ZombiesAchievement.OmegaMan, XnaGame.GetInstance().BlockedIcon));
+            var toaster = game.Do(() => (Belvefen.Zombies.MenuSystem.AchievementToaster)typeof(Belvefen.Zombies.MenuSystem.ZombiesMenuSystem)
+                .GetField("toaster", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(game.Menus));
+            FengShui.MenuItem list = game.Do(() => toaster.itemsKeyed["achievement_list"]);
+            game.Do(() => XnaGame.GetAchievementList().Add(earned));
+            try
+            {
+                for (int shown = 0; shown < 2; shown++)
+                {
+                    game.Do(() => toaster.handleAction(toaster.itemsKeyed["toaster"], "set achievements"));    // the toast tapped
+                    game.WaitFor(() => list.IsShown() && !list.isBusy());
+                    Assert.True(game.Do(() => game.Menus.HandleBackKey()));
+                    game.WaitFor(() => !list.visible);
+                }
+                Assert.Single(game.Do(() => list.children["scrollbox"].children), row => row.visible);
+            }
+            finally
+            {
+                game.Do(() => XnaGame.GetAchievementList().Remove(earned));
+            }
         }
 
         [Fact]

@@ -226,8 +226,9 @@ namespace Belvefen.Zombies
             MapRenderer = new MapRenderer(this.GraphicsDevice);
 
             savegameStorage = IsolatedStorageFile.GetUserStoreForApplication();
-            Prefs = new Prefs();
-            Prefs.Load();
+            Prefs prefs = new Prefs();
+            prefs.Load();
+            Prefs = prefs;  // only once loaded: a deactivation meanwhile must not save the defaults over the stored ones
 
             trialTimer.Reset();
 

@@ -643,7 +643,8 @@ namespace Belvefen.Zombies.MenuSystem
                     {
                         trade.Color = CurrentPlayer.Color;
                         trade.PlayerTokenColor = CurrentPlayer.PlayerTokenColor;
-                        trade.Icon = HumanIcons[trade.PlayerTokenColor];
+                        if(!trade.IsSignedInGamer || XnaGame.GetInstance().SignedInGamer == null)
+                            trade.Icon = HumanIcons[trade.PlayerTokenColor];
                     }
 
                         CurrentPlayer.Color = color;

@@ -76,7 +76,14 @@ namespace Belvefen.Zombies.MenuSystem
 							using( Stream imageFileStream = XnaGame.GetFileStream( thumbnailFileName, FileMode.Open ) )
 							{
 								Texture2D image = FromStream( parent.Game.GraphicsDevice, imageFileStream, thumbnailElement.getWidth(), thumbnailElement.getHeight(), false );
-								Thumbnails.Add( game, image );
+								lock( Thumbnails )
+								{
+									// the menu was left while this thread loaded: its thumbnails are let go
+									if( loadingThread == Thread.CurrentThread )
+										Thumbnails.Add( game, image );
+									else
+										image.Dispose();
+								}
 							}
 						}
 						catch( Exception ) {}
@@ -216,9 +223,13 @@ namespace Belvefen.Zombies.MenuSystem
 			
 			// Dispose resources
 			if( loadingThread != null ) loadingThread.IsBackground = true;
-			foreach( string filename in this.Thumbnails.Keys )
-				this.Thumbnails[filename].Dispose();
-			this.Thumbnails.Clear();
+			lock( Thumbnails )
+			{
+				loadingThread = null;	// a loader still running disposes what it loads from now on
+				foreach( string filename in this.Thumbnails.Keys )
+					this.Thumbnails[filename].Dispose();
+				this.Thumbnails.Clear();
+			}
 		}
 
 		public override bool HandleBackKey()

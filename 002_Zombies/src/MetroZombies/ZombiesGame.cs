@@ -615,9 +615,10 @@ namespace Belvefen.Zombies.Game
                         CurrentPlayer.AddPhase(Phase.BeginTurn);
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
-
+                // a game half loaded can't be played: the failure goes to whoever asked for the game
+                throw new InvalidDataException("The saved game " + SaveFileName + " could not be loaded.", e);
             }
         }
 
@@ -991,7 +992,7 @@ namespace Belvefen.Zombies.Game
             Log.Save(e);
 
             var handler = GameOver;
-            e.Player.IsWinner = true;
+            e.Player.IsWinner = e.GameOverCondition != GameOverCondition.Defeat;   // a defeat has no winner
             XnaGame.Prefs.IncrementStat("games_played");
             if (e.Player.IsSignedinGamer)
             {
@@ -1717,11 +1718,9 @@ namespace Belvefen.Zombies.Game
             }
             else
             {
-                if (GameType != GameType.SurvivalHorror)
-                {
-                    OnZombieMovementEnded(EventArgs.Empty);
-                    CurrentPlayer.ExitPhase(Phase.ZombieMovement);
-                }
+                // no zombie (left) to move, the survival horde's as well: the zombie movement ends
+                OnZombieMovementEnded(EventArgs.Empty);
+                CurrentPlayer.ExitPhase(Phase.ZombieMovement);
             }
             return false;
         }

@@ -122,9 +122,10 @@ namespace SkinnedModel
             // Initialize bone transforms to the bind pose.
             skinningData.BindPose.CopyTo(boneTransforms, 0);
 
+            // No keyframe applied yet (a random start time reads the keyframes at time 0 too)
             for(int Index = 0; Index < keyframeIndex.Length; Index += 1)
             {
-                keyframeIndex[Index] = TimeSpan.Zero;
+                keyframeIndex[Index] = TimeSpan.MinValue;
             }
 
             Update( currentTimeValue, false );

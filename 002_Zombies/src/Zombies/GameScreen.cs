@@ -44,7 +44,7 @@ namespace Belvefen.Zombies
 
         #region Public Variables
 
-        public CameraSetting[] CameraSettings = new CameraSetting[]
+        public CameraSetting[] CameraSettings = new CameraSetting[]   // indexed by ZoomLevel
         {
             // None (Unused)
             new CameraSetting { },
@@ -70,35 +70,35 @@ namespace Belvefen.Zombies
                 Up = Vector3.Up
             },
 
-            // CellSelectionFar
+            // PopulateTile
             new CameraSetting
             {
                 Offset = new Vector3(0, 70, 0),
                 Up = Vector3.Forward
             },
 
-            // CellSelectionMedium
+            // CellSelectionClose
             new CameraSetting
             {
                 Offset = new Vector3(0, 60, 25.392f),
                 Up = Vector3.Forward
             },
 
-            // CellSelectionClose
+            // CellSelectionMedium
             new CameraSetting
             {
                 Offset = new Vector3(0, 115.024f, 31.899f),
                 Up = Vector3.Forward
             },
 
-            // Overhead
+            // CellSelectionFar
             new CameraSetting
             {
                 Offset = new Vector3(0, 225, 0),
                 Up = Vector3.Forward
             },
 
-            // WinScreen
+            // TileSideView (WinScreen)
             new CameraSetting
             {
                 Offset = new Vector3(-25.2f, 54f, 49.5f),
@@ -417,6 +417,9 @@ namespace Belvefen.Zombies
 
             this.ZombiesGame.MovementRollStarted -=
                 new EventHandler(ZombiesGame_MovementRollStarted);
+
+            this.ZombiesGame.PlayerTurnEnded -=
+                new PlayerEventHandler(ZombiesGame_PlayerTurnEnded);
 
             Player.PlaceTileView = null;
             Player.PlaceTokensView = null;
@@ -1100,8 +1103,8 @@ namespace Belvefen.Zombies
                         // moves the icon onscreen.
                         if (onscreenPosition.Z > 1)
                         {
-                            onscreenPosition.X = -onscreenPosition.X;
-                            onscreenPosition.Y = -onscreenPosition.Y;
+                            onscreenPosition.X = 2 * this.MainViewport.Bounds.Center.X - onscreenPosition.X;   // mirrored about the view's centre
+                            onscreenPosition.Y = 2 * this.MainViewport.Bounds.Center.Y - onscreenPosition.Y;
                         }
 
                         Point location = new Point()

@@ -51,8 +51,7 @@ namespace Belvefen.Zombies.Framework{
                         GestureType.Tap, gameTime.TotalGameTime,
                         current, Vector2.Zero, Vector2.Zero, Vector2.Zero ) );
                 }
-            } else if ( previous != current &&
-                CurrentMouseState.LeftButton == ButtonState.Pressed ){
+            } else if ( CurrentMouseState.LeftButton == ButtonState.Pressed ){ // moved, or held still: the touch goes on
                 if ( CurrentTouchState.Count == 0 ){
                     _touches[ 0 ] = new TouchLocation( nextId, TouchLocationState.Moved, current );
                 } else{

@@ -21,10 +21,10 @@ namespace Belvefen.Zombies.Game
 			{
 				if (PlacedTiles.Count == 0) { return Rectangle.Empty; }
 				
-				int _left = 0;
-				int right = 0;
-				int top = 0;
-				int bottom = 0;
+				int _left = int.MaxValue;
+				int right = int.MinValue;
+				int top = int.MaxValue;
+				int bottom = int.MinValue;
 				
 				foreach (MapTile tile in PlacedTiles)
 				{
@@ -487,7 +487,7 @@ namespace Belvefen.Zombies.Game
 				location.Score = movementRemaining;
 				reachableLocations.Add(location);
 			}
-			else if (movementRemaining > location.Score)
+			else if (movementRemaining > reachableLocations[index].Score)
 			{
 				reachableLocations.Remove(location);
 				location.Score = movementRemaining;

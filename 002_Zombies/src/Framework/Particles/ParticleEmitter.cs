@@ -57,6 +57,7 @@ namespace Belvefen.Zombies.Framework.Particles
 		{
 			this.liveParticles.Clear();
 			this.IsActive = false;
+			this.effect.Dispose();
 		}
 
 		public void Update(GameTime gameTime)

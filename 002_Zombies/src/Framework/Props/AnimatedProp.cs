@@ -114,6 +114,13 @@ namespace Belvefen.Zombies.Framework
 			this.vertexBuffers = new VertexBufferBinding[] { new VertexBufferBinding(this.cpuSkinningData.StaticVertexBuffer), new VertexBufferBinding(this.dynamicVertices) };
 		}
 
+		protected override void Dispose(bool disposing)
+		{
+			if (disposing)
+				this.dynamicVertices.Dispose();
+			base.Dispose(disposing);
+		}
+
 		// We will replace the Target version of this method because we will wait till draw to apply the texture
 		protected override void ApplyTexture()
 		{

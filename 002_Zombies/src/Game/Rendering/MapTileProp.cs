@@ -171,7 +171,7 @@ namespace Belvefen.Zombies.Rendering
                 Paused = true,
                 Callback = () =>
                 {
-                    if (IsOnScreen)
+                    if (IsOnScreen && particleEngine != null)
                     {
                         for (int i = 0; i < 3; i++)
                         {
@@ -667,6 +667,11 @@ namespace Belvefen.Zombies.Rendering
             foreach (var e in buildingLandEffectEmitters)
                 e.Destroy();
             buildingLandEffectEmitters.Clear();
+
+            // this prop's own texture coordinates (the static buffer is the mesh part's, shared)
+            if (VertexBuffers != null)
+                foreach (var bindings in VertexBuffers.Values)
+                    bindings[1].VertexBuffer.Dispose();
         }
 
         private void LoadMeshes(Model model)
@@ -783,6 +788,7 @@ namespace Belvefen.Zombies.Rendering
             VertexBuffers.Add(part, new VertexBufferBinding[] { 
                 new VertexBufferBinding(tag["StaticVertexBuffer"] as VertexBuffer), new VertexBufferBinding(dynamicVertexBuffer) });
 
+            int textureFrame = 0;   // each animated part keeps its own frame
             Timer timer = new Timer(TimeSpan.FromSeconds(AnimatedTextureTimings[Tile.Name][0])) { Repeats = true };
             timer.Callback = () =>
             {

@@ -17,6 +17,7 @@ namespace Belvefen.Zombies.Game
             }
             set
             {
+                int previousIndex = SelectedIndex;
                 SelectedIndex = 0;
                 while(SelectedIndex < PossibleValues.Count)
                 {
@@ -26,6 +27,7 @@ namespace Belvefen.Zombies.Game
                     }
                     ++SelectedIndex;
                 }
+                SelectedIndex = previousIndex;  // not a possible value: the selection stays
             }
         }
     }

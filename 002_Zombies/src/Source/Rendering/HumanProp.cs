@@ -387,6 +387,9 @@ namespace Belvefen.Zombies.Rendering
                     Token.Owner.CardActivated -= Player_CardActivated;
                     Token.Owner.CardPlayedOn -= Player_CardPlayedOn;
                     Token.Owner.Respawned -= Player_Respawned;
+                    Token.Owner.TurnStarted -= StopResting;
+                    Token.Owner.TurnEnded -= StopShaking;
+                    Token.Owner.TurnEnded -= Owner_TurnEnded;
                 }
             }
 

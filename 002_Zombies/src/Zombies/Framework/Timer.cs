@@ -145,11 +145,11 @@ namespace Belvefen.Zombies.Framework
         ///   timer expired during the same iteration it is updated.
         /// </summary>
         /// <param name="newDuration">Expiration duration.</param>
-        /// <param name="compensateForDrift">Fast forward the timer by the drift time.</param>
+        /// <param name="compensateForDrift">Fast forward the timer by the drift time (less the whole durations in it).</param>
         public void Reset(TimeSpan newDuration, bool compensateForDrift)
         {
             if (compensateForDrift) {
-                Elapsed = Drift;
+                Elapsed = newDuration > TimeSpan.Zero ? TimeSpan.FromTicks(Drift.Ticks % newDuration.Ticks) : TimeSpan.Zero;
             }
             else {
                 Elapsed = TimeSpan.Zero;

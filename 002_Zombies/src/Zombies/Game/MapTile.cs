@@ -158,6 +158,20 @@ namespace Belvefen.Zombies.Game
 						break;
 				}
 
+				//
+				// The collectable item moved with its cell data.
+				//
+				for ( var c = 0; c < 3; ++c )
+				{
+					for ( var r = 0; r < 3; ++r )
+					{
+						if ( Cells[ c ][ r ].HasFlare )
+						{
+							FlareCell = Cells[ c ][ r ];
+						}
+					}
+				}
+
 				OnFacingChanged(EventArgs.Empty);
 			}
 		}

@@ -34,7 +34,7 @@ namespace Belvefen.Zombies.Game
     }
     public PlayerData Clone()
     {
-      return new PlayerData() { Brain = this.Brain, Personality = this.Personality, Color = this.Color, Name = this.Name, Icon = this.Icon, IsLocalPlayer = this.IsLocalPlayer, PlayerTokenColor = this.PlayerTokenColor, IsSignedInGamer = this.IsSignedInGamer };
+      return new PlayerData() { Brain = this.Brain, Personality = this.Personality, Color = this.Color, Name = this.Name, Icon = this.Icon, IsLocalPlayer = this.IsLocalPlayer, PlayerTokenColor = this.PlayerTokenColor, IsSignedInGamer = this.IsSignedInGamer, TutorialTipsEnabled = this.TutorialTipsEnabled, CardTipsEnabled = this.CardTipsEnabled };
     }
   }
 }

@@ -101,6 +101,8 @@ namespace Belvefen.Zombies.MenuSystem
 				List<ZombiesAchievement> achievements = XnaGame.GetAchievementList();
 				FengShui.MenuItem scrollbox = list.children["scrollbox"];
 				FengShui.MenuItem template = scrollbox.children["achievement"];
+				scrollbox.children.Clear();			// the rows of the last time the list was shown go
+				scrollbox.insertChild(0, template);
 				for (int i = 0; i < achievements.Count; ++i)
 				{
 					FengShui.MenuItem item = template.clone(this);

@@ -94,6 +94,7 @@ namespace Belvefen.Zombies.MenuSystem
             else if (isPressed) {
                 //This is 2-3 frames slower than my regular approach when working correctly, but avoids a condition that can happen on some Windows Phones where TouchState can be wrong for one frame.
                 needRedraw |= menu.handleTouch(processRawInput((int)lastTouchState[0].Position.X, (int)lastTouchState[0].Position.Y, TouchType.Continued, (long)gameTime.TotalGameTime.TotalMilliseconds));
+                isPressed = false;  // bridged once: if the touch is still gone next frame, its release was missed and it is let go
             }
             else {
                 touchId = -1;

@@ -1,3 +1,4 @@
+using System;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 
@@ -10,6 +11,7 @@ namespace Belvefen.Zombies.Rendering
 		const float WaterSpeed = 0.001f;
 		static DynamicVertexBuffer vertexBuffer;
 		static VertexPositionNormalTexture[] vertices;
+		static TimeSpan movedAt = TimeSpan.MinValue;
 		
 		public WaterProp(Model model, Texture2D texture) : base(model, texture)
 		{
@@ -30,6 +32,10 @@ namespace Belvefen.Zombies.Rendering
 		public override void Update(GameTime gameTime)
 		{
 			base.Update(gameTime);
+			
+			// the vertices are shared by every water prop: they move once a frame
+			if (gameTime.TotalGameTime == movedAt) return;
+			movedAt = gameTime.TotalGameTime;
 			
 			// move texture by WaterSpeed * elapsed time.
 			float amount = (float)(WaterSpeed * gameTime.ElapsedGameTime.TotalMilliseconds);

@@ -3303,7 +3303,8 @@ namespace Belvefen.Zombies.MenuSystem
                                 if (!activeModifiers.Contains(mod))
                                 {
                                     diceTotal += mod.Modifier;
-                                    diceMultiplier *= mod.Multiplier;
+                                    if (mod.Multiplier != 0.0f)
+                                        diceMultiplier *= mod.Multiplier;
                                     movementRoll.children["total"].text = diceTotal.ToString();
                                     movementRoll.prepare();
 
@@ -3368,7 +3369,8 @@ namespace Belvefen.Zombies.MenuSystem
                                 if (!activeModifiers.Contains(mod))
                                 {
                                     diceTotal += mod.Modifier;
-                                    diceMultiplier *= mod.Multiplier;
+                                    if (mod.Multiplier != 0.0f)
+                                        diceMultiplier *= mod.Multiplier;
                                     combatHud.children["total"].text = diceTotal.ToString();
                                     combatHud.prepare();
 
@@ -3869,7 +3871,7 @@ namespace Belvefen.Zombies.MenuSystem
                 {
                     useHeart.show(0);
                 }
-                else if (CurrentPlayer.Hearts <= 0 && useHeart.IsShown())
+                else if (CurrentPlayer.Hearts <= 1 && useHeart.IsShown())
                 {
                     useHeart.hide(0);
                 }

@@ -113,6 +113,7 @@ namespace Belvefen.Zombies
 
 					if (instance.State == SoundState.Stopped)
 					{
+						instance.Dispose();
 						Instances.RemoveAt(i);
 						delta++;
 					}

@@ -575,6 +575,13 @@ namespace Belvefen.Zombies.Rendering
                 ParticleEngine = null;
             }
 
+            // what the renderer made itself, not the content manager
+            spriteBatch.Dispose();
+            if (tileEffect != null) tileEffect.Dispose();
+            if (blankTexture != null) blankTexture.Dispose();
+            if (Texture1 != null) Texture1.Dispose();
+            if (Texture2 != null) Texture2.Dispose();
+
             content.Unload();
         }
 
@@ -1674,6 +1681,11 @@ namespace Belvefen.Zombies.Rendering
                 }
 
                 graphicsDevice.SetRenderTarget(null);
+
+                // keyed: the source and the blend states are done with
+                originalTexture.Dispose();
+                blackPixelFix.Dispose();
+                nonBlackPixels.Dispose();
             };
 
             lock (pendingTextureDraws)
@@ -2348,6 +2360,7 @@ namespace Belvefen.Zombies.Rendering
             var prop = tiles[e.Tile];
             prop.Dispose();
             tiles.Remove(e.Tile);
+            RefreshDrawList = true;
         }
 
         private void Map_TokenPlaced(object sender, TokenEventArgs e)
