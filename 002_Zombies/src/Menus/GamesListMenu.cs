@@ -78,7 +78,7 @@ namespace Belvefen.Zombies.MenuSystem
 								Texture2D image = FromStream( parent.Game.GraphicsDevice, imageFileStream, thumbnailElement.getWidth(), thumbnailElement.getHeight(), false );
 								lock( Thumbnails )
 								{
-									// the menu was left while this thread loaded: its thumbnails are let go
+									// a loader the list has left (finished) lets go of what it still makes
 									if( loadingThread == Thread.CurrentThread )
 										Thumbnails.Add( game, image );
 									else

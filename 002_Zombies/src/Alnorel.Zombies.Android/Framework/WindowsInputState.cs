@@ -26,7 +26,6 @@ namespace Belvefen.Zombies.Framework{
                 CurrentGamePadState = new GamePadState( Vector2.Zero, Vector2.Zero, 0, 0, Buttons.Back );
         }
         protected override void UpdateTouchPanel( GameTime gameTime ){
-            Vector2 previous = new Vector2( PreviousMouseState.X, PreviousMouseState.Y );
             Vector2 current = new Vector2( CurrentMouseState.X, CurrentMouseState.Y );
             Gestures.Clear();
             if ( PreviousMouseState.LeftButton == ButtonState.Released &&

@@ -103,7 +103,6 @@ namespace Belvefen.Zombies.Rendering
         /// </summary>
         public bool                                 Tinted { get; set; }
 
-        private int                                 textureFrame;
         public DisableStructureReasons              DisableStructureReasons;
         public TimeSpan                             EnterCenterOfViewTime;
         public TimeSpan                             ExitCenterOfViewTime;
@@ -788,7 +787,7 @@ namespace Belvefen.Zombies.Rendering
             VertexBuffers.Add(part, new VertexBufferBinding[] { 
                 new VertexBufferBinding(tag["StaticVertexBuffer"] as VertexBuffer), new VertexBufferBinding(dynamicVertexBuffer) });
 
-            int textureFrame = 0;   // each animated part keeps its own frame
+            int textureFrame = 0;   // each animated part's own frame
             Timer timer = new Timer(TimeSpan.FromSeconds(AnimatedTextureTimings[Tile.Name][0])) { Repeats = true };
             timer.Callback = () =>
             {
