@@ -1,6 +1,15 @@
-using Belvefen.Zombies.Game;
-
 namespace Belvefen.Zombies.Game.Events
 {
-	internal delegate void CombatEventHandler(object sender, CombatEventArgs e);
+    struct CombatEventArgs
+    {
+        public Player Player { get; private set; }
+        public Zombie Zombie { get; private set; }
+
+        public CombatEventArgs(Player player, Zombie zombie)
+            : this()
+        {
+            this.Player = player;
+            this.Zombie = zombie;
+        }
+    }
 }

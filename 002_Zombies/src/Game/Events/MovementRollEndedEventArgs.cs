@@ -2,5 +2,14 @@ using Belvefen.Zombies.Game;
 
 namespace Belvefen.Zombies.Game.Events
 {
-	internal delegate void MovementRollEndedEventHandler(object sender, MovementRollEndedEventArgs e);
+    internal struct MovementRollEndedEventArgs
+    {
+        public bool MovementSkipped { get; private set; }
+
+        public MovementRollEndedEventArgs(bool movementSkipped)
+            : this()
+        {
+            this.MovementSkipped = movementSkipped;
+        }
+    }
 }

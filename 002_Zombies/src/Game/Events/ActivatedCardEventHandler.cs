@@ -1,0 +1,4 @@
+namespace Belvefen.Zombies.Game.Events
+{
+	internal delegate void ActivatedCardEventHandler(object sender, ActivatedCardEventArgs e);
+}
