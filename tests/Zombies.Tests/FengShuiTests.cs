@@ -47,8 +47,8 @@ namespace Zombies.Tests
         // as MenuScreen sends a tap
         static void Tap(Menu menu, int x, int y)
         {
-            menu.handleTouch(new TouchEvent(x, y, TouchType.Begin, 1000));
-            menu.handleTouch(new TouchEvent(x, y, TouchType.End, 1080));
+            menu.handleTouch(new TouchEvent(x, y, TouchType.Press, 1000));
+            menu.handleTouch(new TouchEvent(x, y, TouchType.Release, 1080));
         }
 
         static GameTime Ms(int ms)
@@ -122,7 +122,7 @@ namespace Zombies.Tests
             var menu = MenuWith(item);
 
             item.hide();
-            Assert.Equal(MenuItemState.Hiding, item.state);
+            Assert.Equal(MenuItemState.STATE_TRANSITION_OUT, item.state);
             Assert.True(item.visible);
             Assert.False(item.IsShown());
             menu.update(Ms(100));
@@ -130,7 +130,7 @@ namespace Zombies.Tests
             Assert.NotEqual(Menu.STATE_IDLE, menu.state);
             menu.update(Ms(100));
             Assert.False(item.visible);
-            Assert.Equal(MenuItemState.Active, item.state);
+            Assert.Equal(MenuItemState.STATE_IDLE, item.state);
             item.visible = true;                    // as the HUD brings back its dice
             Assert.True(item.IsShown());
             Assert.Equal(255, item.alpha);
@@ -199,7 +199,7 @@ namespace Zombies.Tests
         {
             var log = Item("log", 0, 0, 300, 20);
             var text = Item("event", 10, 0, 50, 20);
-            text.type = MenuItemType.Text;
+            text.type = MenuItemType.TYPE_TEXT;
             text.isAnimating = true;
             text.anim_speed = 100;
             text.marqueeLoop = false;
@@ -214,7 +214,7 @@ namespace Zombies.Tests
 
             // slower than a pixel a frame, it still scrolls at its speed: 30 pixels a second over sixty 16 ms frames
             var slow = Item("event", 10, 0, 50, 20);
-            slow.type = MenuItemType.Text;
+            slow.type = MenuItemType.TYPE_TEXT;
             slow.isAnimating = true;
             slow.anim_speed = 30;
             log.insertChild(0, slow);

@@ -533,7 +533,7 @@ namespace Zombies.Tests
                 // A player with a card in play who has seen the card review tip is told to use the card while reviewing.
                 ZombiesGame game = StartTurn((g, human) =>
                 {
-                    human.CompletedTips.Add(TutorialTip.CARD_DRAW_TUTORIAL_REVIEW);
+                    human.CompletedTips.Add(TutorialTip.CardsDrawn);
                     EventCard card = g.EventDeck.CreateCard(g.EventCards["hey_look_a_shotgun"]);
                     card.Owner = human;
                     human.CardsInPlay.Add(card);
@@ -544,7 +544,7 @@ namespace Zombies.Tests
 
                 Run.Tap(600, 240);
                 Run.WaitFor(() => !Item("tutorial", "zombie_box").IsShown());
-                Assert.Contains(TutorialTip.USE_CARD_IN_PLAY, Get(() => game.Players[0].CompletedTips));
+                Assert.Contains(TutorialTip.CardsInPlay, Get(() => game.Players[0].CompletedTips));
                 Assert.True(Shown("card_hud"));
             }
             finally

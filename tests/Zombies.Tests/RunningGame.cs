@@ -89,8 +89,8 @@ namespace Zombies.Tests
         // A press and release at one spot, as MenuScreen hands the touch panel's to the menus.
         public void Tap(int x, int y)
         {
-            Do(() => Menus.handleTouch(new TouchEvent(x, y, TouchType.Begin, 0)));
-            Do(() => Menus.handleTouch(new TouchEvent(x, y, TouchType.End, 0)));
+            Do(() => Menus.handleTouch(new TouchEvent(x, y, TouchType.Press, 0)));
+            Do(() => Menus.handleTouch(new TouchEvent(x, y, TouchType.Release, 0)));
         }
 
         // From the start to the main menu, skipping the logos as a player does.

@@ -200,7 +200,7 @@ namespace Zombies.Tests
                     screen.HandleInput(input, frame);
 
                     FengShui.TouchEvent last = menus.Touches[menus.Touches.Count - 1];
-                    Assert.Equal(new[] { (int)FengShui.TouchType.Begin, 300, 200 }, new[] { (int)last.type, last.x, last.y });
+                    Assert.Equal(new[] { (int)FengShui.TouchType.Press, 300, 200 }, new[] { (int)last.type, last.x, last.y });
                 }
                 finally
                 {

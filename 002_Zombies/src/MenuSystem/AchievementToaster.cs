@@ -112,7 +112,7 @@ namespace Belvefen.Zombies.MenuSystem
 					item.children["score"].text = achievements[i].GamerScore.ToString() + " g";
 					item.children["date"].text = XnaGame.Text["achievement_locked"];
 					item.children["icon"].image = achievements[i].Picture;
-					item.children["icon"].type = FengShui.MenuItemType.sprite;
+					item.children["icon"].type = FengShui.MenuItemType.TYPE_IMAGE;
 					item.prepare();
 					item.y = scrollbox.contentSizeHeight + 20;
 					scrollbox.children.Add(item);
@@ -125,7 +125,7 @@ namespace Belvefen.Zombies.MenuSystem
 		public override void update(GameTime gameTime)
 		{
 			base.update(gameTime);
-			if (timeoutDelay.TotalMilliseconds > 0 && toaster.state == FengShui.MenuItemState.shown)
+			if (timeoutDelay.TotalMilliseconds > 0 && toaster.state == FengShui.MenuItemState.STATE_IDLE)
 			{
 				timeoutDelay -= gameTime.ElapsedGameTime;
 				if (timeoutDelay.TotalMilliseconds <= 0)

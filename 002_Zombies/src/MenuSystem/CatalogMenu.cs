@@ -89,7 +89,7 @@ namespace Belvefen.Zombies.MenuSystem
       newCardMenu.name = index.ToString();
       newCardMenu.children[ "image" ].image = card.DetailImage;
       newCardMenu.children[ "image" ].imageSrcRect = ZombiesMenuSystem.CardSourceRect;
-      newCardMenu.children[ "image" ].type = MenuItemType.sprite;
+      newCardMenu.children[ "image" ].type = MenuItemType.TYPE_IMAGE;
 
       newCardMenu.prepare();
       newCardMenu.show();
@@ -143,7 +143,7 @@ namespace Belvefen.Zombies.MenuSystem
       MenuItem detailPanel = itemsKeyed[ "detail_card" ];
       detailPanel.children[ "image" ].image = currentCard.DetailImage;
       detailPanel.children[ "image" ].imageSrcRect = ZombiesMenuSystem.CardSourceRect;
-      detailPanel.children[ "image" ].type = MenuItemType.sprite;
+      detailPanel.children[ "image" ].type = MenuItemType.TYPE_IMAGE;
 
       MenuItem titleMenu = detailPanel.children[ "name" ];
       titleMenu.children[ "large" ].visible = true;

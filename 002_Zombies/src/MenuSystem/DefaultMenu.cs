@@ -265,12 +265,12 @@ namespace Belvefen.Zombies.MenuSystem
 
             switch (touch.type) {
                 // Store item that was under touch start
-                case TouchType.Down:
+                case TouchType.Press:
                     initialSelectedItem = selectedItem;
                     break;
                 
                 // Do selection if initialSelected was not hit but selected was
-                case TouchType.Up:
+                case TouchType.Release:
                     if (initialSelectedItem == null && selectedItem != null) {
                         float distance = Vector2.Distance(TouchStart, new Vector2() { X = touch.x, Y = touch.y });
                         if (distance <= 40f) {
@@ -290,7 +290,7 @@ namespace Belvefen.Zombies.MenuSystem
 
         public override void itemWasActivated(FengShui.MenuItem item)
         {
-            if (item.type == MenuItemType.Action || (item.allowFocus && (item.nav_select.Length > 0))) {
+            if (item.type == MenuItemType.TYPE_BUTTON || (item.allowFocus && (item.nav_select.Length > 0))) {
                 AudioManager.PlayCue(AudioManager.SoundCue.Select);
             }
         }
@@ -581,7 +581,7 @@ namespace Belvefen.Zombies.MenuSystem
             // Draw a surrounding stroke
             if (item.stroke_width > 0) {
                 // Skip strokes on non-text elements for now.
-                if (item.type == MenuItemType.Button || item.type == MenuItemType.TextArea || item.type == MenuItemType.Text) {
+                if (item.type == MenuItemType.TYPE_MARQUEE_TEXT || item.type == MenuItemType.TYPE_WRAPPED_TEXT || item.type == MenuItemType.TYPE_TEXT) {
                     int step = (item.stroke_width > 1) ? 1 : 2;
 
                     for (int i = -1; i <= 1; i += step) {
@@ -614,7 +614,7 @@ namespace Belvefen.Zombies.MenuSystem
         {
             item.image = image;
             item.imageSrcRect = ZombiesMenuSystem.CardSourceRect;
-            item.type = MenuItemType.Image;
+            item.type = MenuItemType.TYPE_IMAGE;
         }
         #endregion
     }
@@ -654,7 +654,7 @@ namespace Belvefen.Zombies.MenuSystem
                 clone.children["name"].text = achievement.Name;
                 clone.children["score"].text = achievement.GamerScore.ToString() + " g";
                 clone.children["icon"].image = achievement.Picture;
-                clone.children["icon"].type = MenuItemType.Image;
+                clone.children["icon"].type = MenuItemType.TYPE_IMAGE;
                 
                 // Display completed achievements with their description
                 if (achievement.IsEarned) {

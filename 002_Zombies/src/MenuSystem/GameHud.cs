@@ -240,9 +240,9 @@ namespace Belvefen.Zombies.MenuSystem
                 Repeats = false,
                 Callback = () =>
                 {
-                    if (CurrentTip == TutorialTip.NONE && CurrentPlayer.CardsInPlay.Count > 0)
+                    if (CurrentTip == TutorialTip.None && CurrentPlayer.CardsInPlay.Count > 0)
                     {
-                        DisplayTip(TutorialTip.USE_CARD_IN_PLAY);
+                        DisplayTip(TutorialTip.CardsInPlay);
                     }
                 }
             };
@@ -442,7 +442,7 @@ namespace Belvefen.Zombies.MenuSystem
                                 finger.isAnimating = false;
                                 finger.frame = 0;
                                 int delay = (int)Math.Max(poi.Duration, finger.TransitionTimeRemaining);
-                                finger.TransitionTo(TransitionEffect.Move, (int)poi.Location.X, (int)poi.Location.Y, 0, delay);
+                                finger.TransitionTo(TransitionEffect.EASE, (int)poi.Location.X, (int)poi.Location.Y, 0, delay);
                                 finger.toAlpha = 255;
                                 if (tutorialPokeTimer.Paused)
                                 {
@@ -464,7 +464,7 @@ namespace Belvefen.Zombies.MenuSystem
                 {
                     if (!finger.isAnimating)
                     {
-                        finger.start(AnimationStyle.Loop, -1);
+                        finger.start(AnimationStyle.ANIM_NORMAL, -1);
                     }
 
                     if (pointsOfInterest.Count > 0)
@@ -594,7 +594,7 @@ namespace Belvefen.Zombies.MenuSystem
             ShowTurnPhase = false;
             if (CurrentPlayer is HumanPlayer)
             {
-                for (TutorialTip tip = TutorialTip.GAMEPLAY_FINISHED_TURN_TUTORIAL_COWERS; tip <= TutorialTip.GAMEPLAY_FINISHED_TURN_TUTORIAL; tip++)
+                for (TutorialTip tip = TutorialTip.TurnPhase1; tip <= TutorialTip.TurnPhase2; tip++)
                 {
                     if (!CurrentPlayer.CompletedTips.Contains(tip))
                     {
@@ -678,7 +678,7 @@ namespace Belvefen.Zombies.MenuSystem
                         title.visible = true;
                         title.hide(HUD_TITLE_HIDE_DELAY_TIME);
 
-                        for (TutorialTip tip = TutorialTip.FIRST_CONTACT_TUTORIAL_1; tip <= TutorialTip.FIRST_CONTACT_TUTORIAL_3; tip++)
+                        for (TutorialTip tip = TutorialTip.FightPoke1; tip <= TutorialTip.FightPoke3; tip++)
                         {
                             if (DisplayTip(tip))
                                 break;
@@ -686,7 +686,7 @@ namespace Belvefen.Zombies.MenuSystem
                         break;
                 }
 
-                if (e.Phase != Phase.BeginTurn && CurrentTip == TutorialTip.NONE && CurrentPlayer.CardsInPlay.Count > 0)
+                if (e.Phase != Phase.BeginTurn && CurrentTip == TutorialTip.None && CurrentPlayer.CardsInPlay.Count > 0)
                 {
                     cardPlayedTutorialTimer.Reset();
                 }
@@ -773,7 +773,7 @@ namespace Belvefen.Zombies.MenuSystem
                 mi.children["buttons"].children["zombies"].frame = 1;
                 mi.show(0);
 
-                if (DisplayTip(TutorialTip.TILE_POPULATION_TUTORIAL_HELP))
+                if (DisplayTip(TutorialTip.PopulateTile))
                 {
                     AddPointOfInterest(Player.PlaceTokensView, CARD_DETAIL_DELAY, 800);
                 }
@@ -830,7 +830,7 @@ namespace Belvefen.Zombies.MenuSystem
                     mi.children["btn_auto"].enabled = true;
                     mi.children["title"].text = XnaGame.Text[mi.children["title"].text_key];
 
-                    if (DisplayTip(TutorialTip.TILE_PLACEMENT_TUTORIAL_HELP))
+                    if (DisplayTip(TutorialTip.PlaceTile))
                     {
                         AddPointOfInterest(Player.PlaceTileView, CARD_DETAIL_DELAY, 800);
                     }
@@ -981,9 +981,9 @@ namespace Belvefen.Zombies.MenuSystem
                 movementRoll.show(0);
                 movementRoll.children["title"].hide(HUD_TITLE_HIDE_DELAY_TIME);
 
-                if (!DisplayTip(TutorialTip.ROLLING_MOVEMENT_TUTORIAL_INTRO))
+                if (!DisplayTip(TutorialTip.RollForMovement))
                 {
-                    for (TutorialTip tip = TutorialTip.ROLLING_MOVEMENT_TUTORIAL_ROLL; tip <= TutorialTip.ROLLING_MOVEMENT_TUTORIAL_COWERS; tip++)
+                    for (TutorialTip tip = TutorialTip.RollForMovement2; tip <= TutorialTip.RollForMovement3; tip++)
                     {
                         if (DisplayTip(tip))
                         {
@@ -1008,9 +1008,9 @@ namespace Belvefen.Zombies.MenuSystem
             zombieRoll.show(0);
             zombieRoll.children["title"].hide(HUD_TITLE_HIDE_DELAY_TIME);
 
-            if (!DisplayTip(TutorialTip.SPECIAL_ZOMBIE_ROLLS_TUTORIAL_HELP))
+            if (!DisplayTip(TutorialTip.RollForZombies))
             {
-                for (TutorialTip tip = TutorialTip.SPECIAL_ZOMBIE_ROLLS_TUTORIAL_ROLL; tip <= TutorialTip.SPECIAL_ZOMBIE_ROLLS_TUTORIAL_MOVE; tip++)
+                for (TutorialTip tip = TutorialTip.RollForZombies2; tip <= TutorialTip.RollForZombies3; tip++)
                 {
                     if (DisplayTip(tip))
                         break;
@@ -1042,8 +1042,8 @@ namespace Belvefen.Zombies.MenuSystem
 
             if (CurrentPlayer is HumanPlayer && CurrentPlayer.TutorialTipsEnabled)
             {
-                showLocationTip = TutorialTip.NONE;
-                for (TutorialTip tip = TutorialTip.GAMEPLAY_TUTORIAL_CARD_EFFECT; tip <= TutorialTip.GAMEPLAY_TUTORIAL_MOVEMENT_MANUAL; tip++)
+                showLocationTip = TutorialTip.None;
+                for (TutorialTip tip = TutorialTip.PlayLocationCard1; tip <= TutorialTip.PlayLocationCard3; tip++)
                 {
                     if (!CurrentPlayer.CompletedTips.Contains(tip))
                     {
@@ -1080,7 +1080,7 @@ namespace Belvefen.Zombies.MenuSystem
                     MenuItem owner = discardUi.children["owner"];
                     owner.children["box"].color = CurrentPlayer.Color;
                     owner.children["image"].image = CurrentPlayer.Icon;
-                    owner.children["image"].type = MenuItemType.Image;
+                    owner.children["image"].type = MenuItemType.TYPE_IMAGE;
                     owner.children["name"].text = CurrentPlayer.Name;
                     owner.prepare();
 
@@ -1102,10 +1102,10 @@ namespace Belvefen.Zombies.MenuSystem
                 btnFinish.show(0);
                 btnFinish.enabled = true;
 
-                if (!DisplayTip(TutorialTip.CARD_DISCARD_TUTORIAL_END) &&
+                if (!DisplayTip(TutorialTip.EndTurn) &&
                     CurrentPlayer.TurnsSinceLastDiscard >= 3 && CurrentPlayer.NextDiscard == null)
                 {
-                    for (TutorialTip tip = TutorialTip.CARD_DISCARD_TUTORIAL_FULL_HAND; tip <= TutorialTip.CARD_DISCARD_TUTORIAL_QUEUED; tip++)
+                    for (TutorialTip tip = TutorialTip.DiscardCard1; tip <= TutorialTip.DiscardCard3; tip++)
                     {
                         if (DisplayTip(tip))
                         {
@@ -1117,7 +1117,7 @@ namespace Belvefen.Zombies.MenuSystem
 
                 if (ShowTurnPhase)
                 {
-                    for (TutorialTip tip = TutorialTip.GAMEPLAY_FINISHED_TURN_TUTORIAL_COWERS; tip <= TutorialTip.GAMEPLAY_FINISHED_TURN_TUTORIAL; tip++)
+                    for (TutorialTip tip = TutorialTip.TurnPhase1; tip <= TutorialTip.TurnPhase2; tip++)
                     {
                         if (!CurrentPlayer.CompletedTips.Contains(tip))
                         {
@@ -1249,7 +1249,7 @@ namespace Belvefen.Zombies.MenuSystem
             {
                 cardHud.children["title"].text = XnaGame.Text["cards_drawn"];
                 DisplayCards(CurrentPlayer.Hand, true);
-                DisplayTip(TutorialTip.CARD_DRAW_TUTORIAL_REVIEW);
+                DisplayTip(TutorialTip.CardsDrawn);
                 AudioManager.PlayCue(AudioManager.SoundCue.DisplayCard);
             }
         }
@@ -1283,7 +1283,7 @@ namespace Belvefen.Zombies.MenuSystem
         private void game_MovementStarted(object sender, EventArgs e)
         {
             ChangeHudPhase(HudPhase.Movement, true);
-            if (CurrentPlayer is HumanPlayer && DisplayTip(TutorialTip.PERFORMING_MOVEMENT_TUTORIAL))
+            if (CurrentPlayer is HumanPlayer && DisplayTip(TutorialTip.SelectPath))
             {
                 MovementView view = ((HumanPlayer)CurrentPlayer).MovementView;
                 AddPointOfInterest(view, CARD_DETAIL_DELAY, 800);
@@ -1338,9 +1338,9 @@ namespace Belvefen.Zombies.MenuSystem
 
             ResetCombat();
 
-            if (!DisplayTip(TutorialTip.COMBAT_TUTORIAL_INTRO))
+            if (!DisplayTip(TutorialTip.RollForCombat))
             {
-                for (TutorialTip tip = TutorialTip.COMBAT_TUTORIAL_ROLL; tip <= TutorialTip.COMBAT_TUTORIAL_COWERS; tip++)
+                for (TutorialTip tip = TutorialTip.RollForCombat2; tip <= TutorialTip.RollForCombat3; tip++)
                 {
                     if (DisplayTip(tip))
                     {
@@ -1376,13 +1376,13 @@ namespace Belvefen.Zombies.MenuSystem
 
         private void GameScreen_DisplayingCardHint(object sender, HintEventArgs e)
         {
-            if (showLocationTip != TutorialTip.NONE && CurrentPlayer != null &&
+            if (showLocationTip != TutorialTip.None && CurrentPlayer != null &&
                 CurrentPlayer.CurrentPhase != Phase.Waiting &&
                 CurrentPlayer.CurrentPhase != Phase.PlaceTile &&
                 CurrentPlayer.CurrentPhase != Phase.DrawEventCards)
             {
                 DisplayTip(showLocationTip);
-                showLocationTip = TutorialTip.NONE;
+                showLocationTip = TutorialTip.None;
                 AddPointOfInterest((int)e.ScreenPosition.X, (int)e.ScreenPosition.Y, CARD_DETAIL_DELAY, 2000);
             }
         }
@@ -1393,7 +1393,7 @@ namespace Belvefen.Zombies.MenuSystem
 
         public bool DisplayTip(TutorialTip tip)
         {
-            if (CurrentTip != TutorialTip.NONE)
+            if (CurrentTip != TutorialTip.None)
             {
                 CompleteTip(CurrentTip);
             }
@@ -1433,34 +1433,34 @@ namespace Belvefen.Zombies.MenuSystem
 
             switch (tip)
             {
-                case TutorialTip.COMBAT_TUTORIAL_INTRO:
+                case TutorialTip.RollForCombat:
                     AddPointOfInterest(greenDie.x, greenDie.y, 500, 800);
                     break;
-                case TutorialTip.COMBAT_TUTORIAL_ROLL:
-                case TutorialTip.COMBAT_TUTORIAL_COWERS:
+                case TutorialTip.RollForCombat2:
+                case TutorialTip.RollForCombat3:
                     AddPointOfInterest(greenDie.x, greenDie.y, 8000, 800);
                     break;
 
-                case TutorialTip.ROLLING_MOVEMENT_TUTORIAL_INTRO:
+                case TutorialTip.RollForMovement:
                     AddPointOfInterest(blueDie.x, blueDie.y, 500, 800);
                     break;
-                case TutorialTip.ROLLING_MOVEMENT_TUTORIAL_ROLL:
-                case TutorialTip.ROLLING_MOVEMENT_TUTORIAL_COWERS:
+                case TutorialTip.RollForMovement2:
+                case TutorialTip.RollForMovement3:
                     AddPointOfInterest(blueDie.x, blueDie.y, 8000, 800);
                     break;
 
-                case TutorialTip.SPECIAL_ZOMBIE_ROLLS_TUTORIAL_HELP:
+                case TutorialTip.RollForZombies:
                     AddPointOfInterest(redDie.x, redDie.y, 500, 800);
                     break;
-                case TutorialTip.SPECIAL_ZOMBIE_ROLLS_TUTORIAL_ROLL:
-                case TutorialTip.SPECIAL_ZOMBIE_ROLLS_TUTORIAL_MOVE:
+                case TutorialTip.RollForZombies2:
+                case TutorialTip.RollForZombies3:
                     AddPointOfInterest(redDie.x, redDie.y, 8000, 800);
                     break;
 
-                case TutorialTip.PERFORMING_MOVEMENT_TUTORIAL:
+                case TutorialTip.SelectPath:
                     break;
 
-                case TutorialTip.MOVEMENT_TUTORIAL_CONTINUE:
+                case TutorialTip.StartMoving:
                     break;
             }
 
@@ -1520,7 +1520,7 @@ namespace Belvefen.Zombies.MenuSystem
 
         public void AddPointOfInterest(PointOfInterest poi)
         {
-            if (CurrentTip == TutorialTip.NONE)
+            if (CurrentTip == TutorialTip.None)
             {
                 return;
             }
@@ -1567,11 +1567,11 @@ namespace Belvefen.Zombies.MenuSystem
             tutorialStartTimer.Paused = true;
             tutorialUpdateTimer.Paused = true;
 
-            if (CurrentTip != TutorialTip.NONE)
+            if (CurrentTip != TutorialTip.None)
             {
                 CompleteTip(CurrentTip);
             }
-            CurrentTip = TutorialTip.NONE;
+            CurrentTip = TutorialTip.None;
             viewOfInterest = null;
         }
 
@@ -1653,9 +1653,9 @@ namespace Belvefen.Zombies.MenuSystem
                 {
                     int left_x = last_item.x + last_item.dx;
                     int width = last_item.getWidth();
-                    if ((last_item.alignment & FengShui.Alignment.HorizontalCenter) != 0)
+                    if ((last_item.alignment & FengShui.Alignment.HCENTER) != 0)
                         left_x -= last_item.getWidth() / 2;
-                    else if ((last_item.alignment & FengShui.Alignment.Right) != 0)
+                    else if ((last_item.alignment & FengShui.Alignment.RIGHT) != 0)
                         left_x -= last_item.getWidth();
 
                     last_right = Math.Max(left_x + width, last_right);
@@ -1706,7 +1706,7 @@ namespace Belvefen.Zombies.MenuSystem
             ZombiesMenuItem eventItem = getMessageItem(tier);
         
             eventItem.name = "event";
-            eventItem.type = MenuItemType.Text;
+            eventItem.type = MenuItemType.TYPE_TEXT;
             eventItem.isAnimating = true;
             eventItem.text = "• " + text;
             eventItem.marqueeLoop = false;
@@ -1722,9 +1722,9 @@ namespace Belvefen.Zombies.MenuSystem
                 {
                     int left_x = last_item.x + last_item.dx;
                     int width = last_item.getWidth();
-                    if ((last_item.alignment & FengShui.Alignment.HorizontalCenter) != 0)
+                    if ((last_item.alignment & FengShui.Alignment.HCENTER) != 0)
                         left_x -= last_item.getWidth() / 2;
-                    else if ((last_item.alignment & FengShui.Alignment.Right) != 0)
+                    else if ((last_item.alignment & FengShui.Alignment.RIGHT) != 0)
                         left_x -= last_item.getWidth();
 
                     next_left_x = Math.Max(left_x + width, next_left_x);
@@ -1763,7 +1763,7 @@ namespace Belvefen.Zombies.MenuSystem
                     MenuItem tuck_hud = itemsKeyed["players_hud"].children["minimal"];
                     MenuItem arrow = itemsKeyed["players_hud"].children["players"].children["hud_arrow"];
 
-                    arrow.parent.TransitionTo(TransitionEffect.Move, tuck_hud.x, tuck_hud.y, 0, 400);
+                    arrow.parent.TransitionTo(TransitionEffect.EASE, tuck_hud.x, tuck_hud.y, 0, 400);
                     arrow.RotateTo(180f, 400);
                     noflyTimer.Reset();
                 }
@@ -1786,9 +1786,9 @@ namespace Belvefen.Zombies.MenuSystem
                 if (btn_auto.visible && !btn_auto.isHidden && view.IsPlaced)
                 {
                     // Tutorial messages
-                    if (!DisplayTip(TutorialTip.TILE_PLACEMENT_TUTORIAL_OTHERLOCATIONS))
+                    if (!DisplayTip(TutorialTip.PlaceTileNext))
                     {
-                        for (TutorialTip tip = TutorialTip.TILE_PLACEMENT_TUTORIAL_ROTATE; tip <= TutorialTip.TILE_PLACEMENT_TUTORIAL_CONFIRM; tip++)
+                        for (TutorialTip tip = TutorialTip.PlaceTileNextPoke1; tip <= TutorialTip.PlaceTileNextPoke3; tip++)
                         {
                             if (DisplayTip(tip))
                                 break;
@@ -1845,9 +1845,9 @@ namespace Belvefen.Zombies.MenuSystem
                     mi_populate.children["btn_done"].show(0);
 
                     // Tutorial messages
-                    if (!DisplayTip(TutorialTip.TILE_POPULATION_TUTORIAL_CONTINUING))
+                    if (!DisplayTip(TutorialTip.PopulateTileNext))
                     {
-                        for (TutorialTip tip = TutorialTip.TILE_POPULATION_TUTORIAL_SWITCH; tip <= TutorialTip.TILE_POPULATION_TUTORIAL_DONE; tip++)
+                        for (TutorialTip tip = TutorialTip.PopulateTileNextPoke1; tip <= TutorialTip.PopulateTileNextPoke3; tip++)
                         {
                             if (DisplayTip(tip))
                                 break;
@@ -1906,7 +1906,7 @@ namespace Belvefen.Zombies.MenuSystem
                 }
             }
 
-            if (phaseChangeDelay.TotalMilliseconds > 0.0 && phasesHud.state == MenuItemState.Active)
+            if (phaseChangeDelay.TotalMilliseconds > 0.0 && phasesHud.state == MenuItemState.STATE_IDLE)
             {
                 phaseChangeDelay -= gameTime.ElapsedGameTime;
                 if (phaseChangeDelay.TotalMilliseconds <= 0.0)
@@ -1972,7 +1972,7 @@ namespace Belvefen.Zombies.MenuSystem
                 if (view.HasDestination && !continue_btn.visible)
                 {
                     continue_btn.show(0);
-                    DisplayTip(TutorialTip.MOVEMENT_TUTORIAL_CONTINUE);
+                    DisplayTip(TutorialTip.StartMoving);
                 }
                 else if (!view.HasDestination && continue_btn.IsShown())
                 {
@@ -1980,7 +1980,7 @@ namespace Belvefen.Zombies.MenuSystem
                 }
 
                 if (view.State == MovementViewState.Moving &&
-                    CurrentTip == TutorialTip.MOVEMENT_TUTORIAL_CONTINUE)
+                    CurrentTip == TutorialTip.StartMoving)
                 {
                     HideTutorial();
                 }
@@ -2054,12 +2054,12 @@ namespace Belvefen.Zombies.MenuSystem
                             }
                         }
 
-                        bool displayedTip = DisplayTip(TutorialTip.COMBAT_TUTORIAL_CHOICE);
+                        bool displayedTip = DisplayTip(TutorialTip.Combat);
                         int delay = HUD_TITLE_HIDE_DELAY_TIME;
 
                         if (!displayedTip)
                         {
-                            for (TutorialTip tip = TutorialTip.COMBAT_TUTORIAL_OPTIONS; tip <= TutorialTip.COMBAT_TUTORIAL_HEART; tip++)
+                            for (TutorialTip tip = TutorialTip.CombatPoke1; tip <= TutorialTip.CombatPoke3; tip++)
                             {
                                 if (DisplayTip(tip))
                                 {
@@ -2101,7 +2101,7 @@ namespace Belvefen.Zombies.MenuSystem
             {
                 ZombieMovementView zombieView = ((HumanPlayer)CurrentPlayer).ZombieMovementView;
                 if (zombieView.State == ZombieMovementState.MovingZombie &&
-                    CurrentTip == TutorialTip.SPECIAL_ZOMBIE_ROLLS_TUTORIAL_ZOMBIE)
+                    CurrentTip == TutorialTip.MoveZombie)
                 {
                     HideTutorial();
                 }
@@ -2163,7 +2163,7 @@ namespace Belvefen.Zombies.MenuSystem
 
                         if (CurrentPlayer is HumanPlayer)
                         {
-                            DisplayTip(TutorialTip.SPECIAL_ZOMBIE_ROLLS_TUTORIAL_ZOMBIE);
+                            DisplayTip(TutorialTip.MoveZombie);
                             ZombieMovementView zombieView = ((HumanPlayer)CurrentPlayer).ZombieMovementView;
                             AddPointOfInterest(zombieView, 0, 800);
                         }
@@ -2242,7 +2242,7 @@ namespace Belvefen.Zombies.MenuSystem
             for (int i = sprites.Count - 1; i >= 0; i--)
             {
                 sprites[i].update(gameTime);
-                if (sprites[i].state == MenuItemState.Active)
+                if (sprites[i].state == MenuItemState.STATE_IDLE)
                 {
                     sprites.RemoveAt(i);
                 }
@@ -2290,7 +2290,7 @@ namespace Belvefen.Zombies.MenuSystem
                 autoHidePhase = autoHide;
                 nextPhase = phase;
                 phaseChangeDelay = TimeSpan.FromSeconds(1.0);
-                if (!phasesHud.visible || phasesHud.state == MenuItemState.Hiding)
+                if (!phasesHud.visible || phasesHud.state == MenuItemState.STATE_TRANSITION_OUT)
                 {
                     phasesHud.show(0);
                 }
@@ -2480,7 +2480,7 @@ namespace Belvefen.Zombies.MenuSystem
             ZombiesMenuItem bullets = (ZombiesMenuItem)item.children["bullets"];
             ZombiesMenuItem kills = (ZombiesMenuItem)item.children["kills"];
 
-            icon.type = MenuItemType.Image;
+            icon.type = MenuItemType.TYPE_IMAGE;
             icon.image = player.Icon;
 
             MenuItem name = item.children["name"];
@@ -2604,9 +2604,9 @@ namespace Belvefen.Zombies.MenuSystem
             animItem.x = item.getX();
             animItem.y = item.getY();
             animItem.stroke_width = 1;
-            animItem.alignment = FengShui.Alignment.TopLeft;
+            animItem.alignment = FengShui.Alignment.TOP | FengShui.Alignment.LEFT;
             animItem.trans_out_delay = 0;
-            animItem.TransitionTo(TransitionEffect.Denude, animItem.x, animItem.y, animItem.x, animItem.y - 100, 0, 0, 1500, true);
+            animItem.TransitionTo(TransitionEffect.FADE, animItem.x, animItem.y, animItem.x, animItem.y - 100, 0, 0, 1500, true);
             sprites.Add(animItem);
         }
 
@@ -2628,7 +2628,7 @@ namespace Belvefen.Zombies.MenuSystem
             MenuItem owner = playcard.children["owner"];
             owner.children["box"].color = card.Owner.Color;
             owner.children["image"].image = card.Owner.Icon;
-            owner.children["image"].type = MenuItemType.Image;
+            owner.children["image"].type = MenuItemType.TYPE_IMAGE;
             owner.children["name"].text = card.Owner.Name;
             owner.prepare();
 
@@ -2640,7 +2640,7 @@ namespace Belvefen.Zombies.MenuSystem
                 // Set the target player
                 MenuItem target = playcard.children["victim"];
                 target.children["usericon"].image = card.TargetPlayer.Icon;
-                target.children["usericon"].type = MenuItemType.Image;
+                target.children["usericon"].type = MenuItemType.TYPE_IMAGE;
                 target.children["usericonbox"].color = card.TargetPlayer.Color;
                 target.children["name"].text = card.TargetPlayer.Name;
 
@@ -2662,11 +2662,11 @@ namespace Belvefen.Zombies.MenuSystem
 
                 target.prepare();
 
-                image.trans_out = TransitionStyle.MoveUp;
+                image.trans_out = TransitionStyle.TRANSITION_SLIDE_UP;
             }
             else
             {
-                image.trans_out = TransitionStyle.Lite;
+                image.trans_out = TransitionStyle.TRANSITION_FADE;
             }
 
             playcardTimer = TimeSpan.FromMilliseconds(PLAYCARD_UI_HIDE_TIMER + delay);
@@ -2725,7 +2725,7 @@ namespace Belvefen.Zombies.MenuSystem
             MenuItem owner = cardtip.children["owner"];
             owner.children["box"].color = card.Owner.Color;
             owner.children["image"].image = card.Owner.Icon;
-            owner.children["image"].type = MenuItemType.Image;
+            owner.children["image"].type = MenuItemType.TYPE_IMAGE;
             owner.children["name"].text = card.Owner.Name;
             owner.prepare();
 
@@ -2737,7 +2737,7 @@ namespace Belvefen.Zombies.MenuSystem
                 // Set the target player
                 MenuItem target = cardtip.children["victim"];
                 target.children["usericon"].image = card.TargetPlayer.Icon;
-                target.children["usericon"].type = MenuItemType.Image;
+                target.children["usericon"].type = MenuItemType.TYPE_IMAGE;
                 target.children["usericonbox"].color = card.TargetPlayer.Color;
                 target.children["name"].text = card.TargetPlayer.Name;
 
@@ -2794,12 +2794,12 @@ namespace Belvefen.Zombies.MenuSystem
             if (cards.getWidth() > scroll_box.getWidth())
             {
                 cards.x = 2;
-                cards.alignment = FengShui.Alignment.Left;
+                cards.alignment = FengShui.Alignment.LEFT;
             }
             else
             {
                 cards.x = cards.placement_x;
-                cards.alignment = FengShui.Alignment.Center;
+                cards.alignment = FengShui.Alignment.HCENTER;
             }
 
             butterfingers.show(0);
@@ -2838,7 +2838,7 @@ namespace Belvefen.Zombies.MenuSystem
                         for (int j = 0; j < bullets.Count && j < card.Counters; j++)
                         {
                             bullets[j].image = Content.Load<Texture2D>(parent.AssetPath + "ui-bullets");
-                            bullets[j].type = MenuItemType.Image;
+                            bullets[j].type = MenuItemType.TYPE_IMAGE;
                         }
                     }
 
@@ -2847,7 +2847,7 @@ namespace Belvefen.Zombies.MenuSystem
                         newItem.children["usericonbox"].color = card.Owner.Color;
                         newItem.children["usericonbox"].visible = true;
                         newItem.children["usericon"].image = card.Owner.Icon;
-                        newItem.children["usericon"].type = MenuItemType.Image;
+                        newItem.children["usericon"].type = MenuItemType.TYPE_IMAGE;
                         newItem.children["usericon"].visible = true;
                     }
 
@@ -2858,7 +2858,7 @@ namespace Belvefen.Zombies.MenuSystem
                     newItem.children["playable"].visible = !cardIsPlayable;
                     if (!cardIsNew || !playerOwnsCard)
                     {
-                        newItem.trans_in = TransitionStyle.Fade;
+                        newItem.trans_in = TransitionStyle.TRANSITION_FADE;
                         newItem.trans_in_delay = 0;
                     }
                     else
@@ -2955,7 +2955,7 @@ namespace Belvefen.Zombies.MenuSystem
                 updateCardLocationTimer.Reset();
                 detail_card.children["location"].visible = true;
                 detail_card.children["location"].children["image"].image = game.GameScreen.PoiMarkers[card.RequiredLocations[0]].Icon;
-                detail_card.children["location"].children["image"].type = MenuItemType.Image;
+                detail_card.children["location"].children["image"].type = MenuItemType.TYPE_IMAGE;
             }
             else
             {
@@ -3019,7 +3019,7 @@ namespace Belvefen.Zombies.MenuSystem
                     updateCardLocationTimer.Reset();
                     detail_card.children["location"].visible = true;
                     detail_card.children["location"].children["image"].image = game.GameScreen.PoiMarkers[card.RequiredLocations[0]].Icon;
-                    detail_card.children["location"].children["image"].type = MenuItemType.Image;
+                    detail_card.children["location"].children["image"].type = MenuItemType.TYPE_IMAGE;
                 }
                 else
                 {
@@ -3070,7 +3070,7 @@ namespace Belvefen.Zombies.MenuSystem
 
                     owner.children["name"].text = card.Owner.Name;
                     owner.children["usericon"].image = card.Owner.Icon;
-                    owner.children["usericon"].type = MenuItemType.Image;
+                    owner.children["usericon"].type = MenuItemType.TYPE_IMAGE;
 
                     owner.visible = true;
                 }
@@ -3112,17 +3112,17 @@ namespace Belvefen.Zombies.MenuSystem
 
         public override bool handleTouch(TouchEvent touch)
         {
-            if (CurrentTip != TutorialTip.NONE)
+            if (CurrentTip != TutorialTip.None)
             {
                 switch (CurrentTip)
                 {
-                    case TutorialTip.USE_CARD_IN_PLAY:
-                    case TutorialTip.CARD_DISCARD_TUTORIAL_FULL_HAND:
-                    case TutorialTip.CARD_DISCARD_TUTORIAL_ENDORDER:
-                    case TutorialTip.CARD_DISCARD_TUTORIAL_QUEUED:
-                    case TutorialTip.GAMEPLAY_TUTORIAL_CARD_EFFECT:
-                    case TutorialTip.GAMEPLAY_TUTORIAL_MOVEMENT_AUTO:
-                    case TutorialTip.GAMEPLAY_TUTORIAL_MOVEMENT_MANUAL:
+                    case TutorialTip.CardsInPlay:
+                    case TutorialTip.DiscardCard1:
+                    case TutorialTip.DiscardCard2:
+                    case TutorialTip.DiscardCard3:
+                    case TutorialTip.PlayLocationCard1:
+                    case TutorialTip.PlayLocationCard2:
+                    case TutorialTip.PlayLocationCard3:
                         HideTutorial(CurrentTip);
                         break;
                 }
@@ -3132,11 +3132,11 @@ namespace Belvefen.Zombies.MenuSystem
 
             switch (touch.type)
             {
-                case TouchType.Pressed:
+                case TouchType.Press:
                     exclusiveTouch = dispatched;
                     break;
 
-                case TouchType.Released:
+                case TouchType.Release:
                     exclusiveTouch = false;
                     break;
             }
@@ -3161,9 +3161,9 @@ namespace Belvefen.Zombies.MenuSystem
                         view.Automate();
                         item.enabled = false;
 
-                        if (CurrentTip == TutorialTip.TILE_PLACEMENT_TUTORIAL_HELP)
+                        if (CurrentTip == TutorialTip.PlaceTile)
                         {
-                            CompleteTip(TutorialTip.TILE_PLACEMENT_TUTORIAL_OTHERLOCATIONS);
+                            CompleteTip(TutorialTip.PlaceTileNext);
                         }
                         return true;
                     case "prev_tile":
@@ -3179,7 +3179,7 @@ namespace Belvefen.Zombies.MenuSystem
                         item.enabled = false;
                         view.End();
 
-                        if (CurrentTip >= TutorialTip.TILE_PLACEMENT_TUTORIAL_ROTATE && CurrentTip <= TutorialTip.TILE_PLACEMENT_TUTORIAL_CONFIRM)
+                        if (CurrentTip >= TutorialTip.PlaceTileNextPoke1 && CurrentTip <= TutorialTip.PlaceTileNextPoke3)
                         {
                             HideTutorial();
                         }
@@ -3211,7 +3211,7 @@ namespace Belvefen.Zombies.MenuSystem
                     case "done":
                         view.End();
 
-                        if (CurrentTip >= TutorialTip.TILE_POPULATION_TUTORIAL_SWITCH && CurrentTip <= TutorialTip.TILE_POPULATION_TUTORIAL_DONE)
+                        if (CurrentTip >= TutorialTip.PopulateTileNextPoke1 && CurrentTip <= TutorialTip.PopulateTileNextPoke3)
                         {
                             HideTutorial();
                         }
@@ -3442,19 +3442,19 @@ namespace Belvefen.Zombies.MenuSystem
 
                         if (item.parent.y == full_hud.y)
                         {
-                            item.parent.TransitionTo(TransitionEffect.Move, tuck_hud.x, tuck_hud.y, 0, 400);
+                            item.parent.TransitionTo(TransitionEffect.EASE, tuck_hud.x, tuck_hud.y, 0, 400);
                             item.RotateTo(180f, 400);
                             AudioManager.PlayCue(AudioManager.SoundCue.CollapseHud);
                         }
                         else if (item.parent.y == basic_hud.y)
                         {
-                            item.parent.TransitionTo(TransitionEffect.Move, full_hud.x, full_hud.y, 0, 600);
+                            item.parent.TransitionTo(TransitionEffect.EASE, full_hud.x, full_hud.y, 0, 600);
                             item.RotateTo(0f, 300);
                             AudioManager.PlayCue(AudioManager.SoundCue.ExpandHud);
                         }
                         else
                         {
-                            item.parent.TransitionTo(TransitionEffect.Move, basic_hud.x, basic_hud.y, 0, 600);
+                            item.parent.TransitionTo(TransitionEffect.EASE, basic_hud.x, basic_hud.y, 0, 600);
                             item.RotateTo(180f, 300);
                             AudioManager.PlayCue(AudioManager.SoundCue.ExpandHud);
                         }
@@ -3485,7 +3485,7 @@ namespace Belvefen.Zombies.MenuSystem
                                 MenuItem owner = current.children["owner"];
                                 owner.children["box"].color = discard.Owner.Color;
                                 owner.children["image"].image = discard.Owner.Icon;
-                                owner.children["image"].type = MenuItemType.Image;
+                                owner.children["image"].type = MenuItemType.TYPE_IMAGE;
                                 owner.children["name"].text = discard.Owner.Name;
                                 owner.prepare();
 
@@ -3613,7 +3613,7 @@ namespace Belvefen.Zombies.MenuSystem
                 case "select_card":
                     int index = int.Parse(item.parent.name.Substring("large_card".Length));
                     SelectCard(cardList[index], 0);
-                    HideTutorial(TutorialTip.CARD_DRAW_TUTORIAL_REVIEW);
+                    HideTutorial(TutorialTip.CardsDrawn);
                     return true;
 
                 case "butterfingers_bullets":
@@ -3678,8 +3678,8 @@ namespace Belvefen.Zombies.MenuSystem
                                             itemsKeyed["current_player"].prepare();
                                             MenuItem playerCopy = itemsKeyed["current_player"].clone(this);
                                             playerCopy.prepare();
-                                            playerCopy.trans_in = TransitionStyle.Fade;
-                                            playerCopy.trans_out = TransitionStyle.Fade;
+                                            playerCopy.trans_in = TransitionStyle.TRANSITION_FADE;
+                                            playerCopy.trans_out = TransitionStyle.TRANSITION_FADE;
 
                                             playerCopy.name = "player";
                                             playerCopy.removeChild("btn_crdhand");
@@ -3695,7 +3695,7 @@ namespace Belvefen.Zombies.MenuSystem
                                             MenuItem arrow = itemsKeyed["hud_arrow"];
                                             if (arrow.y != full_hud.y)
                                             {
-                                                arrow.parent.TransitionTo(TransitionEffect.Move, full_hud.x, full_hud.y, 0, 600);
+                                                arrow.parent.TransitionTo(TransitionEffect.EASE, full_hud.x, full_hud.y, 0, 600);
                                                 arrow.RotateTo(0f, 300);
                                             }
                                             return true;
@@ -3742,7 +3742,7 @@ namespace Belvefen.Zombies.MenuSystem
 
                 case "hide_cards":
                     HideCards();
-                    HideTutorial(TutorialTip.CARD_DRAW_TUTORIAL_REVIEW);
+                    HideTutorial(TutorialTip.CardsDrawn);
                     return true;
             }
 

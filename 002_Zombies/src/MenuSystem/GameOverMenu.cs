@@ -128,8 +128,8 @@ namespace Belvefen.Zombies.MenuSystem
 
             clone.x = item.getX();
             clone.y = item.getY();
-            clone.alignment = Alignment.BOTTOM | Alignment.CENTER_X;
-            clone.TransitionTo(TransitionEffect.Position, clone.x, clone.y, clone.x, clone.y - 100, 0, 0, 1000, true);
+            clone.alignment = Alignment.BOTTOM | Alignment.HCENTER;
+            clone.TransitionTo(TransitionEffect.SLIDE, clone.x, clone.y, clone.x, clone.y - 100, 0, 0, 1000, true);
             sprites.Add(clone);
         }
 
@@ -177,7 +177,7 @@ namespace Belvefen.Zombies.MenuSystem
             {
                 sprites[i].update(gameTime);
 
-                if (sprites[i].state == MenuItemState.Visible)
+                if (sprites[i].state == MenuItemState.STATE_IDLE)
                     sprites.RemoveAt(i);
             }
 

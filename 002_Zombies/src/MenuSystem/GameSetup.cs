@@ -251,7 +251,7 @@ namespace Belvefen.Zombies.MenuSystem
         {
             item.children["name"].text = data.Name;
             item.children["usericon"].image = data.Icon;
-            item.children["usericon"].type = MenuItemType.Image;
+            item.children["usericon"].type = MenuItemType.TYPE_IMAGE;
             item.children["ui-usericonbox"].color = data.Color;
             
             item.children["token"].color = data.Color;
@@ -476,7 +476,7 @@ namespace Belvefen.Zombies.MenuSystem
                     newChild.removeChild("player_edit");
                     newChild.x = item.getX();
                     newChild.y = item.getY();
-                    newChild.trans_out = TransitionStyle.MoveRight;
+                    newChild.trans_out = TransitionStyle.TRANSITION_SLIDE_RIGHT;
                     newChild.trans_out_delay = 500;
                     newChild.trans_out_duration = 400;
 

@@ -184,7 +184,7 @@ namespace Belvefen.Zombies.MenuSystem
 					item.children[ "image" ].image = thumbnail;
 					item.children[ "image" ].placement_height = 0;
 					item.children[ "image" ].placement_width = 0;
-					item.children[ "image" ].type = MenuItemType.generic;
+					item.children[ "image" ].type = MenuItemType.TYPE_IMAGE;
 				}
 
 				// Make sure all the items' states are set correctly
@@ -276,7 +276,7 @@ namespace Belvefen.Zombies.MenuSystem
 				case "delete":
 					hide( "deleteprompt" );
 					deletedItem.isHidden = true;
-					deletedItem.TransitionTo( TransitionEffect.flyOutLeft, -deletedItem.getWidth(), deletedItem.getY(), 200, 600 );
+					deletedItem.TransitionTo( TransitionEffect.EASE_BEGIN, -deletedItem.getWidth(), deletedItem.getY(), 200, 600 );
 					return true;
 				case "show deleteprompt":
 					if( deletedItem == null )

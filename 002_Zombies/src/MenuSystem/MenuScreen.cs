@@ -76,24 +76,24 @@ namespace Belvefen.Zombies.MenuSystem
                         case TouchLocationState.Pressed:
                             isPressed = true;
                             lastTouchState = touches;
-                            needRedraw |= menu.handleTouch(processRawInput(loc.Position.X, loc.Position.Y, TouchType.Begin, (long)gameTime.TotalGameTime.TotalMilliseconds));
+                            needRedraw |= menu.handleTouch(processRawInput(loc.Position.X, loc.Position.Y, TouchType.Press, (long)gameTime.TotalGameTime.TotalMilliseconds));
                             break;
                         case TouchLocationState.Moved:
                             isPressed = true;
                             lastTouchState = touches;
-                            needRedraw |= menu.handleTouch(processRawInput(loc.Position.X, loc.Position.Y, TouchType.Continued, (long)gameTime.TotalGameTime.TotalMilliseconds));
+                            needRedraw |= menu.handleTouch(processRawInput(loc.Position.X, loc.Position.Y, TouchType.Drag, (long)gameTime.TotalGameTime.TotalMilliseconds));
                             break;
                         case TouchLocationState.Released:
                             isPressed = false;
                             touchId = -1;
-                            needRedraw |= menu.handleTouch(processRawInput(loc.Position.X, loc.Position.Y, TouchType.End, (long)gameTime.TotalGameTime.TotalMilliseconds));
+                            needRedraw |= menu.handleTouch(processRawInput(loc.Position.X, loc.Position.Y, TouchType.Release, (long)gameTime.TotalGameTime.TotalMilliseconds));
                             break;
                     }
                 }
             }
             else if (isPressed) {
                 //This is 2-3 frames slower than my regular approach when working correctly, but avoids a condition that can happen on some Windows Phones where TouchState can be wrong for one frame.
-                needRedraw |= menu.handleTouch(processRawInput((int)lastTouchState[0].Position.X, (int)lastTouchState[0].Position.Y, TouchType.Continued, (long)gameTime.TotalGameTime.TotalMilliseconds));
+                needRedraw |= menu.handleTouch(processRawInput((int)lastTouchState[0].Position.X, (int)lastTouchState[0].Position.Y, TouchType.Drag, (long)gameTime.TotalGameTime.TotalMilliseconds));
                 isPressed = false;  // bridged once: if the touch is still gone next frame, its release was missed and it is let go
             }
             else {

@@ -86,12 +86,12 @@ namespace Belvefen.Zombies.MenuSystem
             if (cardsInPlayContainer.getWidth() > scrollBox.getWidth())
             {
                 cardsInPlayContainer.x = 2;
-                cardsInPlayContainer.alignment = FengShui.Alignment.TopLeft;
+                cardsInPlayContainer.alignment = FengShui.Alignment.TOP | FengShui.Alignment.LEFT;
             }
             else
             {
                 cardsInPlayContainer.x = cardsInPlayContainer.placement_x;
-                cardsInPlayContainer.alignment = FengShui.Alignment.TopCenter;
+                cardsInPlayContainer.alignment = FengShui.Alignment.TOP | FengShui.Alignment.HCENTER;
             }
 
             scrollBox.prepare();
@@ -162,15 +162,15 @@ namespace Belvefen.Zombies.MenuSystem
             // show tutorial button, if this is the tutorial
             if (game.CurrentPlayer.TutorialTipsEnabled &&
                 game.CurrentPlayer is HumanPlayer &&
-                !game.CurrentPlayer.CompletedTips.Contains(TutorialTip.TurnBegin))
+                !game.CurrentPlayer.CompletedTips.Contains(TutorialTip.Introduction))
             { 
                 itemsKeyed["tutorial"].visible = true;
 
-                game.CurrentPlayer.CompletedTips.Add(TutorialTip.TurnBegin);
+                game.CurrentPlayer.CompletedTips.Add(TutorialTip.Introduction);
 
-                if (game.CurrentPlayer.IsSignedinGamer && !XnaGame.Prefs.CompletedTips.Contains(TutorialTip.TurnBegin))
+                if (game.CurrentPlayer.IsSignedinGamer && !XnaGame.Prefs.CompletedTips.Contains(TutorialTip.Introduction))
                 {
-                    XnaGame.Prefs.CompletedTips.Add(TutorialTip.TurnBegin); // remove the '[New]' text on the Tutorial's menu.
+                    XnaGame.Prefs.CompletedTips.Add(TutorialTip.Introduction); // remove the '[New]' text on the Tutorial's menu.
                 }
             }
             else
@@ -185,7 +185,7 @@ namespace Belvefen.Zombies.MenuSystem
             item.children["fillrect"].color = player.Color;
             item.children["ui-usericonbox"].color = player.Color;
             item.children["usericon"].image = player.Icon;
-            item.children["usericon"].type = MenuItemType.Image;
+            item.children["usericon"].type = MenuItemType.TYPE_IMAGE;
 
             // Highlight the player with the most trophies
             FengShui.MenuItem kills = item.children["kills"];

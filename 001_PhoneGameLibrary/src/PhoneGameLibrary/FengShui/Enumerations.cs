@@ -5,9 +5,8 @@ namespace FengShui
     public enum TouchType
     {
         Press, Drag, Release,
-        // Move is a touch that moved off its item: no input sends it (a touch held on its item is Continued, every frame).
-        Move,
-        Begin = Press, Continued = Drag, End = Release, Down = Press, Up = Release, Pressed = Press, Released = Release
+        // Move is a touch that moved off its item: no input sends it (a touch held on its item is Drag, every frame).
+        Move
     }
 
     public enum TransitionEffect
@@ -18,8 +17,7 @@ namespace FengShui
         EASE_END,
         BOUNCE_BEGIN,
         BOUNCE_END,
-        FADE,
-        Move = EASE, Position = SLIDE, Denude = FADE, flyOutLeft = EASE_BEGIN
+        FADE
     };
 
     public enum TransitionStyle
@@ -38,8 +36,7 @@ namespace FengShui
         TRANSITION_EASE_RIGHT,
         TRANSITION_BOUNCE_RIGHT,
         TRANSITION_FADE,
-        TRANSITION_CUSTOM,
-        MoveRight = TRANSITION_SLIDE_RIGHT, MoveUp = TRANSITION_SLIDE_UP, Fade = TRANSITION_FADE, Lite = TRANSITION_FADE
+        TRANSITION_CUSTOM
     };
 
     public enum MenuItemType
@@ -50,8 +47,7 @@ namespace FengShui
         TYPE_TEXT,
         TYPE_MARQUEE_TEXT,
         TYPE_WRAPPED_TEXT,
-        TYPE_BUTTON,
-        Image = TYPE_IMAGE, sprite = TYPE_IMAGE, generic = TYPE_IMAGE, Text = TYPE_TEXT, TextArea = TYPE_WRAPPED_TEXT, Button = TYPE_MARQUEE_TEXT, Action = TYPE_BUTTON
+        TYPE_BUTTON
     }
 
     public enum MenuItemState
@@ -60,14 +56,12 @@ namespace FengShui
         STATE_IDLE,
         STATE_TRANSITION_OUT,
         STATE_TRANSITIONING,
-        shown = STATE_IDLE, Visible = STATE_IDLE, Active = STATE_IDLE, Hiding = STATE_TRANSITION_OUT
     }
 
     public enum AnimationStyle
     {
         ANIM_NORMAL = 0,
         ANIM_REVERSE = 1,
-        Loop = ANIM_NORMAL
     }
 
     [Flags]
@@ -82,7 +76,5 @@ namespace FengShui
         BOTTOM   = 1 << 5,
 
         BASELINE = 1 << 6,
-
-        TopLeft = TOP | LEFT, TopCenter = TOP | HCENTER, CENTER_X = HCENTER, HorizontalCenter = HCENTER, Center = HCENTER, Left = LEFT, Right = RIGHT
     }
 }
