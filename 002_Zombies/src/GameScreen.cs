@@ -1002,7 +1002,7 @@ namespace Belvefen.Zombies
                 foreach (EventCard card in player.Hand)
                 {
                     bool hasEligibleLocation = card.HasRequiredLocation;
-                    if (hasEligibleLocation && card.IsPlayable(player, null) == EventCardValidationResult.Valid)
+                    if (hasEligibleLocation && card.IsPlayable(player, null) == EventCardResult.Played)
                     {
                         drawImage = this.thoughtPlayableCard;
                         break;

@@ -10,11 +10,8 @@ namespace Belvefen.Zombies.Game
 		AlreadyInPlay,
 		WrongLocation,
 		RequiresTargetPlayer,
-		OutOfPhase,
-		Success = Played
+		OutOfPhase
 	}
-
-	static class EventCardValidationResult { public const EventCardResult Valid = EventCardResult.Played; }
 
 	public struct EventCardSaveData
 	{

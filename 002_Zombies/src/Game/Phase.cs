@@ -18,7 +18,6 @@ namespace Belvefen.Zombies.Game
 		ZombieMovement,
 		EndTurn,
 		Dying,
-		UsingEventCard,
-		Waiting = BeginTurn
+		UsingEventCard
 	}
 }

@@ -9,7 +9,5 @@ namespace Belvefen.Zombies.Game
 		public Color Color;
 		public PlayerTokenColor TokenColor;
 		public bool IsSignedInGamer;
-
-		public static class BrainType { public const Brain Normal = Brain.Human; }
 	}
 }

@@ -4,7 +4,6 @@ namespace Belvefen.Zombies.Game
 	{
 		Self,
 		Death,
-		EventCard,
-		Normal = Self
+		EventCard
 	}
 }

@@ -2019,7 +2019,7 @@ namespace Belvefen.Zombies.Game
             var pme = e as PlayerMovementEvent;
             var player = pme.Player;
             var newLoc = pme.Location;
-            if (pme.Reason == PlayerMovementReason.Normal)
+            if (pme.Reason == PlayerMovementReason.Self)
                 player.MovementRemaining--;
             player.Token.Location = newLoc;
             OnPlayerMoved(new PlayerEventArgs(player));
@@ -2045,7 +2045,7 @@ namespace Belvefen.Zombies.Game
             }
             else
             {
-                if (pme.Reason == PlayerMovementReason.Normal)
+                if (pme.Reason == PlayerMovementReason.Self)
                     player.EndMovement();
             }
         }

@@ -956,7 +956,7 @@ namespace Belvefen.Zombies.MenuSystem
 
             noflyTimer.Reset();
 
-            if (view.State == MovementViewState.RollingMovement)
+            if (view.State == MovementViewState.RollingForMovement)
             {
                 ChangeHudPhase(HudPhase.MovementRoll, true);
 
@@ -1377,7 +1377,7 @@ namespace Belvefen.Zombies.MenuSystem
         private void GameScreen_DisplayingCardHint(object sender, HintEventArgs e)
         {
             if (showLocationTip != TutorialTip.None && CurrentPlayer != null &&
-                CurrentPlayer.CurrentPhase != Phase.Waiting &&
+                CurrentPlayer.CurrentPhase != Phase.BeginTurn &&
                 CurrentPlayer.CurrentPhase != Phase.PlaceTile &&
                 CurrentPlayer.CurrentPhase != Phase.DrawEventCards)
             {
@@ -2853,7 +2853,7 @@ namespace Belvefen.Zombies.MenuSystem
 
                     bool playerOwnsCard = card.Owner.TurnOrder == CurrentPlayer.TurnOrder && CurrentPlayer is HumanPlayer;
                     bool cardIsNew = card.IsNew && playerOwnsCard;
-                    bool cardIsPlayable = ((card.IsActivatable(CurrentPlayer, CurrentPlayer) || card.IsPlayable(CurrentPlayer, CurrentPlayer) == EventCardResult.Success) && playerOwnsCard);
+                    bool cardIsPlayable = ((card.IsActivatable(CurrentPlayer, CurrentPlayer) || card.IsPlayable(CurrentPlayer, CurrentPlayer) == EventCardResult.Played) && playerOwnsCard);
 
                     newItem.children["playable"].visible = !cardIsPlayable;
                     if (!cardIsNew || !playerOwnsCard)
@@ -2966,7 +2966,7 @@ namespace Belvefen.Zombies.MenuSystem
             detail_card.children["description"].children["text"].text = currentCard.Description;
             detail_card.children["play"].enabled = true;
             bool playerOwnsCard = card.Owner.TurnOrder == CurrentPlayer.TurnOrder && CurrentPlayer is HumanPlayer;
-            bool cardIsPlayable = ((card.IsActivatable(CurrentPlayer, CurrentPlayer) || card.IsPlayable(CurrentPlayer, CurrentPlayer) == EventCardResult.Success) && playerOwnsCard);
+            bool cardIsPlayable = ((card.IsActivatable(CurrentPlayer, CurrentPlayer) || card.IsPlayable(CurrentPlayer, CurrentPlayer) == EventCardResult.Played) && playerOwnsCard);
             if (cardIsPlayable)
             {
                 detail_card.children["play"].color = Color.White;
@@ -3566,7 +3566,7 @@ namespace Belvefen.Zombies.MenuSystem
                                 }
                             }
 
-                            if (activeCard.IsPlayable(CurrentPlayer, player) == EventCardResult.Success)
+                            if (activeCard.IsPlayable(CurrentPlayer, player) == EventCardResult.Played)
                             {
                                 PlayCard(player, activeCard, null);
                             }
@@ -3617,7 +3617,7 @@ namespace Belvefen.Zombies.MenuSystem
                     return true;
 
                 case "butterfingers_bullets":
-                    if (activeCard.IsPlayable(CurrentPlayer, targetPlayer) == EventCardResult.Success)
+                    if (activeCard.IsPlayable(CurrentPlayer, targetPlayer) == EventCardResult.Played)
                     {
                         PlayCard(targetPlayer, activeCard, null);
                     }
@@ -3632,7 +3632,7 @@ namespace Belvefen.Zombies.MenuSystem
                     {
                         int which = int.Parse(item.name);
 
-                        if (activeCard.IsPlayable(CurrentPlayer, targetPlayer) == EventCardResult.Success)
+                        if (activeCard.IsPlayable(CurrentPlayer, targetPlayer) == EventCardResult.Played)
                         {
                             PlayCard(targetPlayer, activeCard, targetPlayer.CardsInPlay[which]);
                         }
@@ -3656,7 +3656,7 @@ namespace Belvefen.Zombies.MenuSystem
                         {
                             currentCard.Discard = false;
                             EventCardResult result = currentCard.IsPlayable(CurrentPlayer, null);
-                            if (result == EventCardResult.Success)
+                            if (result == EventCardResult.Played)
                             {
                                 PlayCard(null, currentCard, null);
                                 HideCards();

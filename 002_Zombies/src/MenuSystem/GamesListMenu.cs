@@ -154,13 +154,13 @@ namespace Belvefen.Zombies.MenuSystem
 					// Update the stored player details (if we need to)
 					if( player.IsSignedInGamer && XnaGame.GetInstance().SignedInGamer != null )
 						player.Name = XnaGame.GetInstance().SignedInGamer.Gamertag;
-					else if( player.Brain == PlayerInfo.BrainType.Normal )
+					else if( player.Brain == Brain.Human )
 						player.Name = string.Format( XnaGame.Text[ "player_name" ], humanPlayerCount + 1 );
 					info.Players[j] = player;
 					
 					MenuItem player_item = item.children[ string.Format( "player_{0}", j.ToString() ) ];
 					player_item.visible = true;
-					if( player.Brain == PlayerInfo.BrainType.Normal )
+					if( player.Brain == Brain.Human )
 					{
 						player_item.children[ "name" ].text = player.Name;
 						humanPlayerCount++;

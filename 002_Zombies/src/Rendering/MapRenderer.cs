@@ -358,32 +358,32 @@ namespace Belvefen.Zombies.Rendering
                     Rotation = new EmitterProperty<float>
                     {
                         BaseValue = 0f,
-                        RandomJitter = MathHelper.Pi
+                        Variance = MathHelper.Pi
                     },
 
                     StartSize = 5f,
                     EndSize = new EmitterProperty<float>
                     {
                         BaseValue = 0.5f,
-                        RandomJitter = 0.5f
+                        Variance = 0.5f
                     },
 
                     Velocity = new EmitterProperty<Vector3>
                     {
                         BaseValue = new Vector3(0f, 7, 0f),
-                        RandomJitter = new Vector3(0f, 0.5f, 0f)
+                        Variance = new Vector3(0f, 0.5f, 0f)
                     },
 
                     Lifespan = new EmitterProperty<TimeSpan>
                     {
                         BaseValue = TimeSpan.FromSeconds(1.0),
-                        RandomJitter = TimeSpan.FromSeconds(0.5)
+                        Variance = TimeSpan.FromSeconds(0.5)
                     },
 
                     EmitRate = new EmitterProperty<int>
                     {
                         BaseValue = 4,
-                        RandomJitter = 1
+                        Variance = 1
                     },
 
                     StartColor = new Vector4(1f, 1f, 0f, 1f),
@@ -406,13 +406,13 @@ namespace Belvefen.Zombies.Rendering
                 Rotation = new EmitterProperty<float>
                 {
                     BaseValue = 0f,
-                    RandomJitter = MathHelper.Pi
+                    Variance = MathHelper.Pi
                 },
 
                 StartSize = new EmitterProperty<float>
                 {
                     BaseValue = 1,
-                    RandomJitter = 1
+                    Variance = 1
                 },
 
                 EndSize = 5f,
@@ -420,7 +420,7 @@ namespace Belvefen.Zombies.Rendering
                 Velocity = new EmitterProperty<Vector3>
                 {
                     BaseValue = new Vector3(0, 3.5f, 0),
-                    RandomJitter = new Vector3(0.5f, 0.25f, 0.5f)
+                    Variance = new Vector3(0.5f, 0.25f, 0.5f)
                 },
 
                 Gravity = new Vector3(0.05f, 0f, 0f),
@@ -428,19 +428,19 @@ namespace Belvefen.Zombies.Rendering
                 RotationSpeed = new EmitterProperty<float>
                 {
                     BaseValue = 0,
-                    RandomJitter = 0.01f,
+                    Variance = 0.01f,
                 },
 
                 Lifespan = new EmitterProperty<TimeSpan>
                 {
                     BaseValue = TimeSpan.FromSeconds(1.8),
-                    RandomJitter = TimeSpan.FromSeconds(0.6)
+                    Variance = TimeSpan.FromSeconds(0.6)
                 },
 
                 EmitRate = new EmitterProperty<int>
                 {
                     BaseValue = 4,
-                    RandomJitter = 1
+                    Variance = 1
                 },
 
                 StartColor = new Vector4(0.2f, 0.2f, 0.2f, 1),
@@ -464,7 +464,7 @@ namespace Belvefen.Zombies.Rendering
                                                   Velocity = new EmitterProperty<Vector3>
                                                                  {
                                                                      BaseValue = Vector3.Zero,
-                                                                     RandomJitter = new Vector3(25, 25, 25)
+                                                                     Variance = new Vector3(25, 25, 25)
                                                                  },
 
                                                   Gravity = new Vector3(0, -5f, 0),
@@ -473,7 +473,7 @@ namespace Belvefen.Zombies.Rendering
                                                                  {
                                                                      BaseValue =
                                                                          TimeSpan.FromSeconds(0.8f*1.5f),
-                                                                     RandomJitter = TimeSpan.FromSeconds(0.06)
+                                                                     Variance = TimeSpan.FromSeconds(0.06)
                                                                  },
 
                                                   EmitRate = 200,
@@ -495,7 +495,7 @@ namespace Belvefen.Zombies.Rendering
                                                 Rotation = new EmitterProperty<float>
                                                                {
                                                                    BaseValue = 0f,
-                                                                   RandomJitter = MathHelper.Pi
+                                                                   Variance = MathHelper.Pi
                                                                },
 
                                                 StartSize = 10f,
@@ -504,19 +504,19 @@ namespace Belvefen.Zombies.Rendering
                                                 Velocity = new EmitterProperty<Vector3>
                                                                {
                                                                    BaseValue = Vector3.Zero,
-                                                                   RandomJitter = new Vector3(10f, 0f, 10f)
+                                                                   Variance = new Vector3(10f, 0f, 10f)
                                                                },
 
                                                 Lifespan = new EmitterProperty<TimeSpan>
                                                                {
                                                                    BaseValue = TimeSpan.FromSeconds(0.9),
-                                                                   RandomJitter = TimeSpan.FromSeconds(0.3)
+                                                                   Variance = TimeSpan.FromSeconds(0.3)
                                                                },
 
                                                 EmitRate = new EmitterProperty<int>
                                                                {
                                                                    BaseValue = 4,
-                                                                   RandomJitter = 1
+                                                                   Variance = 1
                                                                },
 
                                                 StartColor = new Vector4(0.5f, 0.5f, 0.5f, 1f),

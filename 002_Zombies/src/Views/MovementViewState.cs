@@ -3,7 +3,6 @@ namespace Belvefen.Zombies.Views
 	internal enum MovementViewState
 	{
 		RollingForMovement,
-		RollingMovement = RollingForMovement,
 		SelectingDestination,
 		Moving,
 		WaitingForMovement

@@ -6,7 +6,6 @@ namespace Belvefen.Zombies.Framework.Particles
     {
         public T BaseValue;
         public T Variance;
-        public T RandomJitter { get { return Variance; } set { Variance = value; } }
 
         public EmitterProperty(T value)
         {
