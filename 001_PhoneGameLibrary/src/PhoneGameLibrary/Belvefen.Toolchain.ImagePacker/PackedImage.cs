@@ -72,7 +72,6 @@ namespace Belvefen.Toolchain.ImagePacker
 		 */
 		public void Draw(SpriteBatch spriteBatch, Rectangle destination, Rectangle source, Color color, float rotation, SpriteEffects effects)
 		{
-			Measurement vframe = Frames[0];
 			this.Draw(spriteBatch, destination, source, 0, 0, color, rotation, Vector2.Zero, effects);
 		}
 
@@ -106,7 +105,7 @@ namespace Belvefen.Toolchain.ImagePacker
 			int ox = vframe.Offset.X + (FrameWidth - (vframe.Width + vframe.Offset.X));
 			int oy = vframe.Offset.Y + (FrameHeight - (vframe.Height + vframe.Offset.Y));
 
-			Rectangle lz = new Rectangle(vframe.Position.X + source.Value.X, vframe.Position.Y + source.Value.Y, source.Value.Width - ox, source.Value.Height - oy);
+			Rectangle packedSource = new Rectangle(vframe.Position.X + source.Value.X, vframe.Position.Y + source.Value.Y, source.Value.Width - ox, source.Value.Height - oy);
 
 			float sw = (float)destination.Width / (float)source.Value.Width;
 			float sh = (float)destination.Height / (float)source.Value.Height;
@@ -114,7 +113,7 @@ namespace Belvefen.Toolchain.ImagePacker
 			destination.Width -= (int)(ox * sw);
 			destination.Height -= (int)(oy * sh);
 
-			spriteBatch.Draw(Image, destination, lz, color, rotation, new Vector2((int)(origin.X - vframe.Offset.X), (int)(origin.Y - vframe.Offset.Y)), effects, 0);
+			spriteBatch.Draw(Image, destination, packedSource, color, rotation, new Vector2((int)(origin.X - vframe.Offset.X), (int)(origin.Y - vframe.Offset.Y)), effects, 0);
 		}
 
 		public Rectangle GetSourceRectangle(int frame)

@@ -61,11 +61,11 @@ namespace Belvefen.Zombies
 		public override string ToString ()
 		{
 			string desc = "";
-			bool first = false;
+			bool afterFirst = false;
 			foreach(string key in this.Attributes.Keys)
 			{
-				desc += (first?",":"")+key;
-				first = true;
+				desc += (afterFirst?",":"")+key;
+				afterFirst = true;
 			}
 			return desc;
 		}

@@ -6,7 +6,7 @@ namespace Belvefen.Zombies
 	public class EventCardData
 	{
 		public string Key;
-		public new string Title;			// Name
+		public string Title;			// Name
 		public string Description;		// Description
 		public string AssetName;			// The image asset name
 

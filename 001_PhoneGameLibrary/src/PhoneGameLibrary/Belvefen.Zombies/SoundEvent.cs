@@ -20,8 +20,8 @@ namespace Belvefen.Zombies {
 			this.BaseProbability = data.Probability;
 			if (data.Alternates != null) {
 				this.Alternates = new List<SoundEvent> ();
-				foreach (SoundEventData event2 in data.Alternates) {
-					this.Alternates.Add (new SoundEvent (event2));
+				foreach (SoundEventData alternate in data.Alternates) {
+					this.Alternates.Add (new SoundEvent (alternate));
 				}
 			}
 		}

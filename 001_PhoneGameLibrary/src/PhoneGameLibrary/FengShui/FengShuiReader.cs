@@ -79,7 +79,7 @@ namespace FengShui {
 			item.placement_y = input.ReadInt32();
 			item.y = item.placement_y;
 			item.placement_width = input.ReadInt32();
-			item.placement_height = input.ReadInt32(); ;
+			item.placement_height = input.ReadInt32();
 			item.alignment = (Alignment)input.ReadInt16();
 			item.anchor= input.ReadInt16();
 			item.rotation = input.ReadInt32();

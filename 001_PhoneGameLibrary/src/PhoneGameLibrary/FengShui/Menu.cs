@@ -118,7 +118,7 @@ namespace FengShui {
 			case TouchType.Drag:
 				this.touchDragX += Math.Abs (touch.x - this.prevTouchX);
 				this.touchDragY += Math.Abs (touch.y - this.prevTouchY);
-				this.touchDuration = ((long)touch.time) - this.touchStartTime;
+				this.touchDuration = touch.time - this.touchStartTime;
 				this.prevTouchX = touch.x;
 				this.prevTouchY = touch.y;
 				break;
@@ -300,9 +300,7 @@ namespace FengShui {
 		    int a = Math.Max(item.alpha, 0) * alpha / 255;
 
 			float scale = 1;
-			float angle = item.rotation + item.rotation_dx;
-
-			float rotation = (float)angle;
+			float rotation = item.rotation + item.rotation_dx;
             		
 			if (item.parent != null && (item.parent.rotation + item.parent.rotation_dx) != 0) {
 				float centerX = item.parent.getWidth() / 2;
@@ -311,7 +309,7 @@ namespace FengShui {
 				double parentAngle = item.parent.rotation + item.parent.rotation_dx;
 
 				// convert the fengshui angle to radian
-				double a2 = parentAngle * 2 * Math.PI / 360;
+				double parentRadians = parentAngle * 2 * Math.PI / 360;
 
 				double dx = (item.x - centerX);
 				double dy = (item.y - centerY); // y is inverted in screen space
@@ -319,8 +317,8 @@ namespace FengShui {
 				double origangle = Math.Atan2(dy, dx); // result is between -pi to + pi
 				double r = Math.Sqrt(dx*dx+dy*dy);
 
-				x += (float) (centerX + r * Math.Cos(origangle + a2));
-				y += (float) (centerY + r * Math.Sin(origangle + a2));
+				x += (float) (centerX + r * Math.Cos(origangle + parentRadians));
+				y += (float) (centerY + r * Math.Sin(origangle + parentRadians));
 
 
 			} else {
@@ -348,7 +346,7 @@ namespace FengShui {
 			Viewport viewport = device.Viewport;
 			Viewport prevClip = viewport;
 
-		float alphaF = ((float)a) / 255.0f;
+		float alphaF = a / 255.0f;
 
 			if (item.tile) {
 

@@ -179,7 +179,7 @@ namespace FengShui
                         else if (this.assets.ContainsKey(item.img_name))
                             item.pack = (PackedImage)this.assets[item.img_name];
                         else
-                            item.pack = (PackedImage)menu.Content.Load<ImagePack>(this.AssetPath + item.img_name)[0];
+                            item.pack = menu.Content.Load<ImagePack>(this.AssetPath + item.img_name)[0];
                         
                         break;
 
@@ -376,7 +376,7 @@ namespace FengShui
 
             IsDirty |= menu.IsDirty;
 
-            return (menu.state == 1);
+            return (menu.state == Menu.STATE_IDLE);
         }
 		
 		public virtual bool handleTouch(TouchEvent touch)
