@@ -652,8 +652,7 @@ namespace Belvefen.Zombies.MenuSystem
 
         public override MenuItem createMenuItem(string name)
         {
-            ZombiesMenuItem mi = new ZombiesMenuItem(name);
-            return mi;
+            return new ZombiesMenuItem(name);
         }
 
         public override void finished()
