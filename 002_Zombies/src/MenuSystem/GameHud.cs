@@ -1600,7 +1600,7 @@ namespace Belvefen.Zombies.MenuSystem
                 {
                     XnaGame.Prefs.CompletedTips.Add(tip);
                 }
-                if (CurrentPlayer.CompletedTips.Count >= 39)
+                if (CurrentPlayer.CompletedTips.Count >= TutorialTipData.NUM_TUTORIAL_TIPS)
                 {
                     CurrentPlayer.TutorialTipsEnabled = false;
                 }
@@ -2602,7 +2602,7 @@ namespace Belvefen.Zombies.MenuSystem
             animItem.prepare();
             animItem.x = item.getX();
             animItem.y = item.getY();
-            animItem.stroke_width = 1;
+            animItem.stroke_width = STROKE_THICKNESS;
             animItem.alignment = FengShui.Alignment.TOP | FengShui.Alignment.LEFT;
             animItem.trans_out_delay = 0;
             animItem.TransitionTo(TransitionEffect.FADE, animItem.x, animItem.y, animItem.x, animItem.y - 100, 0, 0, 1500, true);
@@ -3801,7 +3801,7 @@ namespace Belvefen.Zombies.MenuSystem
 
             if (CurrentPlayer is ComputerPlayer)
             {
-                diceRollDelay = TimeSpan.FromMilliseconds(1);
+                diceRollDelay = TimeSpan.FromMilliseconds(AI_ROLL_DELAY);
             }
             CurrentPlayer.UseHeart();
             ResetCombat();
