@@ -119,7 +119,7 @@ namespace Belvefen.Zombies.Rendering
 
             if (offset != desiredOffset)
             {
-                offset = Vector3.Lerp(offset, desiredOffset, 0.005f * (float)gameTime.ElapsedGameTime.TotalMilliseconds);
+                offset = Vector3.Lerp(offset, desiredOffset, MapRenderer.TokenSlideSpeed * (float)gameTime.ElapsedGameTime.TotalMilliseconds);
             }
 
             hideNameTimer.Update(gameTime);
@@ -359,7 +359,7 @@ namespace Belvefen.Zombies.Rendering
                 if (direction.X == 0) direction.X = 1;
                 if (direction.Y == 0) direction.Y = 1;
 
-                desiredOffset = new Vector3(2.1f * direction.X, 0, 2.1f * direction.Y);
+                desiredOffset = new Vector3(MapRenderer.SharedCellOffset * direction.X, 0, MapRenderer.SharedCellOffset * direction.Y);
             }
 
             return desiredOffset;

@@ -73,7 +73,7 @@ namespace Belvefen.Zombies.Rendering
 
       if (offset != desiredOffset)
       {
-        offset = Vector3.Lerp(offset, desiredOffset, 0.005f * (float)gameTime.ElapsedGameTime.TotalMilliseconds);
+        offset = Vector3.Lerp(offset, desiredOffset, MapRenderer.TokenSlideSpeed * (float)gameTime.ElapsedGameTime.TotalMilliseconds);
       }
 
       if (fireEmitter != null)
@@ -224,7 +224,7 @@ namespace Belvefen.Zombies.Rendering
         if( direction.Y == 0 )
           direction.Y = 1;
 
-        desiredOffset = new Vector3( 2.1f * direction.X, 0, 2.1f * direction.Y );
+        desiredOffset = new Vector3( MapRenderer.SharedCellOffset * direction.X, 0, MapRenderer.SharedCellOffset * direction.Y );
       }
 
       return desiredOffset;
