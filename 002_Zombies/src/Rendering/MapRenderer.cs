@@ -2399,7 +2399,7 @@ namespace Belvefen.Zombies.Rendering
 
                 if (!loadingPrexistingMap)
                 {
-                    zombieProp.Delay = TimeSpan.FromMilliseconds(ZombiesGame.Random.Next(1, (60*24)));
+                    zombieProp.Delay = TimeSpan.FromMilliseconds(ZombiesGame.Random.Next(ZombieProp.MinSpawnTime, ZombieProp.MaxSpawnTime));
                     zombieProp.SetAnimation("spawn", default(SkinnedModel.AnimationStyle), zombieProp.IdleDelegate);
                 }
 

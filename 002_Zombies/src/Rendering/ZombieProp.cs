@@ -30,7 +30,7 @@ namespace Belvefen.Zombies.Rendering
     public bool IsFireEmitterActive { get; protected set; }
 
 		public const int MinSpawnTime = 1;
-		public const int MaxSpanTime = 1440;
+		public const int MaxSpawnTime = 1440;
 
     public static class Animation
     {
