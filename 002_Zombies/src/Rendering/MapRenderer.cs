@@ -698,8 +698,8 @@ namespace Belvefen.Zombies.Rendering
 
                     if (token is PlayerToken)
                     {
-                        var playerToken = (HumanProp)prop;
-                        if (playerToken.WasRendered == false)
+                        var humanProp = (HumanProp)prop;
+                        if (humanProp.WasRendered == false)
                         {
                             continue;
                         }
@@ -1295,11 +1295,11 @@ namespace Belvefen.Zombies.Rendering
 
                     if (IsInGame)
                     {
-                        bool nonTrivial = false;
+                        bool inCenterOfView = false;
 
                         if (tile.TileData.IsNamedBuilding)
                         {
-                            for (int i = 0; i < 3 && nonTrivial == false; i++)
+                            for (int i = 0; i < 3 && inCenterOfView == false; i++)
                             {
                                 for (int j = 0; j < 3; j++)
                                 {
@@ -1311,7 +1311,7 @@ namespace Belvefen.Zombies.Rendering
 
                                         if (centerOfViewArea.Contains(cellPosition) != ContainmentType.Disjoint)
                                         {
-                                            nonTrivial = true;
+                                            inCenterOfView = true;
                                             break;
                                         }
                                     }
@@ -1324,11 +1324,11 @@ namespace Belvefen.Zombies.Rendering
 
                             if (centerOfViewArea.Contains(cellPosition) != ContainmentType.Disjoint)
                             {
-                                nonTrivial = true;
+                                inCenterOfView = true;
                             }
                         }
 
-                        if (nonTrivial)
+                        if (inCenterOfView)
                         {
                             if (tileProp.EnterCenterOfViewTime == TimeSpan.Zero)
                             {
