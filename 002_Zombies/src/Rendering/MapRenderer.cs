@@ -826,14 +826,14 @@ namespace Belvefen.Zombies.Rendering
             // Draw the fill.
             tileEffect.World = Matrix.CreateScale(1.9499999f) * Matrix.CreateTranslation(location.Column * TileSize, 0.2f, location.Row * TileSize);
             tileEffect.DiffuseColor = fillColor.ToVector3();
-            tileEffect.Alpha = fillColor.A / (float)255;
+            tileEffect.Alpha = fillColor.A / 255f;
             tileEffect.CurrentTechnique.Passes[0].Apply();
             graphicsDevice.DrawUserIndexedPrimitives(PrimitiveType.TriangleList, tileVertexData, 0, 4, tileIndexData, 0, 2);
 
             // Draw the border.
             tileEffect.World = Matrix.CreateScale(2.25f) * Matrix.CreateTranslation(location.Column * TileSize, 0.1f, location.Row * TileSize);
             tileEffect.DiffuseColor = strokeColor.ToVector3();
-            tileEffect.Alpha = strokeColor.A / (float)255;
+            tileEffect.Alpha = strokeColor.A / 255f;
             tileEffect.CurrentTechnique.Passes[0].Apply();
             graphicsDevice.DrawUserIndexedPrimitives(PrimitiveType.TriangleList, tileVertexData, 0, 4, tileIndexData, 0, 2);
 

@@ -531,7 +531,7 @@ namespace Belvefen.Zombies.Rendering
                     foreach(BasicEffect effect in mesh.Effects)
                     {
                         effect.World = Matrix.CreateConstrainedBillboard(lightWorld.Translation, camera.Position,
-                            lightWorld.Down, default(Vector3?), lightWorld.Backward);
+                            lightWorld.Down, null, lightWorld.Backward);
                         effect.View = view;
                         effect.Projection = projection;
                     }
