@@ -698,8 +698,8 @@ namespace Belvefen.Zombies.Rendering
 
                     if (token is PlayerToken)
                     {
-                        var playerToken = (HumanProp)prop;
-                        if (playerToken.WasRendered == false)
+                        var humanProp = (HumanProp)prop;
+                        if (humanProp.WasRendered == false)
                         {
                             continue;
                         }
@@ -826,14 +826,14 @@ namespace Belvefen.Zombies.Rendering
             // Draw the fill.
             tileEffect.World = Matrix.CreateScale(1.9499999f) * Matrix.CreateTranslation(location.Column * TileSize, 0.2f, location.Row * TileSize);
             tileEffect.DiffuseColor = fillColor.ToVector3();
-            tileEffect.Alpha = fillColor.A / (float)255;
+            tileEffect.Alpha = fillColor.A / 255f;
             tileEffect.CurrentTechnique.Passes[0].Apply();
             graphicsDevice.DrawUserIndexedPrimitives(PrimitiveType.TriangleList, tileVertexData, 0, 4, tileIndexData, 0, 2);
 
             // Draw the border.
             tileEffect.World = Matrix.CreateScale(2.25f) * Matrix.CreateTranslation(location.Column * TileSize, 0.1f, location.Row * TileSize);
             tileEffect.DiffuseColor = strokeColor.ToVector3();
-            tileEffect.Alpha = strokeColor.A / (float)255;
+            tileEffect.Alpha = strokeColor.A / 255f;
             tileEffect.CurrentTechnique.Passes[0].Apply();
             graphicsDevice.DrawUserIndexedPrimitives(PrimitiveType.TriangleList, tileVertexData, 0, 4, tileIndexData, 0, 2);
 
@@ -1295,11 +1295,11 @@ namespace Belvefen.Zombies.Rendering
 
                     if (IsInGame)
                     {
-                        bool nonTrivial = false;
+                        bool inCenterOfView = false;
 
                         if (tile.TileData.IsNamedBuilding)
                         {
-                            for (int i = 0; i < 3 && nonTrivial == false; i++)
+                            for (int i = 0; i < 3 && inCenterOfView == false; i++)
                             {
                                 for (int j = 0; j < 3; j++)
                                 {
@@ -1311,7 +1311,7 @@ namespace Belvefen.Zombies.Rendering
 
                                         if (centerOfViewArea.Contains(cellPosition) != ContainmentType.Disjoint)
                                         {
-                                            nonTrivial = true;
+                                            inCenterOfView = true;
                                             break;
                                         }
                                     }
@@ -1324,11 +1324,11 @@ namespace Belvefen.Zombies.Rendering
 
                             if (centerOfViewArea.Contains(cellPosition) != ContainmentType.Disjoint)
                             {
-                                nonTrivial = true;
+                                inCenterOfView = true;
                             }
                         }
 
-                        if (nonTrivial)
+                        if (inCenterOfView)
                         {
                             if (tileProp.EnterCenterOfViewTime == TimeSpan.Zero)
                             {
@@ -2399,7 +2399,7 @@ namespace Belvefen.Zombies.Rendering
 
                 if (!loadingPrexistingMap)
                 {
-                    zombieProp.Delay = TimeSpan.FromMilliseconds(ZombiesGame.Random.Next(1, (60*24)));
+                    zombieProp.Delay = TimeSpan.FromMilliseconds(ZombiesGame.Random.Next(ZombieProp.MinSpawnTime, ZombieProp.MaxSpawnTime));
                     zombieProp.SetAnimation("spawn", default(SkinnedModel.AnimationStyle), zombieProp.IdleDelegate);
                 }
 
