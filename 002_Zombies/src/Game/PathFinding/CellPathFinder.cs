@@ -33,10 +33,10 @@ namespace Belvefen.Zombies.Game.PathFinding
 							Cell newCell = map.GetCell( location );
 							if( newCell != null && newCell.IsWalkable )
 							{
-								int cost = 100;
-								if( newCell.HasHeart || newCell.HasBullet ) cost -= 10;
-								if( newCell.HasAggressiveZombie ) cost++;
-								if( location == map.LocationOfInterest ) cost -= 10;
+								int cost = Node.BaseCost;
+								if( newCell.HasHeart || newCell.HasBullet ) cost += Node.TokenBias;
+								if( newCell.HasAggressiveZombie ) cost += Node.ZombieBias;
+								if( location == map.LocationOfInterest ) cost += Node.UserBias;
 								Node child = Node.CreateNode( location, cost );
 								child.Parent = node;
 								child.EstimatedRemainingCost( destination );

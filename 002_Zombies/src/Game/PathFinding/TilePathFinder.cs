@@ -17,7 +17,7 @@ namespace Belvefen.Zombies.Game.PathFinding
 						MapTile newTile = map.GetTile( location );
 						if( newTile != null )
 						{
-							Node child = Node.CreateNode( location, 100 );
+							Node child = Node.CreateNode( location, Node.BaseCost );
 							child.Parent = node;
 							child.EstimatedRemainingCost( destination );
 							walkable.Add( child );
