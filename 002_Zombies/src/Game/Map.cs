@@ -21,19 +21,19 @@ namespace Belvefen.Zombies.Game
 			{
 				if (PlacedTiles.Count == 0) { return Rectangle.Empty; }
 				
-				int _left = int.MaxValue;
+				int left = int.MaxValue;
 				int right = int.MinValue;
 				int top = int.MaxValue;
 				int bottom = int.MinValue;
 				
 				foreach (MapTile tile in PlacedTiles)
 				{
-					_left = System.Math.Min(_left, tile.Location.Column);
+					left = System.Math.Min(left, tile.Location.Column);
 					right = System.Math.Max(right, tile.Location.Column);
 					top = System.Math.Min(top, tile.Location.Row);
 					bottom = System.Math.Max(bottom, tile.Location.Row);
 				}
-				return new Rectangle { X = _left, Y = top, Width = right - _left + 1, Height = bottom - top + 1 };
+				return new Rectangle { X = left, Y = top, Width = right - left + 1, Height = bottom - top + 1 };
 			}
 		}
 		
@@ -173,9 +173,9 @@ namespace Belvefen.Zombies.Game
 			}
 			
 	
-			foreach (MapTile tile2 in this.TemporaryTiles)
+			foreach (MapTile temporaryTile in this.TemporaryTiles)
 			{
-				if (tile2.Location.Equals(tileLocation)) { return tile2; }
+				if (temporaryTile.Location.Equals(tileLocation)) { return temporaryTile; }
 			}
 			
 			
@@ -393,7 +393,7 @@ namespace Belvefen.Zombies.Game
 				if (valid.TileLocation.Equals(location)) { return; }
 			}
 				
-			bool valid2;
+			bool isValidRotation;
 			bool atLeastOneMatch;
 			MapTile tile;
 			
@@ -402,7 +402,7 @@ namespace Belvefen.Zombies.Game
 			foreach (CardinalDirection dir in ZombiesGame.AllCardinalDirections)
 			{
 				newTile.Facing = dir;
-				valid2 = true;
+				isValidRotation = true;
 				atLeastOneMatch = false;
 				
 				foreach (CardinalDirection dir2 in ZombiesGame.AllCardinalDirections)
@@ -438,19 +438,18 @@ namespace Belvefen.Zombies.Game
 						
 						if (cell.IsRoad != cell2.IsRoad) 
 						{ 
-							valid2 = false;
+							isValidRotation = false;
 							break; 
 						}					
 					}
 					
-					if (valid2 == false) 
+					if (isValidRotation == false) 
 					{
-						valid2 = false;
 						break; 
 					}
 				}
 				
-				if (valid2)
+				if (isValidRotation)
 				{
 					if (atLeastOneMatch)
 					{
