@@ -345,7 +345,7 @@ namespace Belvefen.Zombies.Game
 				case CardinalDirection.North :
 					for ( var i = 0; i < 3; ++i )
 					{
-						if ( Cells[ 0 ][ i ].IsRoad == true )
+						if ( Cells[ 0 ][ i ].IsRoad )
 						{
 							return true;
 						}
@@ -355,7 +355,7 @@ namespace Belvefen.Zombies.Game
 				case CardinalDirection.South :
 					for ( var i = 0; i < 3; ++i )
 					{
-						if ( Cells[ 2 ][ i ].IsRoad == true )
+						if ( Cells[ 2 ][ i ].IsRoad )
 						{
 							return true;
 						}
@@ -365,7 +365,7 @@ namespace Belvefen.Zombies.Game
 				case CardinalDirection.West :
 					for ( var i = 0; i < 3; ++i )
 					{
-						if ( Cells[ i ][ 0 ].IsRoad == true )
+						if ( Cells[ i ][ 0 ].IsRoad )
 						{
 							return true;
 						}
@@ -375,7 +375,7 @@ namespace Belvefen.Zombies.Game
 				case CardinalDirection.East :
 					for ( var i = 0; i < 3; ++i )
 					{
-						if ( Cells[ i ][ 2 ].IsRoad == true )
+						if ( Cells[ i ][ 2 ].IsRoad )
 						{
 							return true;
 						}
