@@ -571,16 +571,16 @@ namespace Belvefen.Zombies.Game
 
             if (IsClaustrophobic)
             {
-                bool allExterior = false;
+                bool anyExterior = false;
                 for(int i=0;i<ReachableLocations.Count;i++)
                 {
                     if (!Map.GetCell(ReachableLocations[i]).IsInterior)
                     {
-                        allExterior = true;
+                        anyExterior = true;
                         break;
                     }
                 }
-                if (allExterior)
+                if (anyExterior)
                 {
                     for (int i = SelectableLocations.Count - 1; i >= 0; i--)
                     {
