@@ -335,9 +335,8 @@ namespace Belvefen.Zombies.Game
 					// Can only play if some zombie is in a building with spawnable locations
 					//
 					var possibleTiles = new List<MapTile>();
-					var tileIter = game.Map.PlacedTiles;
 
-					foreach ( var tile in tileIter )
+					foreach ( var tile in game.Map.PlacedTiles )
 					{
 						if ( tile.TileData.IsNamedBuilding )
 						{
@@ -438,9 +437,8 @@ namespace Belvefen.Zombies.Game
 						}
 
 						var possibleZombieLocations = new List<Location>();
-						var tileIter = game.Map.PlacedTiles;
 
-						foreach ( var tile in tileIter )
+						foreach ( var tile in game.Map.PlacedTiles )
 						{
 							for ( var c = 0; c < 3; ++c )
 							{
@@ -476,9 +474,8 @@ namespace Belvefen.Zombies.Game
 						// Can only play if some zombie is in a building with spawnable locations
 						//
 						var possibleTiles = new List<MapTile>();
-						var tileIter = game.Map.PlacedTiles;
 
-						foreach ( var tile in tileIter )
+						foreach ( var tile in game.Map.PlacedTiles )
 						{
 							if ( tile.TileData.IsNamedBuilding )
 							{
@@ -704,9 +701,9 @@ namespace Belvefen.Zombies.Game
 			if ( IsWeaponCard && player.IsSignedinGamer )
 			{
 				var getAchievement = true;
-				foreach ( var card in game.EventCards.Keys )
+				foreach ( var key in game.EventCards.Keys )
 				{
-					var eventCard = game.EventCards[ card ];
+					var eventCard = game.EventCards[ key ];
 
 					if ( eventCard.Attributes.ContainsKey("weapon") &&
 					     XnaGame.Prefs.GetStat(eventCard.Key) <= 0 )
