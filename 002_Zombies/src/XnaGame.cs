@@ -732,29 +732,29 @@ namespace Belvefen.Zombies
 
                         foreach (LeaderboardEntry entry in reader.Entries)
                         {
-                            ZombiesLeaderboardEntry zombielist = new ZombiesLeaderboardEntry(entry.Rating);
+                            ZombiesLeaderboardEntry zombiesEntry = new ZombiesLeaderboardEntry(entry.Rating);
                             
 
-                            zombielist.Gamertag = entry.Gamer.Gamertag;
+                            zombiesEntry.Gamertag = entry.Gamer.Gamertag;
                             try
                             {
-                                zombielist.GamerIcon = Texture2D.FromStream(GraphicsDevice, entry.Gamer.GetProfile().GetGamerPicture());
+                                zombiesEntry.GamerIcon = Texture2D.FromStream(GraphicsDevice, entry.Gamer.GetProfile().GetGamerPicture());
                             }
                             catch (GamerPrivilegeException e)
                             {
-                                zombielist.GamerIcon = BlockedIcon;
+                                zombiesEntry.GamerIcon = BlockedIcon;
                             }
 
-                            zombielist.Score = entry.Columns.GetValueInt32("BestScore");
-                            zombielist.TimeStamp = entry.Columns.GetValueDateTime("TimeStamp");
+                            zombiesEntry.Score = entry.Columns.GetValueInt32("BestScore");
+                            zombiesEntry.TimeStamp = entry.Columns.GetValueDateTime("TimeStamp");
 
-                            BinaryReader blobStream = new BinaryReader(entry.Columns.GetValueStream("BestScoreBlob"));
+                            BinaryReader blobReader = new BinaryReader(entry.Columns.GetValueStream("BestScoreBlob"));
 
                             byte[] blobBytes = new byte[256];
-                            blobStream.Read(blobBytes, 0, blobBytes.Length);
-                            zombielist.ReadBlob(blobBytes);
+                            blobReader.Read(blobBytes, 0, blobBytes.Length);
+                            zombiesEntry.ReadBlob(blobBytes);
 
-                            leaderboardEntries.Add(zombielist);
+                            leaderboardEntries.Add(zombiesEntry);
                         }
                         leaderboardEntries.Sort(CompareLeaderboardEntry);
                     }
@@ -788,9 +788,9 @@ namespace Belvefen.Zombies
 
                     leaderboard.Columns.SetValue("TimeStamp", DateTime.Now);
 
-                    BinaryWriter blobStream = new BinaryWriter(leaderboard.Columns.GetValueStream("BestScoreBlob"));
-                    blobStream.Write(entry.GetBlob());
-                    blobStream.Flush();
+                    BinaryWriter blobWriter = new BinaryWriter(leaderboard.Columns.GetValueStream("BestScoreBlob"));
+                    blobWriter.Write(entry.GetBlob());
+                    blobWriter.Flush();
                 }
                 catch (GameUpdateRequiredException e)
                 {
