@@ -38,7 +38,7 @@ namespace Belvefen.Zombies
             foreach (string key in keys)
                 StringsTable[key] = StringsTable[key].Replace("\\n", "\n");
 
-            StringsTable["about-text"] = string.Format(StringsTable["about-text"], "1.0.14.0");
+            StringsTable["about-text"] = string.Format(StringsTable["about-text"], XnaGame.Version);
         }
 
         public static LocalizedText Load(ContentManager content, string directory)

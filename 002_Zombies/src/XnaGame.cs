@@ -750,7 +750,7 @@ namespace Belvefen.Zombies
 
                             BinaryReader blobReader = new BinaryReader(entry.Columns.GetValueStream("BestScoreBlob"));
 
-                            byte[] blobBytes = new byte[256];
+                            byte[] blobBytes = new byte[ZombiesLeaderboardEntry.BLOB_SIZE];
                             blobReader.Read(blobBytes, 0, blobBytes.Length);
                             zombiesEntry.ReadBlob(blobBytes);
 
@@ -845,7 +845,7 @@ namespace Belvefen.Zombies
 
         public static float EaseOutBack(float percent, float? overshoot)
         {
-            float s = (float)(overshoot ?? 1.70158f);
+            float s = overshoot ?? 1.70158f;
             
             float t = percent -= 1;
             
