@@ -163,7 +163,6 @@ namespace Belvefen.Zombies
 				if (Instance != null && !IsStopped)
 				{
 					IsStopped = (Instance.State == SoundState.Stopped);
-					Vector3 lp = Listener.Position;
 					float distance = Vector3.Distance(Listener.Position, Emitter.Position);
 					float volume = 0;
 
@@ -446,9 +445,9 @@ namespace Belvefen.Zombies
 			}
 		}
 
-		private static void PlaySound(object obj)
+		private static void PlaySound(object cue)
 		{
-			PlayCue((SoundCue)obj);
+			PlayCue((SoundCue)cue);
 		}
 
 		public static void Stop(SoundCue cue)
@@ -546,8 +545,7 @@ namespace Belvefen.Zombies
 
 		public static void LoadMusic(MusicLoop music)
 		{
-			var song = audioManager.musicContent.Load<Song>(MusicNames[(int)music]);
-			audioManager.currentSong = song;
+			audioManager.currentSong = audioManager.musicContent.Load<Song>(MusicNames[(int)music]);
 		}
 
 		public static void PlayMusic(MusicLoop music)
