@@ -252,7 +252,7 @@ namespace Belvefen.Zombies
             {
                 // if we're turning on the poi's in this step,
                 // immediately show them.
-                if (value == true)
+                if (value)
                 {
                     foreach (KeyValuePair<string, PoiMarker> kvp in PoiMarkers)
                     {
@@ -1436,10 +1436,10 @@ namespace Belvefen.Zombies
                         float totalDistanceMoved = Vector2.Distance(this.pinchStartPosition1, this.touchPosition1) +
                             Vector2.Distance(this.pinchStartPosition2, this.touchPosition2);
 
-                        float lineAngleSign = AngleDifference(this.pinchStartAngle, this.pinchEndAngle);
-                        if (Math.Abs(lineAngleSign) > this.PinchRotationThreshold)
+                        float angleDifference = AngleDifference(this.pinchStartAngle, this.pinchEndAngle);
+                        if (Math.Abs(angleDifference) > this.PinchRotationThreshold)
                         {
-                            if (lineAngleSign < 0)
+                            if (angleDifference < 0)
                             {
                                 RotateCameraLeft();
                             }
@@ -1449,7 +1449,7 @@ namespace Belvefen.Zombies
                             }
                         }
                         else if (totalDistanceMoved > PinchDistanceThreshold && 
-                            Math.Abs(endDistance - startDistance) > PinchDistanceThreshold && Math.Abs(lineAngleSign) < MathHelper.PiOver4 / 2)
+                            Math.Abs(endDistance - startDistance) > PinchDistanceThreshold && Math.Abs(angleDifference) < MathHelper.PiOver4 / 2)
                         {
                             if (startDistance > endDistance)
                             {
