@@ -68,7 +68,7 @@ namespace Belvefen.Zombies.Framework{
         protected void UpdateMouse( GameTime gameTime ){
             lastUpdatedMouse += gameTime.ElapsedGameTime;
 
-            if ( lastUpdatedMouse.TotalMilliseconds >= 0 ){
+            if ( lastUpdatedMouse.TotalMilliseconds >= MouseUpdateFrequency ){
                 lastUpdatedMouse = TimeSpan.Zero;
 
                 PreviousMouseState = CurrentMouseState;
