@@ -29,7 +29,7 @@ namespace SkinnedModel
         private Matrix[] skinTransforms;
 
         // Time of the keyframe last applied to each bone.
-        private TimeSpan[] keyframeIndex; 
+        private TimeSpan[] appliedKeyframeTimes; 
 
         // Backlink to the bind pose and skeleton hierarchy data.
         private SkinningData skinningData;
@@ -71,7 +71,7 @@ namespace SkinnedModel
             boneTransforms = new Matrix[skinningData.BindPose.Length];
             worldTransforms = new Matrix[skinningData.BindPose.Length];
             skinTransforms = new Matrix[skinningData.BindPose.Length];
-            keyframeIndex = new TimeSpan[skinningData.BindPose.Length];
+            appliedKeyframeTimes = new TimeSpan[skinningData.BindPose.Length];
         }
 
 
@@ -123,9 +123,9 @@ namespace SkinnedModel
             skinningData.BindPose.CopyTo(boneTransforms, 0);
 
             // No keyframe applied yet (a random start time reads the keyframes at time 0 too)
-            for(int Index = 0; Index < keyframeIndex.Length; Index += 1)
+            for(int Index = 0; Index < appliedKeyframeTimes.Length; Index += 1)
             {
-                keyframeIndex[Index] = TimeSpan.MinValue;
+                appliedKeyframeTimes[Index] = TimeSpan.MinValue;
             }
 
             Update( currentTimeValue, false );
@@ -209,9 +209,9 @@ namespace SkinnedModel
                 currentKeyframe = 0;
                 skinningData.BindPose.CopyTo( boneTransforms, 0 );
 
-                for(int Index = 0; Index < keyframeIndex.Length; Index += 1)
+                for(int Index = 0; Index < appliedKeyframeTimes.Length; Index += 1)
                 {
-                    keyframeIndex[Index] = TimeSpan.Zero;
+                    appliedKeyframeTimes[Index] = TimeSpan.Zero;
                 }
 
                 // This pass is different in that we want to process *all* of the keyframes at time 0, 
@@ -225,7 +225,7 @@ namespace SkinnedModel
                         break;
 
                     keyframe.GetTransform( ref boneTransforms[keyframe.Bone] );
-                    keyframeIndex[keyframe.Bone] = keyframe.Time;
+                    appliedKeyframeTimes[keyframe.Bone] = keyframe.Time;
                     bonesChanged = true;
 
                     // Move to next keyframe
@@ -244,10 +244,10 @@ namespace SkinnedModel
                 if(keyframe.Time > currentTimeValue)
                     break;
 
-                if(keyframeIndex[keyframe.Bone] != keyframe.Time)
+                if(appliedKeyframeTimes[keyframe.Bone] != keyframe.Time)
                 {
                     keyframe.GetTransform( ref boneTransforms[keyframe.Bone] );
-                    keyframeIndex[keyframe.Bone] = keyframe.Time;
+                    appliedKeyframeTimes[keyframe.Bone] = keyframe.Time;
                     bonesChanged = true;
                 }
 
