@@ -13,7 +13,6 @@ using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Content;
 using SharpNeatLib.Maths;
-using System.Collections.Generic;
 using Microsoft.Xna.Framework.GamerServices;
 
 namespace Belvefen.Zombies.Game
@@ -518,7 +517,6 @@ namespace Belvefen.Zombies.Game
                 CurrentPlayer.AddPhase(Phase.BeginTurn);
             }
 
-            //# SIGNED_IN_GAMER_CHECK
             foreach (var player in Players)
             {
                 if (player.IsSignedinGamer)
@@ -1569,7 +1567,6 @@ namespace Belvefen.Zombies.Game
                     Location test = cell.Location;
                     if (!zombies.Contains(test))
                     {
-                        //# GENERATION_ZOMBIE_TYPE_DETERMINATION
                         test.Score = Random.NextDouble() < MaleZombiePercentage ? 0 : 1;
                         zombies.Add(test);
                         break;
