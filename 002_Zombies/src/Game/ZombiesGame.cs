@@ -445,12 +445,12 @@ namespace Belvefen.Zombies.Game
             }
         }
         #endregion
-        private void PlaySound(object obj)
+        private void PlaySound(object cue)
         {
-            if (obj is AudioManager.SoundCue3D)
-                AudioManager.PlayCue((AudioManager.SoundCue3D)obj);
+            if (cue is AudioManager.SoundCue3D)
+                AudioManager.PlayCue((AudioManager.SoundCue3D)cue);
             else
-                AudioManager.PlayCue((AudioManager.SoundCue)obj);
+                AudioManager.PlayCue((AudioManager.SoundCue)cue);
         }
 
         /// <summary>
@@ -1306,24 +1306,24 @@ namespace Belvefen.Zombies.Game
 
         private bool ValidateMapDeck(MapDeck deck)
         {
-            int invalidChecker = 4;
+            int openExits = 4;
             for (int i = 0; i < deck.Count; ++i)
             {
-                int validThing = deck[i].ValidExits;
+                int exits = deck[i].ValidExits;
 
-                switch (validThing)
+                switch (exits)
                 {
                     case 1:
-                        invalidChecker--;
+                        openExits--;
                         break;
                     case 2:
                         break;
                     default:
-                        invalidChecker += validThing - 1;
+                        openExits += exits - 1;
                         break;
                 }
 
-                if (invalidChecker <= 0)
+                if (openExits <= 0)
                 {
                     return false;
                 }
