@@ -314,7 +314,7 @@ namespace Belvefen.Zombies.Game
 						
 							int shortest = int.MaxValue;
 							Cell closest = tile.Center;
-							for (int j = 0; j < 9; j++)
+							for (int j = 0; j < MapTile.CellCount; j++)
 							{
 								var cell = tile.Cells[j / 3][j % 3];
 								if (card.VerifyLocation(cell))
@@ -1055,7 +1055,7 @@ namespace Belvefen.Zombies.Game
 			{
 				int numEmpty = 0;
 				int numZombies = 0;
-				for (int i = 0; i < 9; i++)
+				for (int i = 0; i < MapTile.CellCount; i++)
 				{
 					var cell = tile.Cells[i / 3][i % 3];
 					if (cell.IsSpawnable && !cell.HasZombie)

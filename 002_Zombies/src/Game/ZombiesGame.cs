@@ -1547,7 +1547,7 @@ namespace Belvefen.Zombies.Game
 
         public static void AutoPopulateTile(MapTile tile, IList<Location> zombies, IList<Location> hearts, IList<Location> bullets)
         {
-            var validCells = new List<Cell>(9);
+            var validCells = new List<Cell>(MapTile.CellCount);
             for (int i = 0; i < tile.Cells.Length; ++i)
             {
                 for (int j = 0; j < tile.Cells[i].Length; ++j)
