@@ -1032,13 +1032,13 @@ namespace Belvefen.Zombies.Game
 			
 			validLocations.Sort(CompareLocations);
 			
-			bool zoomed = true;
+			bool focusNeeded = true;
 			for (int i = 0; i < numZombies && validLocations.Count > 0; i++)
 			{
-				if (zoomed)
+				if (focusNeeded)
 				{
 					Game.GameScreen.FocusOnCell(validLocations[0], ZoomMode.Default);
-					zoomed = false;
+					focusNeeded = false;
 				}
 				Game.Log.Add(this, new SpawnZombieEvent(validLocations[0]));
 				validLocations.RemoveAt(0);
