@@ -314,7 +314,7 @@ namespace Belvefen.Zombies.Game
 						
 							int shortest = int.MaxValue;
 							Cell closest = tile.Center;
-							for (int j = 0; j < 9; j++)
+							for (int j = 0; j < MapTile.CellCount; j++)
 							{
 								var cell = tile.Cells[j / 3][j % 3];
 								if (card.VerifyLocation(cell))
@@ -1032,13 +1032,13 @@ namespace Belvefen.Zombies.Game
 			
 			validLocations.Sort(CompareLocations);
 			
-			bool zoomed = true;
+			bool focusNeeded = true;
 			for (int i = 0; i < numZombies && validLocations.Count > 0; i++)
 			{
-				if (zoomed)
+				if (focusNeeded)
 				{
 					Game.GameScreen.FocusOnCell(validLocations[0], ZoomMode.Default);
-					zoomed = false;
+					focusNeeded = false;
 				}
 				Game.Log.Add(this, new SpawnZombieEvent(validLocations[0]));
 				validLocations.RemoveAt(0);
@@ -1055,7 +1055,7 @@ namespace Belvefen.Zombies.Game
 			{
 				int numEmpty = 0;
 				int numZombies = 0;
-				for (int i = 0; i < 9; i++)
+				for (int i = 0; i < MapTile.CellCount; i++)
 				{
 					var cell = tile.Cells[i / 3][i % 3];
 					if (cell.IsSpawnable && !cell.HasZombie)

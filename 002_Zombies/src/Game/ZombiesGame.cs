@@ -13,7 +13,6 @@ using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Content;
 using SharpNeatLib.Maths;
-using System.Collections.Generic;
 using Microsoft.Xna.Framework.GamerServices;
 
 namespace Belvefen.Zombies.Game
@@ -446,12 +445,12 @@ namespace Belvefen.Zombies.Game
             }
         }
         #endregion
-        private void PlaySound(object obj)
+        private void PlaySound(object cue)
         {
-            if (obj is AudioManager.SoundCue3D)
-                AudioManager.PlayCue((AudioManager.SoundCue3D)obj);
+            if (cue is AudioManager.SoundCue3D)
+                AudioManager.PlayCue((AudioManager.SoundCue3D)cue);
             else
-                AudioManager.PlayCue((AudioManager.SoundCue)obj);
+                AudioManager.PlayCue((AudioManager.SoundCue)cue);
         }
 
         /// <summary>
@@ -518,7 +517,6 @@ namespace Belvefen.Zombies.Game
                 CurrentPlayer.AddPhase(Phase.BeginTurn);
             }
 
-            //# SIGNED_IN_GAMER_CHECK
             foreach (var player in Players)
             {
                 if (player.IsSignedinGamer)
@@ -1308,24 +1306,24 @@ namespace Belvefen.Zombies.Game
 
         private bool ValidateMapDeck(MapDeck deck)
         {
-            int invalidChecker = 4;
+            int openExits = 4;
             for (int i = 0; i < deck.Count; ++i)
             {
-                int validThing = deck[i].ValidExits;
+                int exits = deck[i].ValidExits;
 
-                switch (validThing)
+                switch (exits)
                 {
                     case 1:
-                        invalidChecker--;
+                        openExits--;
                         break;
                     case 2:
                         break;
                     default:
-                        invalidChecker += validThing - 1;
+                        openExits += exits - 1;
                         break;
                 }
 
-                if (invalidChecker <= 0)
+                if (openExits <= 0)
                 {
                     return false;
                 }
@@ -1549,7 +1547,7 @@ namespace Belvefen.Zombies.Game
 
         public static void AutoPopulateTile(MapTile tile, IList<Location> zombies, IList<Location> hearts, IList<Location> bullets)
         {
-            var validCells = new List<Cell>(9);
+            var validCells = new List<Cell>(MapTile.CellCount);
             for (int i = 0; i < tile.Cells.Length; ++i)
             {
                 for (int j = 0; j < tile.Cells[i].Length; ++j)
@@ -1569,7 +1567,6 @@ namespace Belvefen.Zombies.Game
                     Location test = cell.Location;
                     if (!zombies.Contains(test))
                     {
-                        //# GENERATION_ZOMBIE_TYPE_DETERMINATION
                         test.Score = Random.NextDouble() < MaleZombiePercentage ? 0 : 1;
                         zombies.Add(test);
                         break;
