@@ -220,7 +220,7 @@ namespace Belvefen.Zombies.MenuSystem
                 }
                 return true;
             }
-            else if (state == 1) {
+            else if (state == STATE_IDLE) {
                 // Traverse the menu heirarchy backwards.
                 parent.back();
                 AudioManager.PlayCue(AudioManager.SoundCue.Back);
@@ -462,7 +462,7 @@ namespace Belvefen.Zombies.MenuSystem
             }
             else if (name == "upsell") {
                 // User bought the full game and this screen was left on
-                if (!XnaGame.IsTrialMode() && state == 1) {
+                if (!XnaGame.IsTrialMode() && state == STATE_IDLE) {
                     parent.back("mainmenu");
                 }
             }

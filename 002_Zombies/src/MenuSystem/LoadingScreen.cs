@@ -139,7 +139,7 @@ namespace Belvefen.Zombies.MenuSystem
 				AudioManager.PlayMusic(AudioManager.MusicLoop.Game);
 			}
 			
-			if (state == 1 && !IsLoadingStarted)
+			if (state == STATE_IDLE && !IsLoadingStarted)
 			{
 				game = XnaGame.GetInstance().CreateGame(parent.GameParams);
 				game.LoadCompleted += ZombiesGame_LoadCompleted;
