@@ -77,7 +77,7 @@ namespace Belvefen.Zombies.MenuSystem
         {
             int index = players.Count;
 
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < ZombiesGame.MaxPlayers; i++)
             {
                 if (i < index)
                 {

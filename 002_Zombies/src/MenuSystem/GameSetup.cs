@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using FengShui;
 using Belvefen.Zombies.Game;
+using Belvefen.Zombies.Tutorial;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
@@ -156,7 +157,7 @@ namespace Belvefen.Zombies.MenuSystem
             if (XnaGame.Prefs.Players.Count > 0 && !XnaGame.IsTrialMode())
             {
                 int personalityNameCount = 1;
-                for (int i = 0; i < XnaGame.Prefs.Players.Count && i < 5; ++i)
+                for (int i = 0; i < XnaGame.Prefs.Players.Count && i < ZombiesGame.MaxPlayers; ++i)
                 {
                     PlayerData player = XnaGame.Prefs.Players[i];
                     if (player.Brain == Brain.Human)
@@ -171,7 +172,7 @@ namespace Belvefen.Zombies.MenuSystem
                             player.Name = string.Format(XnaGame.Text["player_name"], personalityNameCount);
                             player.Icon = HumanIcons[player.PlayerTokenColor];
                         }
-                        if(player.IsSignedInGamer && XnaGame.Prefs.CompletedTips.Count >= 39)
+                        if(player.IsSignedInGamer && XnaGame.Prefs.CompletedTips.Count >= TutorialTipData.NUM_TUTORIAL_TIPS)
                         {
                             player.TutorialTipsEnabled = false;
                         }
@@ -226,7 +227,7 @@ namespace Belvefen.Zombies.MenuSystem
 
         public void UpdatePlayers()
         {
-            for (int i = 0; i < 5; ++i)
+            for (int i = 0; i < ZombiesGame.MaxPlayers; ++i)
             {
                 MenuItem player = this.itemsKeyed[string.Format("player_{0}", i.ToString())];
                 player.children["placeholder"].visible = (i >= Players.Count);
@@ -401,7 +402,7 @@ namespace Belvefen.Zombies.MenuSystem
 
             UpdatePlayers();
 
-            for (int i = 0; i < 5; ++i)
+            for (int i = 0; i < ZombiesGame.MaxPlayers; ++i)
             {
                 MenuItem player = this.itemsKeyed[string.Format("player_{0}", i.ToString())];
                 player.visible = (i < CurrentRuleSet.MaxPlayers);

@@ -77,7 +77,7 @@ namespace Belvefen.Zombies.MenuSystem
 			
 			itemsKeyed["victory_kills"].prepare();
 			
-			for (int i = 0; i < 5; ++i)
+			for (int i = 0; i < ZombiesGame.MaxPlayers; ++i)
 			{
 				string itemKey = string.Format("player_{0}", i.ToString());
 				MenuItem item = itemsKeyed[itemKey];

@@ -97,7 +97,7 @@ namespace Belvefen.Zombies.MenuSystem
 
             #region Load Player Tokens
                 HumanIcons = new Dictionary<PlayerTokenColor,Texture2D>();
-                for (var i = 0; i < 6; ++i)
+                for (var i = 0; i < ZombiesGame.MaxPlayerColors; ++i)
                 {
                     HumanIcons.Add((PlayerTokenColor)i, Content.Load<Texture2D>("textures/" + String.Format("human_icon{0}", i + 1)));
                 }
