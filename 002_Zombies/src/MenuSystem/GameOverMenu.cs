@@ -75,11 +75,11 @@ namespace Belvefen.Zombies.MenuSystem
 
         public void UpdatePlayers(List<Player> players)
         {
-            int index = players.Count;
+            int count = players.Count;
 
             for (int i = 0; i < ZombiesGame.MaxPlayers; i++)
             {
-                if (i < index)
+                if (i < count)
                 {
                     UpdatePlayer(players[i], baseItem.children["ranking"].children[String.Format("player_{0}", i.ToString())], false);
                     continue;

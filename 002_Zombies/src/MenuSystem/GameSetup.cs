@@ -356,10 +356,10 @@ namespace Belvefen.Zombies.MenuSystem
 
                 if (!personalityUsed)
                 {
-                    PlayerData content = ai.Clone();
-                    AssignColor(content);
-                    content.Icon = HumanIcons[content.PlayerTokenColor];
-                    Players.Add(content);
+                    PlayerData cpuPlayer = ai.Clone();
+                    AssignColor(cpuPlayer);
+                    cpuPlayer.Icon = HumanIcons[cpuPlayer.PlayerTokenColor];
+                    Players.Add(cpuPlayer);
                     break;
                 }
             }

@@ -226,39 +226,39 @@ namespace Belvefen.Zombies.MenuSystem
 			parms.SaveFile = header.Name;
 			parms.Players = new List<PlayerData>();
 
-			int offset = 0;
+			int humanPlayers = 0;
 			for (i = 0; i < header.Players.Count; i++)
 			{
 				var player = header.Players[i];
-				PlayerData temp;
+				PlayerData data;
 
 
 				if (player.Brain == Brain.Computer)
 				{
-					temp = personalityByName[player.Name];
+					data = personalityByName[player.Name];
 				}
 				else
 				{
-					temp = new PlayerData();
+					data = new PlayerData();
 
 					if (player.IsSignedInGamer && XnaGame.GetInstance().SignedInGamer != null)
 					{
-						temp.Name = XnaGame.GetInstance().SignedInGamer.Gamertag;
-						temp.Icon = XnaGame.GetInstance().GamerIcon;
+						data.Name = XnaGame.GetInstance().SignedInGamer.Gamertag;
+						data.Icon = XnaGame.GetInstance().GamerIcon;
 					}
 					else
 					{
-						temp.Icon = parent.Content.Load<Texture2D>(parent.AssetPath + "usericon");
-						temp.Name = String.Format(XnaGame.Text["player_name"], offset + 1);
+						data.Icon = parent.Content.Load<Texture2D>(parent.AssetPath + "usericon");
+						data.Name = String.Format(XnaGame.Text["player_name"], humanPlayers + 1);
 					}
 
-					offset++;
+					humanPlayers++;
 				}
-				temp.IsSignedInGamer = player.IsSignedInGamer;
-				temp.Color = player.Color;
-				temp.PlayerTokenColor = player.TokenColor;
+				data.IsSignedInGamer = player.IsSignedInGamer;
+				data.Color = player.Color;
+				data.PlayerTokenColor = player.TokenColor;
 
-				parms.Players.Add(temp);
+				parms.Players.Add(data);
 			}
 
 			if (parms.Players.Count == 1)
