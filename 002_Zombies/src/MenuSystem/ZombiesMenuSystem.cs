@@ -18,7 +18,7 @@ namespace Belvefen.Zombies.MenuSystem
         List<Texture2D> imgFilmGrain;
         ImagePack imgPack;
         List<ScratchAnimation> Scratches;
-        List<ScratchAnimation> Zombies;
+        List<ScratchAnimation> FreeScratches;
         Random random;
         int amt_x, amt_y, filmGrainFrame;
 
@@ -76,9 +76,9 @@ namespace Belvefen.Zombies.MenuSystem
             random = new Random();
 
             Scratches = new List<ScratchAnimation>();
-            Zombies = new List<ScratchAnimation>();
+            FreeScratches = new List<ScratchAnimation>();
             for (int i = 0; i < 5; ++i)
-                Zombies.Add(new ScratchAnimation());
+                FreeScratches.Add(new ScratchAnimation());
 
             assets.Add("font_huge", Content.Load<SpriteFont>(AssetPath + "font_huge"));
             assets.Add("font_large", Content.Load<SpriteFont>(AssetPath + "font_large"));
@@ -223,19 +223,19 @@ namespace Belvefen.Zombies.MenuSystem
                     Scratches[i].Update(gameTime);
                     if (Scratches[i].Remove)
                     {
-                        Zombies.Add(Scratches[i]);
+                        FreeScratches.Add(Scratches[i]);
                         Scratches.RemoveAt(i);
                     }
                 }
 
                 scratchDelay -= gameTime.ElapsedGameTime;
-                if (scratchDelay.TotalMilliseconds <= 0 && Zombies.Count > 0)
+                if (scratchDelay.TotalMilliseconds <= 0 && FreeScratches.Count > 0)
                 {
                     scratchDelay = TimeSpan.FromMilliseconds(250 + random.Next(5) * 250);
 
                     int x = random.Next(Width);
-                    ScratchAnimation scratch = Zombies[0];
-                    Zombies.RemoveAt(0);
+                    ScratchAnimation scratch = FreeScratches[0];
+                    FreeScratches.RemoveAt(0);
                     scratch.Reset(imgPack[0], random.Next(3) + 1, x);
                     Scratches.Add(scratch);
                 }
