@@ -328,8 +328,7 @@ namespace Belvefen.Zombies.MenuSystem
                     return true;
 
                 case "sound":
-                    Prefs p = XnaGame.Prefs;
-                    if ((++p.SoundLevel) > 3) {
+                    if ((++XnaGame.Prefs.SoundLevel) > 3) {
                         XnaGame.Prefs.SoundLevel = 0;
                     }
                     configureSettings();

@@ -174,8 +174,7 @@ namespace Belvefen.Zombies.MenuSystem
 				}
 
 				item.children[ "ruleset" ].text = parent.RuleSets[info.RuleSet].Name;
-				string noob = info.LastPlayed.ToShortDateString()+" "+info.LastPlayed.ToShortTimeString();
-				item.children[ "current_turn" ].text = noob;
+				item.children[ "current_turn" ].text = info.LastPlayed.ToShortDateString()+" "+info.LastPlayed.ToShortTimeString();
 
 				// Display the saved image
 				Texture2D thumbnail;

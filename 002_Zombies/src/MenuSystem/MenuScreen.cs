@@ -33,8 +33,7 @@ namespace Belvefen.Zombies.MenuSystem
 
         public override void LoadContent() {
             base.LoadContent();
-            GraphicsDevice graphicsDevice = Game.GraphicsDevice;
-            this.spriteBatch = new SpriteBatch(graphicsDevice);
+            this.spriteBatch = new SpriteBatch(Game.GraphicsDevice);
             menu.set("splash");
         }
 
@@ -93,7 +92,7 @@ namespace Belvefen.Zombies.MenuSystem
             }
             else if (isPressed) {
                 //This is 2-3 frames slower than my regular approach when working correctly, but avoids a condition that can happen on some Windows Phones where TouchState can be wrong for one frame.
-                needRedraw |= menu.handleTouch(processRawInput((int)lastTouchState[0].Position.X, (int)lastTouchState[0].Position.Y, TouchType.Drag, (long)gameTime.TotalGameTime.TotalMilliseconds));
+                needRedraw |= menu.handleTouch(processRawInput(lastTouchState[0].Position.X, lastTouchState[0].Position.Y, TouchType.Drag, (long)gameTime.TotalGameTime.TotalMilliseconds));
                 isPressed = false;  // bridged once: if the touch is still gone next frame, its release was missed and it is let go
             }
             else {
