@@ -77,7 +77,7 @@ namespace Belvefen.Zombies.MenuSystem
 			
 			itemsKeyed["victory_kills"].prepare();
 			
-			for (int i = 0; i < 5; ++i)
+			for (int i = 0; i < ZombiesGame.MaxPlayers; ++i)
 			{
 				string itemKey = string.Format("player_{0}", i.ToString());
 				MenuItem item = itemsKeyed[itemKey];
@@ -139,7 +139,7 @@ namespace Belvefen.Zombies.MenuSystem
 				AudioManager.PlayMusic(AudioManager.MusicLoop.Game);
 			}
 			
-			if (state == 1 && !IsLoadingStarted)
+			if (state == STATE_IDLE && !IsLoadingStarted)
 			{
 				game = XnaGame.GetInstance().CreateGame(parent.GameParams);
 				game.LoadCompleted += ZombiesGame_LoadCompleted;
