@@ -109,7 +109,7 @@ namespace Belvefen.Zombies.Views {
 				gameScreen.FocusOnTile(ValidLocations[FindClosestLocation()].TileLocation);
 			}
 			
-			var cameraSetting = gameScreen.CameraSettings[8];
+			var cameraSetting = gameScreen.CameraSettings[(int)ZoomLevel.TileSideView];
 			
 			SideView.Background = SideView.TileBackground;
 			SideView.Width = SideViewWidth;
@@ -188,7 +188,7 @@ namespace Belvefen.Zombies.Views {
 			offTimer.Update(gameTime);
 			
 			CameraHeading += (float)(RotationSpeed * gameTime.ElapsedGameTime.TotalSeconds);
-			var cameraSetting = gameScreen.CameraSettings[8];
+			var cameraSetting = gameScreen.CameraSettings[(int)ZoomLevel.TileSideView];
 			var cameraRotation = Microsoft.Xna.Framework.Matrix.CreateRotationY(CameraHeading);
 			var cameraOffset = Vector3.Transform(cameraSetting.Offset, cameraRotation);
 			var cameraUp = Vector3.Transform(cameraSetting.Up, cameraRotation);
@@ -308,7 +308,7 @@ namespace Belvefen.Zombies.Views {
 			
 			SideViewTileProp.Position = Vector3.Zero;
 			SideViewTileProp.Heading = 0;
-			SideViewTileProp.SetFog(MapRenderer.FogColor, fogStart, fogStart + 110f);
+			SideViewTileProp.SetFog(MapRenderer.FogColor, fogStart, fogStart + MapRenderer.FogRange);
 			SideViewTileProp.Draw(SideView.Camera);
 			
 			gameScreen.SpriteBatch.Begin();

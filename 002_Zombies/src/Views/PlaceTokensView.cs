@@ -282,7 +282,7 @@ namespace Belvefen.Zombies.Views
 
             title = XnaGame.Text[Tile.Name].ToUpper();
             var titleSize = gameScreen.FontLarge.MeasureString(title);
-            titlePosition = new Vector2(190 + SideView.Border.Width / 4 - titleSize.X / 2, 360);
+            titlePosition = new Vector2(190 + SideView.Border.Width / 4 - titleSize.X / 2, PlaceTileView.TitleOffset);
 
             gameScreen.PoiEnabled = false;
         }
@@ -507,7 +507,7 @@ namespace Belvefen.Zombies.Views
             }
 
             var propsList = GetPropsList(state);
-            prop.Position = new Vector3((cell.Column - 1) * 10, 0, (cell.Row - 1) * 10);
+            prop.Position = new Vector3((cell.Column - 1) * MapRenderer.CellSize, 0, (cell.Row - 1) * MapRenderer.CellSize);
             propsList.Add(location, prop);
         }
 
@@ -553,7 +553,7 @@ namespace Belvefen.Zombies.Views
         private void UpdateSideView(GameTime gameTime)
         {
             cameraHeading += (float)(RotationSpeed * gameTime.ElapsedGameTime.TotalSeconds);
-            var camera = gameScreen.CameraSettings[8];
+            var camera = gameScreen.CameraSettings[(int)ZoomLevel.TileSideView];
 
             var rotation = Matrix.CreateRotationY(cameraHeading);
             var position = Vector3.Transform(camera.Offset, rotation);
@@ -586,7 +586,7 @@ namespace Belvefen.Zombies.Views
         {
             float fogStart = MapRenderer.GetFogStart(SideView.Camera);
             tileProp.Position = Vector3.Zero;
-            tileProp.SetFog(MapRenderer.FogColor, fogStart, fogStart + 110);
+            tileProp.SetFog(MapRenderer.FogColor, fogStart, fogStart + MapRenderer.FogRange);
             tileProp.Draw(SideView.Camera);
 
             foreach (var zombie in zombieProps)
