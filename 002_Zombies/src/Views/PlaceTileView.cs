@@ -132,7 +132,7 @@ namespace Belvefen.Zombies.Views {
 			}
 			else {
 				gameScreen.PoiEnabled = true;
-				gameScreen.FocusOnToken((Token)ZombiesGame.CurrentPlayer.Token, InitialZoomLevel);
+				gameScreen.FocusOnToken(ZombiesGame.CurrentPlayer.Token, InitialZoomLevel);
 				SideView.Ended += SideView_Ended_Discard;
 				SideView.End();
 			}
