@@ -400,7 +400,7 @@ namespace Belvefen.Zombies.Game
 				return isPlayable;
 			}
 
-			if ( player.IsSignedinGamer )
+			if ( player.IsSignedInGamer )
 			{
 				XnaGame.Prefs.IncrementStat(Key);
 				XnaGame.Prefs.IncrementStat("cards_played");
@@ -698,7 +698,7 @@ namespace Belvefen.Zombies.Game
 				TargetPlayer.CalculateMovementModifier();
 			}
 
-			if ( IsWeaponCard && player.IsSignedinGamer )
+			if ( IsWeaponCard && player.IsSignedInGamer )
 			{
 				var getAchievement = true;
 				foreach ( var key in game.EventCards.Keys )
@@ -849,7 +849,7 @@ namespace Belvefen.Zombies.Game
 							WasActivated = true;
 							player.Hearts -= 1;
 
-							if ( player.IsSignedinGamer && game.AlternateFoodSource )
+							if ( player.IsSignedInGamer && game.AlternateFoodSource )
 							{
 								XnaGame.AwardAchievement("zombie_interrupted");
 							}

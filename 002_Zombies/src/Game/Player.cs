@@ -76,7 +76,7 @@ namespace Belvefen.Zombies.Game
             }
             player.CardTipsEnabled = playerData.CardTipsEnabled;
             player.TutorialTipsEnabled = playerData.TutorialTipsEnabled;
-            player.IsSignedinGamer = playerData.IsSignedInGamer;
+            player.IsSignedInGamer = playerData.IsSignedInGamer;
             player.TurnOrder = turnOrder;
             return player;
         }
@@ -96,7 +96,7 @@ namespace Belvefen.Zombies.Game
             pendingPhases = new List<Phase>();
             Modifiers = new List<DiceModifier>();
             ScoreModifiers = new List<ScoreModifier>();
-            IsSignedinGamer = playerData.IsSignedInGamer;
+            IsSignedInGamer = playerData.IsSignedInGamer;
             CardTipsEnabled = true;
             TutorialTipsEnabled = true;
             NewTiles = new List<MapTile>();
@@ -117,7 +117,7 @@ namespace Belvefen.Zombies.Game
             pendingPhases = new List<Phase>();
             Modifiers = new List<DiceModifier>();
             ScoreModifiers = new List<ScoreModifier>();
-            IsSignedinGamer = player.IsSignedinGamer;
+            IsSignedInGamer = player.IsSignedInGamer;
             CardTipsEnabled = player.CardTipsEnabled;
             NewTiles = new List<MapTile>();
         }
@@ -840,7 +840,7 @@ namespace Belvefen.Zombies.Game
         public bool IsInCombat { get { return CurrentPhase == Phase.RollForCombat || CurrentPhase == Phase.Combat; } }
         public bool HasCombatPending { get { return Token.Cell.HasAggressiveZombie; } }
         
-        public bool IsSignedinGamer { get; protected set; }
+        public bool IsSignedInGamer { get; protected set; }
         #endregion
 
         #region Game Stats

@@ -519,7 +519,7 @@ namespace Belvefen.Zombies.Game
 
             foreach (var player in Players)
             {
-                if (player.IsSignedinGamer)
+                if (player.IsSignedInGamer)
                 {
                     SignedInPlayer = player;
                     player.CompletedTips.Clear();
@@ -696,7 +696,7 @@ namespace Belvefen.Zombies.Game
 
             if (GameType == GameType.SurvivalHorror && Zombies.Count == 0)
             {
-                if (CurrentPlayer.IsSignedinGamer)
+                if (CurrentPlayer.IsSignedInGamer)
                     XnaGame.AwardAchievement("omega_man");
                 OnGameOver(new GameOverEventArgs(CurrentPlayer, GameOverCondition.ZombieGenocide));
             }
@@ -992,7 +992,7 @@ namespace Belvefen.Zombies.Game
             var handler = GameOver;
             e.Player.IsWinner = e.GameOverCondition != GameOverCondition.Defeat;   // a defeat has no winner
             XnaGame.Prefs.IncrementStat("games_played");
-            if (e.Player.IsSignedinGamer)
+            if (e.Player.IsSignedInGamer)
             {
                 switch (e.GameOverCondition)
                 {
@@ -1114,7 +1114,7 @@ namespace Belvefen.Zombies.Game
                 Player signedinPlayer = null;
                 foreach (var player in Players)
                 {
-                    if (player.IsSignedinGamer)
+                    if (player.IsSignedInGamer)
                     {
                         signedinPlayer = player;
                     }
@@ -1740,7 +1740,7 @@ namespace Belvefen.Zombies.Game
         /// </remarks>
         public void KillPlayer(Player player)
         {
-            if (CurrentPlayer.IsSignedinGamer)
+            if (CurrentPlayer.IsSignedInGamer)
                 XnaGame.Prefs.IncrementStat("player_deaths");
             player.MovementRemaining = 0;
             player.SkipMovementPhase = true;
@@ -1817,7 +1817,7 @@ namespace Belvefen.Zombies.Game
                 {
                     Map.RemoveToken(heart);
                     player.PickUpHeart();
-                    if (player.IsSignedinGamer) XnaGame.Prefs.IncrementStat("collect_hearts");
+                    if (player.IsSignedInGamer) XnaGame.Prefs.IncrementStat("collect_hearts");
                     collecting = true;
                     PlaySoundEvent("collect_heart", XnaGame.MapRenderer.GetProp(player).AudioEmitter, TimeSpan.Zero);
                 }
@@ -1828,11 +1828,11 @@ namespace Belvefen.Zombies.Game
             {
                 Map.RemoveToken(bullet);
                 player.PickUpBullet();
-                if (player.IsSignedinGamer) XnaGame.Prefs.IncrementStat("collect_bullets");
+                if (player.IsSignedInGamer) XnaGame.Prefs.IncrementStat("collect_bullets");
                 collecting = true;
                 PlaySoundEvent("collect_bullet", XnaGame.MapRenderer.GetProp(player).AudioEmitter, TimeSpan.Zero);
             }
-            if (player.IsSignedinGamer)
+            if (player.IsSignedInGamer)
             {
                 if (collecting)
                 {

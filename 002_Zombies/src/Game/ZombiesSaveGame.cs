@@ -175,7 +175,7 @@ namespace Belvefen.Zombies.Game
                     Brain = computer != null ? Brain.Computer : Brain.Human,
                     Color = player.Color,
                     TokenColor = player.Token.Color,
-                    IsSignedInGamer = player.IsSignedinGamer
+                    IsSignedInGamer = player.IsSignedInGamer
                 });
             }
 

@@ -367,12 +367,12 @@ namespace Belvefen.Zombies.MenuSystem
                         else {
                             player.TutorialTipsEnabled = true;
                             player.CompletedTips.Clear();
-                            if (player.IsSignedinGamer) {
+                            if (player.IsSignedInGamer) {
                                 XnaGame.Prefs.CompletedTips.Clear();
                             }
                             player.CardTipsEnabled = true;
                         }
-                        if (player.IsSignedinGamer && XnaGame.Prefs.SignedInPlayer != null) {
+                        if (player.IsSignedInGamer && XnaGame.Prefs.SignedInPlayer != null) {
                             XnaGame.Prefs.SignedInPlayer.CardTipsEnabled = player.CardTipsEnabled;
                         }
                     }

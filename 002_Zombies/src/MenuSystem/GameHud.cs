@@ -1596,7 +1596,7 @@ namespace Belvefen.Zombies.MenuSystem
             if (!CurrentPlayer.CompletedTips.Contains(tip))
             {
                 CurrentPlayer.CompletedTips.Add(tip);
-                if (CurrentPlayer.IsSignedinGamer && !XnaGame.Prefs.CompletedTips.Contains(tip))
+                if (CurrentPlayer.IsSignedInGamer && !XnaGame.Prefs.CompletedTips.Contains(tip))
                 {
                     XnaGame.Prefs.CompletedTips.Add(tip);
                 }
@@ -3514,7 +3514,7 @@ namespace Belvefen.Zombies.MenuSystem
                             XnaGame.Prefs.SignedInPlayer.CardTipsEnabled = false;
                         }
                     }
-                    else if (CurrentPlayer.IsSignedinGamer && XnaGame.Prefs.SignedInPlayer != null)
+                    else if (CurrentPlayer.IsSignedInGamer && XnaGame.Prefs.SignedInPlayer != null)
                     {
                         XnaGame.Prefs.SignedInPlayer.CardTipsEnabled = false;
                     }

@@ -50,7 +50,7 @@ namespace Belvefen.Zombies.MenuSystem
                 if (player is HumanPlayer)
                     numHumanPlayers++;
 
-                if (player.IsSignedinGamer)
+                if (player.IsSignedInGamer)
                 {
                     SignedInPlayer = player;
                 }

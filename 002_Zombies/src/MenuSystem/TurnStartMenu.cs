@@ -168,7 +168,7 @@ namespace Belvefen.Zombies.MenuSystem
 
                 game.CurrentPlayer.CompletedTips.Add(TutorialTip.Introduction);
 
-                if (game.CurrentPlayer.IsSignedinGamer && !XnaGame.Prefs.CompletedTips.Contains(TutorialTip.Introduction))
+                if (game.CurrentPlayer.IsSignedInGamer && !XnaGame.Prefs.CompletedTips.Contains(TutorialTip.Introduction))
                 {
                     XnaGame.Prefs.CompletedTips.Add(TutorialTip.Introduction); // remove the '[New]' text on the Tutorial's menu.
                 }

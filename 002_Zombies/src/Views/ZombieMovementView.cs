@@ -378,7 +378,7 @@ namespace Belvefen.Zombies.Views
                 ZombiesGame.CurrentPlayer,
                 new ZombieMovementEvent( selectedZombie, location ) );
 
-            if(ZombiesGame.CurrentPlayer.IsSignedinGamer)
+            if(ZombiesGame.CurrentPlayer.IsSignedInGamer)
             {
                 XnaGame.Prefs.IncrementStat("zombies_moved");
             }
