@@ -5,6 +5,7 @@ using System.IO.IsolatedStorage;
 using System.Linq.Expressions;
 using System.Reflection;
 using System.Threading;
+using System.Xml.Linq;
 using Belvefen.Zombies;
 using Belvefen.Zombies.Framework;
 using Belvefen.Zombies.Game;
@@ -64,6 +65,22 @@ namespace Zombies.Tests
             Assert.Equal(Color.Red, loaded.Players[1].Color);
             Assert.Equal(2, loaded.GetStat("games_played"));
             Assert.Equal(0, loaded.GetStat("player_deaths"));
+        }
+
+        [Fact]
+        public void SettingsWrittenWithTheHudsTipNamesStillLoad()
+        {
+            new Prefs().Save();
+            XElement settings;
+            using (Stream stream = store.OpenFile("settings.xml", FileMode.Open))
+                settings = XElement.Load(stream);
+            settings.Element("CompletedTips").Add(new XElement("Tip", "TurnBegin"));    // how builds before the tidy wrote Introduction
+            using (Stream stream = store.OpenFile("settings.xml", FileMode.Create))
+                settings.Save(stream);
+
+            var loaded = new Prefs();
+            loaded.Load();
+            Assert.Contains(TutorialTip.Introduction, loaded.CompletedTips);
         }
 
         [Fact]
